@@ -1,0 +1,10 @@
+namespace App.WebServices
+{
+	public class WebServiceApiTodoBase : WebServiceApiBase
+	{
+		public WebServiceApiTodoBase(string token) : base(token)
+		{
+			URL += "/todo/lists";
+		}
+	}
+}

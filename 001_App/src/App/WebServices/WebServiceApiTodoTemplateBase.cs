@@ -1,0 +1,10 @@
+namespace App.WebServices
+{
+	public class WebServiceApiTodoTemplateBase : WebServiceApiBase
+	{
+		public WebServiceApiTodoTemplateBase(string token) : base(token)
+		{
+			URL += "/todo/templates";
+		}
+	}
+}
