@@ -2,7 +2,6 @@ using System.Linq;
 using App;
 using App.Managers;
 using ExternalTools.Common.UI;
-using LocalNotificationsWrapper;
 using UnityEngine;
 using UnityEngine.UI;
 using App.UI;
@@ -338,7 +337,7 @@ public class AgendaBloc : MonoBehaviour
                 // In week view the pointer's horizontal fraction picks one of DAYS_PER_WEEK
                 // columns; a fraction of exactly 1 would give 7, hence the clamp to the last
                 // column.
-                newDayIndex = Mathf.Clamp(Mathf.FloorToInt(Mathf.InverseLerp(rootRect.xMin, rootRect.xMax, pointerLocal.x) * App.CalendarManager.DAYS_PER_WEEK), 0, App.CalendarManager.DAYS_PER_WEEK - 1);
+                newDayIndex = Mathf.Clamp(Mathf.FloorToInt(Mathf.InverseLerp(rootRect.xMin, rootRect.xMax, pointerLocal.x) * CalendarManager.DAYS_PER_WEEK), 0, CalendarManager.DAYS_PER_WEEK - 1);
             }
             _dragDayIndex = newDayIndex;
 
@@ -351,8 +350,8 @@ public class AgendaBloc : MonoBehaviour
 
             if (_gridPeriod == CalendarManager.Period.Week)
             {
-                var x0 = (float)newDayIndex / App.CalendarManager.DAYS_PER_WEEK;
-                var x1 = (float)(newDayIndex + 1) / App.CalendarManager.DAYS_PER_WEEK;
+                var x0 = (float)newDayIndex / CalendarManager.DAYS_PER_WEEK;
+                var x1 = (float)(newDayIndex + 1) / CalendarManager.DAYS_PER_WEEK;
                 rt.anchorMin = new Vector2(x0, _origAnchorMin.y);
                 rt.anchorMax = new Vector2(x1, _origAnchorMax.y);
                 // The column width comes from the anchors; the -6 trims the block inside its

@@ -349,7 +349,7 @@ public class AgendaContainer : MonoBehaviour
         DateTime gridStart = firstDay.AddDays(-offsetToMonday);
         DateTime today = DateTime.Today;
         var culture = new CultureInfo(
-            ExternalTools.Common.Tools.Singleton<LanguageManager>.instance.currentLanguage.m_eLang == SystemLanguage.English
+            Singleton<LanguageManager>.instance.currentLanguage.m_eLang == SystemLanguage.English
                 ? "en-US" : "fr-FR");
 
         // Event lines per cell, scaled with the grid zoom.

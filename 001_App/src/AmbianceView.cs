@@ -1,6 +1,5 @@
 using App.Managers;
 using App.Views;
-using ExternalTools;
 using System;
 using System.Collections;
 using System.IO;

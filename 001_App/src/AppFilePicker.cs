@@ -1,5 +1,4 @@
 using System;
-using ExternalTools;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -37,6 +37,9 @@ public class CalendarManager : MonoBehaviour
     /// 24 × 60 × 60 × 1000.
     /// </summary>
     public const long MILLISECONDS_BY_DAY = 86400000;
+    public const int MINUTES_PER_HOUR = 60;
+    public const int MINUTES_PER_DAY = 24 * MINUTES_PER_HOUR;
+    public const int DAYS_PER_WEEK = 7;
 
     [SerializeField]
     Gradient _colorByMinute;

@@ -3,7 +3,7 @@ using TMPro;
 using ExternalTools.LangManager;
 using UnityEngine;
 using UnityEngine.UI;
-using Vault_Client;
+using LangManager = ExternalTools.LangManager;
 
 /// <summary>
 /// Card for one document, bound to either a UserDocument or an EstablishmentDocument; the click,

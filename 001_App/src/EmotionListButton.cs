@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 using App.Managers;
+using LangManager = ExternalTools.LangManager;
 
 public class EmotionListButton : MonoBehaviour, ITextLocalizer
 {

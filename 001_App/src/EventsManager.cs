@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using App.Managers;
 using App.WebServices;
 using UnityEngine;
-using Screens.Home;
 
 public class EventsManager : MonoBehaviour
 {

@@ -15,24 +15,24 @@ public class FavoritesManager : MonoBehaviour
 
     public event Action onFavoritesChanged;
 
-    public void ClearVisibilities(bool save = true)
+    public void ClearVisibilities(bool saveToPrefs = true)
     {
         foreach (MenuHomeViewAssets.EViewType value in Enum.GetValues(typeof(MenuHomeViewAssets.EViewType)))
         {
             SetVisibility(value, false, false);
         }
 
-        if (save)
+        if (saveToPrefs)
         {
             SaveVisibilities();
         }
     }
 
     /// <summary>
-    /// Saving writes the cache, raises onFavoritesChanged and starts a server upload; pass save
+    /// Saving writes the cache, raises onFavoritesChanged and starts a server upload; pass saveToPrefs
     /// false when batching.
     /// </summary>
-    public void SetVisibility(MenuHomeViewAssets.EViewType viewType, bool visible, bool save = true)
+    public void SetVisibility(MenuHomeViewAssets.EViewType viewType, bool visible, bool saveToPrefs = true)
     {
         if (_visibility.ContainsKey(viewType))
         {
@@ -43,7 +43,7 @@ public class FavoritesManager : MonoBehaviour
             _visibility.Add(viewType, visible);
         }
 
-        if (save)
+        if (saveToPrefs)
         {
             SaveVisibilities();
         }

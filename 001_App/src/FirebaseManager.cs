@@ -82,7 +82,7 @@ public class FirebaseManager : MonoBehaviour
 
     private void OnMessageReceived(object sender, MessageReceivedEventArgs e)
     {
-        RemoteMessage msg = e.Message;
+        FirebaseMessage msg = e.Message;
 
         App.Notifications.PushDispatcher.Dispatch(msg.Data, msg.NotificationOpened);
     }

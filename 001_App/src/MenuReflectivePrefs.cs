@@ -1,11 +1,10 @@
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using System.Collections;
 using System.Collections.Generic;
 using App.Managers;
 using App.Reflective;
 using App.UI;
-using App.Utilities;
 using App.WebServices;
 using App.Menus;
 using App.Popups;

@@ -1,11 +1,10 @@
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using System.Collections.Generic;
 using App.Managers;
 using App.Menus;
 using App.Menus.Widgets.Reflective;
 using App.Reflective;
-using App.Utilities;
 using App.WebServices;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
-using ExternalTools;
-using ExternalTools.Ubiant;
+using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using System.Collections.Generic;
 using App.Managers;

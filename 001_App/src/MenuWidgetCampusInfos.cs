@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 
 /// <summary>
 /// Campus information screen with two collapsible sections: establishment documents, and a "mine"

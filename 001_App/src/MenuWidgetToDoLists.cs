@@ -1,4 +1,4 @@
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using System;
 using System.Collections;
@@ -632,7 +632,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
     {
         switch (evt)
         {
-            case PopupEditTodoItem.TodoItemEvent.Added:
+            case PopupEditTodoItem.TodoItemEvent.ADDED:
                 UpdateViews();
                 break;
         }
@@ -658,7 +658,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
     // Tâche ajoutée au template caché via API : on rafraîchit la page.
     private void OnStandaloneTaskTemplateChanged(PopupEditTodoTemplateItem.TodoTemplateItemEvent evt, UserTodoLists.TodoItem item)
     {
-        if (evt == PopupEditTodoTemplateItem.TodoTemplateItemEvent.Added)
+        if (evt == PopupEditTodoTemplateItem.TodoTemplateItemEvent.ADDED)
         {
             UpdateViews();
         }
@@ -830,8 +830,8 @@ public class MenuWidgetToDoLists : MenuWidgetBase
         {
             // Checking items can move a list between categories (for example into Completed), so
             // the whole tab is rebuilt.
-            case TodoListView.TodoListEvent.Changed: // L'user a coché des items -> on refresh
-            case TodoListView.TodoListEvent.Cancelled:
+            case TodoListView.TodoListEvent.COMPLETION_CHANGED: // L'user a coché des items -> on refresh
+            case TodoListView.TodoListEvent.DELETE_VIEW:
                 UpdateViews();
                 break;
         }
@@ -840,7 +840,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
     private void OnTemplateEvent(TodoTemplateView.TodoTemplateEvent evt, TodoTemplateView view)
     {
         // Only Cancelled triggers a rebuild here. Other template events keep the current views.
-        if (evt == TodoTemplateView.TodoTemplateEvent.Cancelled)
+        if (evt == TodoTemplateView.TodoTemplateEvent.DELETE_VIEW)
         {
             UpdateViews();
         }
@@ -850,7 +850,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
     {
         switch (todoListEvent)
         {
-            case PopupEditTodoList.TodoListEvent.Added: 
+            case PopupEditTodoList.TodoListEvent.ADDED: 
                 // The new list's id drives both the one-shot expansion and the guide anchors. A
                 // null list clears both.
                 _expandListId = todoList != null ? todoList.id : null;
@@ -865,7 +865,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
     private void OnTodoTemplateChanged(PopupEditTodoTemplate.TodoTemplateEvent evt, UserTodoTemplates.TodoTemplate template)
     {
         // Sauvegardé via API : on rafraîchit.
-        if (evt == PopupEditTodoTemplate.TodoTemplateEvent.Saved)
+        if (evt == PopupEditTodoTemplate.TodoTemplateEvent.ADDED)
         {
             UpdateViews();
         }

@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using ExternalTools.LangManager;
-using suVideo;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using App.Guides;
 using App.Managers;
-using App.CMS;
 using App.Help;
 using App.WebServices;
-using ExternalTools.Common.Debugging;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using TMPro;

@@ -4,7 +4,7 @@ using UnityEngine;
 using ExternalTools.LangManager;
 using App.Managers;
 using App.WebServices;
-using Vault_Client;
+using LangManager = ExternalTools.LangManager;
 
 /// <summary>
 /// Reminder picker. Choice indices are fixed: 0 none, 1 is 15 min, 2 is 30 min, 3 is 60 min, 4

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using App.Guides;
 using App.Managers;
 using App.Popups;
-using ExternalTools.Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -92,7 +91,7 @@ public class TTSView : MonoBehaviour
         // The lock is released in onComplete, or in OnDisable if the row goes away before the
         // utterance completes.
         AppManager.instance.Lock( this, false, 0.5f );
-        StartCoroutine( service.SpeakEnum( _title.text, voiceId, speaker: _audio, onSpeakingChanged: null, onComplete: () => {
+        StartCoroutine( service.SpeakEnum( _title.text, voiceId, _audio, onDone: () => {
             _synthesizing = false;
             AppManager.instance.Unlock( this );
         } ) );

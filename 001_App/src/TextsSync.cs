@@ -7,6 +7,7 @@ using ExternalTools.LangManager;
 using UnityEngine;
 
 using App.WebServices;
+using LangManager = ExternalTools.LangManager;
 
 /// <summary>
 /// Délivre les textes depuis l'API et les cache en local.

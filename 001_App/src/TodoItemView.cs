@@ -1,7 +1,6 @@
 using App.Managers;
 using App.Popups;
 using App.UI;
-using ExternalTools.Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -6,7 +6,7 @@ using App.UI;
 using App.Views;
 using App.WebServices;
 using DG.Tweening;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;
@@ -356,7 +356,7 @@ public class TodoListView : MonoBehaviour
     {
         switch (todoItemEvent)
         {
-            case TodoItemEvent.CREATED:
+            case TodoItemEvent.ADDED:
                 AddView(item);
                 _addItemTr.SetAsLastSibling();
                 break;

@@ -145,7 +145,7 @@ public class TodoTemplateView : MonoBehaviour
     {
         switch (evt)
         {
-            case PopupEditTodoTemplateItem.TodoTemplateItemEvent.CREATED:
+            case PopupEditTodoTemplateItem.TodoTemplateItemEvent.ADDED:
                 AddView(item);
                 // New rows are placed before the "add task" row; this keeps that row last.
                 _addItemTr.SetAsLastSibling();

@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using ExternalTools.LangManager;
-using suVideo;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using App.Guides;
 using App.Managers;
-using App.Net;
-using ExternalTools.Common.Network;
 using ExternalTools.Common.UI;
 using TMPro;
 

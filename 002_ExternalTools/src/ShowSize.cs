@@ -1,3 +1,4 @@
+using ExternalTools.Common.Tools;
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using ExternalTools.Common.UI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,3 @@
-using App.Common;
 using App.Popups;
 using CustomDatePicker;
 using System;

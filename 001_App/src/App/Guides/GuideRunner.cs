@@ -176,7 +176,7 @@ namespace App.Guides {
 					// A step waits longer when it waits on a tap, or when the step shown before it
 					// left the screen to the person (tap or do), since the anchor may only turn up
 					// after they act.
-					if (step.advance == AppGuide.Advance.Tap || (shown > 0 && guide.steps[i - 1].advance != AppGuide.Advance.Done)) {
+					if (step.advance == AppGuide.Advance.Tap || (shown > 0 && guide.steps[i - 1].advance != AppGuide.Advance.Next)) {
 						wait = TAP_ANCHOR_WAIT_SECONDS;
 					}
 					float waited = 0f;
@@ -228,7 +228,7 @@ namespace App.Guides {
 				// input so the step can only be passed with the next button.
 				bool blockHole = !tap && !act && !Editable(targets);
 				GuideCharacter.Pose pose = targets != null ? GuideCharacter.Pose.Point
-					: (shown == 0 ? GuideCharacter.Pose.Wave : GuideCharacter.Pose.Present);
+					: (shown == 0 ? GuideCharacter.Pose.Hello : GuideCharacter.Pose.Present);
 				overlay.ShowStep(title, step.text, targets, nextLabel, skipLabel, blockHole, pose, tap || act);
 				// A do-step keeps its next button off until the person acts.
 				overlay.SetNextEnabled(!act);

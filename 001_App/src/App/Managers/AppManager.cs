@@ -4,7 +4,7 @@ using App.Popups;
 using App.Realtime;
 using App.Tools;
 using App.UI;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using System;
 using System.Collections;
@@ -26,6 +26,10 @@ namespace App.Managers
         /// touched; a build whose product name contains the token anywhere counts.
         /// </summary>
         public static readonly bool IS_SYDAREN_BUILD = Application.productName.ToLower().IndexOf("sydaren") >= 0;
+        /// <summary>Same match as IS_SYDAREN_BUILD, on the token "liris".</summary>
+        public static readonly bool IS_LIRIS_BUILD = Application.productName.ToLower().IndexOf("liris") >= 0;
+        public static readonly bool IS_IOS = Application.platform == RuntimePlatform.IPhonePlayer;
+        public static readonly bool IS_ANDROID = Application.platform == RuntimePlatform.Android;
 
         public static AppManager instance => _instance;
         private static AppManager _instance;
@@ -192,7 +196,7 @@ namespace App.Managers
             // Unlike ApplyUserSkin, this never forces the default skin: without visual settings,
             // or with auto mode off, the current skin is left alone.
             if (!hasVisualSettings) return;
-            if (SkinAutoManager.GetAutoMode() == SkinAutoManager.AutoMode.Disabled) return;
+            if (SkinAutoManager.GetAutoMode() == SkinAutoManager.AutoMode.None) return;
 
             string interfaceSkin = PlayerPrefs.GetString("ui_skin", string.Empty);
             bool useDarkMode = SkinAutoManager.ShouldUseDarkMode();
@@ -264,7 +268,7 @@ namespace App.Managers
             DateTime today = DateTime.Now.Date;
             // Events are fetched for one month back and two months ahead of today's date; for
             // example on 15 March the window runs from 15 February to 15 May.
-            yield return _calendarManager.FetchEventsEnum(today.AddMonths(-1), today.AddMonths(2), showErrorPopup: false);
+            yield return _calendarManager.FetchEventsEnum(today.AddMonths(-1), today.AddMonths(2));
 
             if (!string.IsNullOrEmpty(token))
                 yield return NotificationsManager.FetchFromBackend(token);

@@ -73,14 +73,14 @@ namespace App.Managers
         /// The defaults make night run from 20:00 to 07:59 local time. The other parameters only
         /// matter in their own mode.
         /// </summary>
-        public static bool ShouldUseDarkMode(AutoMode mode, int nightHour = 20, int dayHour = 8)
+        public static bool ShouldUseDarkMode(AutoMode mode, int nightStartHour = 20, int nightEndHour = 8)
         {
             switch (mode)
             {
                 case AutoMode.SystemDark:
                     return IsSystemDarkMode();
                 case AutoMode.TimeBased:
-                    return IsNightTime(nightHour, dayHour);
+                    return IsNightTime(nightStartHour, nightEndHour);
                 case AutoMode.None:
                     return GetManualDarkMode();
                 default:

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using App.Audio;
 using ExternalTools.LangManager;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using System;
 using ExternalTools.Common.UI;
-using ExternalTools.Common.UI.Layout;
 using ExternalTools.LangManager;
 using TMPro;
 using App.Social;

@@ -1,4 +1,3 @@
-using ExternalTools;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ExternalTools;
 using ExternalTools.App.Menus;
 using App.Managers;
 using App.Popups;

@@ -1,16 +1,12 @@
 using System.Collections;
 using System.Collections.Generic;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.Tools;
-using MeltalixLibs.Menus;
-using MeltalixLibs.Utils;
-using App.Generic;
 using App.Managers;
 using App.Messaging;
 using App.Realtime;
 using App.Popups;
 using App.Social;
-using App.Social.UI;
 using App.UI;
 using App.WebServices;
 using TMPro;

@@ -4,11 +4,10 @@ using System.Collections.Generic;
 using App.Managers;
 using App.Messaging;
 using App.Popups;
-using App.Popups.UI;
 using App.Social;
 using App.WebServices;
 
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 
 using TMPro;
 
@@ -446,7 +445,7 @@ namespace App.Menus {
             // Only "friends" groups let the picker offer admins as candidates.
             bool includeAdmins = _group != null && _group.Type == "friends";
             // Passes the live _memberIds list, so the picker can exclude current members.
-            picker.SetGroupContext(_groupId, OnGroupChanged, includeAdmins, inGroupIds: _memberIds);
+            picker.SetGroupContext(_groupId, OnGroupChanged, includeAdmins, memberIds: _memberIds);
             picker.Open();
         }
 
@@ -508,7 +507,7 @@ namespace App.Menus {
             }
             // Runs on the MenuManager, because this menu may be closed by the navigation before a
             // coroutine of its own finishes.
-            mm.StartCoroutine(mm.GoBackTo(parent, invert: false));
+            mm.StartCoroutine(mm.GoBackTo(parent, useFastBack: false));
         }
 
         private static void ShowActionError(string actionLocKey) {

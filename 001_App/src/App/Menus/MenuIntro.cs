@@ -1,5 +1,4 @@
 using System.Collections;
-using ExternalTools.Common.Components;
 using TMPro;
 using UnityEngine;
 using App.Auth;

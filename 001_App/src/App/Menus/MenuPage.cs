@@ -4,6 +4,7 @@ using ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Menus
 {

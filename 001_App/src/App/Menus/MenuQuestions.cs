@@ -9,6 +9,7 @@ using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
 using UnityEngine;
 using UnityEngine.UI;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Menus
 {

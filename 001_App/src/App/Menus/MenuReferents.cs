@@ -8,6 +8,7 @@ using App.WebServices;
 using ExternalTools.LangManager;
 using UnityEngine;
 using UnityEngine.UI;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Menus
 {

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Ubiant.APIs;
 using ExternalTools.Common.Tools;
 using ExternalTools.LangManager;
 using UnityEngine;

@@ -9,7 +9,6 @@ using ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Ubiant.APIs;
 
 namespace App.Menus
 {

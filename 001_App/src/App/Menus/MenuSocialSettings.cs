@@ -1,5 +1,4 @@
 using App.Managers;
-using ExternalTools.Common;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,16 +1,11 @@
 namespace App.Menus
 {
-    using App.Animations;
     using App.Guides;
     using App.Managers;
     using App.Popups;
     using App.UI;
     using App.Views;
-    using ExternalTools.Common.Layouts;
-    using ExternalTools.Common.Menus;
     using ExternalTools.Common.Tools;
-    using ExternalTools.Views;
-    using ExternalTools.Views.Elements;
     using System;
     using System.Collections.Generic;
     using TMPro;

@@ -3,7 +3,6 @@ using ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using App.Common.NetUtils;
 using App.Social;
 
 namespace App.Menus

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ExternalTools.Common.Tools;
+using App.Managers;
 using ExternalTools.LangManager;
 
 namespace App.Messaging

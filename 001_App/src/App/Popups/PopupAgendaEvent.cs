@@ -2,24 +2,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
-using ExternalTools;
 using ExternalTools.App.Menus;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
-using ExternalTools.Managers;
-using ExternalTools.Popups;
-using ExternalTools.Screens;
-using ExternalTools.WebServices;
 using TMPro;
-using UbiantLibs.DatePicker;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using App.Managers;
-using App.Screens;
 using App.UI;
 using App.WebServices;
 
@@ -353,7 +346,7 @@ namespace App.Popups
 				string.Join(",", tags),
 				_thumb ?? "",
 				((int)_repeatChoiceSelected).ToString(),
-				Tools.JSON.Serialize(ComputeDicRecurrence(), false) ?? "",
+				JSON.Serialize(ComputeDicRecurrence(), false) ?? "",
 				_reminderSection != null ? _reminderSection.reminderMinutes.ToString() : "");
 		}
 
@@ -760,7 +753,7 @@ namespace App.Popups
 		}
 		private void OnStandaloneTaskChanged(PopupEditTodoItem.TodoItemEvent evt, UserTodoLists.TodoItem item)
 		{
-			if (evt == PopupEditTodoItem.TodoItemEvent.Validated) { UpdateTodoListViews(); }
+			if (evt == PopupEditTodoItem.TodoItemEvent.ADDED) { UpdateTodoListViews(); }
 		}
 
 		// pick a template (todo list or standalone task) and instantiate it
@@ -814,7 +807,7 @@ namespace App.Popups
 
         private void OnTodoListChanged(PopupEditTodoList.TodoListEvent todoListEvent, UserTodoLists.TodoList todoList)
         {
-            if (todoListEvent == PopupEditTodoList.TodoListEvent.Validated)
+            if (todoListEvent == PopupEditTodoList.TodoListEvent.ADDED)
             {
                 // With no event yet, the list id is kept so the list can be shown now and
                 // re-parented after creation.
@@ -992,7 +985,7 @@ namespace App.Popups
 
         private void OnTodoListEvent(TodoListView.TodoListEvent todoListEvent, TodoListView view)
         {
-            if (todoListEvent == TodoListView.TodoListEvent.TodoListChanged)
+            if (todoListEvent == TodoListView.TodoListEvent.COMPLETION_CHANGED)
             {
                 UpdateTodoListViews();
             }
@@ -1393,7 +1386,7 @@ namespace App.Popups
 			Dictionary<string, object> dicResult = wsCreateEvent.GetResultAsDic();
 			if (dicResult != null)
 			{
-				Dictionary<string, object> dicCalendarItem = Tools.DicTools.GetValueDictionary(dicResult, "event");
+				Dictionary<string, object> dicCalendarItem = DicTools.GetValueDictionary(dicResult, "event");
 				if (dicCalendarItem != null)
 				{
 					CalendarItem item = new CalendarItem(dicCalendarItem);
@@ -1496,7 +1489,7 @@ namespace App.Popups
                 Dictionary<string, object> dicResult = ws.GetResultAsDic();
                 if (dicResult != null)
                 {
-                    Dictionary<string, object> dicCalendarItem = Tools.DicTools.GetValueDictionary(dicResult, "event");
+                    Dictionary<string, object> dicCalendarItem = DicTools.GetValueDictionary(dicResult, "event");
                     if (dicCalendarItem != null)
                     {
                         AppManager.instance.calendarManager.UpdateItem(_itemInEdition, dicCalendarItem);

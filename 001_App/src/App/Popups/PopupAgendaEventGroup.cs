@@ -202,7 +202,7 @@ namespace App.Popups
 
         private void OnRemoveActionClicked()
         {
-            PopupConfirm popupConfirm = AppManager.instance.popupManager.OpenPopup<PopupConfirm>(PopupManager.PopupId.Confirm, synchronous: true);
+            PopupConfirm popupConfirm = AppManager.instance.popupManager.OpenPopup<PopupConfirm>(PopupManager.PopupId.Confirm, true);
             popupConfirm.SetTitle(L.Get("PopupConfirm_DeleteAgendaEvent_Title"));
             popupConfirm.SetBody(L.Get("PopupConfirm_DeleteAgendaEvent_Body"));
             popupConfirm.onValidPopup += OnDeleteEventValidated;
@@ -222,7 +222,7 @@ namespace App.Popups
 
         private void ShowRepeatChoicePopup(Action<int, string> onValid)
         {
-            PopupChoice choicePopup = AppManager.instance.popupManager.OpenPopup<PopupChoice>(PopupManager.PopupId.Choice, synchronous: true);
+            PopupChoice choicePopup = AppManager.instance.popupManager.OpenPopup<PopupChoice>(PopupManager.PopupId.Choice, true);
             List<string> choices = new List<string>
             {
                 L.Get("PopupCalendarEvent_RepeatChoice_Single"),
@@ -305,7 +305,7 @@ namespace App.Popups
                 return;
             }
 
-            PopupGroupedTags popupGroupedTags = AppManager.instance.popupManager.OpenPopup<PopupGroupedTags>(PopupManager.PopupId.GroupedTags, synchronous: true);
+            PopupGroupedTags popupGroupedTags = AppManager.instance.popupManager.OpenPopup<PopupGroupedTags>(PopupManager.PopupId.GroupedTags, true);
             popupGroupedTags.Init(currentTags, IsRecurrent());
             popupGroupedTags.onValidPopup.AddListener(OnTagsChanged);
         }
@@ -513,7 +513,7 @@ namespace App.Popups
 
         private void OnSearchClicked()
         {
-            AppManager.instance.popupManager.OpenPopup<PopupAgendaEventSearch>(PopupManager.PopupId.AgendaEventSearch, synchronous: true);
+            AppManager.instance.popupManager.OpenPopup<PopupAgendaEventSearch>(PopupManager.PopupId.AgendaEventSearch, true);
             ClosePopup();
         }
     }

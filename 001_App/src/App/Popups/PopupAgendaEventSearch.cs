@@ -93,7 +93,7 @@ namespace App.Popups
             if (!wsEvents.hasFailed)
             {
                 AppManager.instance.calendarManager.InitItems(wsEvents.GetResultAsList(), startTime, endTime, true);
-                PopupAgendaEventGroup popupEventGroup = AppManager.instance.popupManager.OpenPopup<PopupAgendaEventGroup>(PopupManager.PopupId.AgendaEventGroup, synchronous: true);
+                PopupAgendaEventGroup popupEventGroup = AppManager.instance.popupManager.OpenPopup<PopupAgendaEventGroup>(PopupManager.PopupId.AgendaEventGroup, true);
                 if (_dateToggle.isOn)
                 {
                     popupEventGroup.Init(_keyword.text, _tagIdList, _fieldStartDate.DateTime, _fieldEndDate.DateTime, _pickerMode, _onEventPicked);

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using App.Managers;
 using App.WebServices;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using TMPro;
 using UnityEngine;
@@ -238,7 +238,7 @@ namespace App.Popups
             foreach (var list in hiddenLists)
             {
                 var view = Instantiate(_todoListViewPrefab, _todoListViewsRoot);
-                view.Init(list, false, editable: true, hideHeader: true, filter: TodoListView.ItemFilter.All);
+                view.Init(list, false, expand: true, insideAgenda: true, itemFilter: TodoListView.ItemFilter.All);
                 // Hidden lists call SetHeaderHidden again after Init, as well as passing
                 // hideHeader.
                 view.SetHeaderHidden(true);
@@ -247,7 +247,7 @@ namespace App.Popups
             foreach (var list in visibleLists)
             {
                 var view = Instantiate(_todoListViewPrefab, _todoListViewsRoot);
-                view.Init(list, false, editable: true, hideHeader: true, filter: TodoListView.ItemFilter.All);
+                view.Init(list, false, expand: true, insideAgenda: true, itemFilter: TodoListView.ItemFilter.All);
                 _todoListViews.Add(view);
             }
 
@@ -280,7 +280,7 @@ namespace App.Popups
         private void OnEditClicked()
         {
             // The editor opens with the same item before this popup closes.
-            AppManager.instance.popupManager.OpenPopup<PopupAgendaEvent>(PopupManager.PopupId.AgendaEvent, blocking: true)
+            AppManager.instance.popupManager.OpenPopup<PopupAgendaEvent>(PopupManager.PopupId.AgendaEvent, true)
                 .Init(_item);
             ClosePopup();
         }

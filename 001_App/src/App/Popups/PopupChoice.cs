@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using ExternalTools.Common.Extentions;
 using ExternalTools.LangManager;
-using SRF;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

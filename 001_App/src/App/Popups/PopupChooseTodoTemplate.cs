@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using App.Managers;
-using App.Settings;
-using ExternalTools.Common.Extentions;
 using ExternalTools.LangManager;
-using NKC;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -7,6 +7,7 @@ using ExternalTools.Common.UI;
 using App.Managers;
 using System.Collections.Generic;
 using System;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Popups
 {

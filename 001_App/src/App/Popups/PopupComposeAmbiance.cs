@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using ExternalTools;
 using App.Managers;
 using App.WebServices;
 using TMPro;

@@ -1,7 +1,6 @@
 using System;
 using ExternalTools.Common.UI;
 using TMPro;
-using UbiantToolbox;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -181,7 +181,7 @@ namespace App.Popups
             // An id can be set while the calendar has no matching item, such as an event not
             // loaded yet. The label then shows a generic "linked" text instead of a summary.
             bool hasEvent = !string.IsNullOrEmpty(_eventId);
-            Managers.CalendarItem linkedItem = hasEvent ? AppManager.instance.calendarManager.GetItemFromId(_eventId) : null;
+            CalendarItem linkedItem = hasEvent ? AppManager.instance.calendarManager.GetItemFromId(_eventId) : null;
             if (_eventLabel != null)
             {
                 if (linkedItem != null)
@@ -203,7 +203,7 @@ namespace App.Popups
             popup.InitAsPicker(OnEventPicked);
         }
 
-        private void OnEventPicked(Managers.CalendarItem item)
+        private void OnEventPicked(CalendarItem item)
         {
             if (item == null)
                 return;
@@ -355,7 +355,7 @@ namespace App.Popups
         {
             _submitting = false;
             if (_errorLabel != null)
-                _errorLabel.text = Managers.LocText.GetOr("PopupEditTodoItem_Error_Network", "Ça n'a pas marché. Vérifie ta connexion et réessaie.");
+                _errorLabel.text = LocText.GetOr("PopupEditTodoItem_Error_Network", "Ça n'a pas marché. Vérifie ta connexion et réessaie.");
         }
 
         private IEnumerator DeleteTodoListEnum(Action<bool> onResult = null)

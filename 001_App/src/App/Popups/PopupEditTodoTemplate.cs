@@ -57,7 +57,7 @@ namespace App.Popups
         {
             // The edit title goes to the title's text component, with a French fallback when the
             // key is missing. Create mode sets the localisation id instead.
-            Managers.LocText.Apply(_titleLoca != null ? _titleLoca.GetComponent<TMPro.TMP_Text>() : null, "PopupEditTodoTemplate_Title", "Édition du modèle");
+            LocText.Apply(_titleLoca != null ? _titleLoca.GetComponent<TMPro.TMP_Text>() : null, "PopupEditTodoTemplate_Title", "Édition du modèle");
             _template = template;
             _name = template.title;
             _desc = template.description;
@@ -113,12 +113,12 @@ namespace App.Popups
             // The field labels live on a parent component. Any piece that is not found gives null
             // and is passed to Apply as is.
             SkinnedInputFieldLabel nameL = _inputName != null ? _inputName.GetComponentInParent<SkinnedInputFieldLabel>() : null;
-            Managers.LocText.Apply(nameL != null ? nameL.label : null, "PopupEditTodoTemplate_Name", "Nom du modèle");
-            Managers.LocText.Apply(_inputName != null ? _inputName.placeholder as TMPro.TMP_Text : null, "PopupEditTodoTemplate_Name_PlaceHolder", "Entre un nom pour le modèle");
+            LocText.Apply(nameL != null ? nameL.label : null, "PopupEditTodoTemplate_Name", "Nom du modèle");
+            LocText.Apply(_inputName != null ? _inputName.placeholder as TMPro.TMP_Text : null, "PopupEditTodoTemplate_Name_PlaceHolder", "Entre un nom pour le modèle");
             SkinnedInputFieldLabel descL = _inputDesc != null ? _inputDesc.GetComponentInParent<SkinnedInputFieldLabel>() : null;
-            Managers.LocText.Apply(descL != null ? descL.label : null, "PopupEditTodoTemplate_Description", "Description du modèle");
+            LocText.Apply(descL != null ? descL.label : null, "PopupEditTodoTemplate_Description", "Description du modèle");
 
-            Managers.LocText.Apply(_deleteButton != null ? _deleteButton.GetComponentInChildren<TMPro.TMP_Text>(true) : null, "PopupEditTodoTemplate_Button_Delete", "Supprimer le modèle");
+            LocText.Apply(_deleteButton != null ? _deleteButton.GetComponentInChildren<TMPro.TMP_Text>(true) : null, "PopupEditTodoTemplate_Button_Delete", "Supprimer le modèle");
         }
 
         private void OnNameChanged(string name)
@@ -238,7 +238,7 @@ namespace App.Popups
         {
             _submitting = false;
             if (_errorLabel != null)
-                _errorLabel.text = Managers.LocText.GetOr("PopupEditTodoItem_Error_Network", "Ça n'a pas marché. Vérifie ta connexion et réessaie.");
+                _errorLabel.text = LocText.GetOr("PopupEditTodoItem_Error_Network", "Ça n'a pas marché. Vérifie ta connexion et réessaie.");
         }
 
         private IEnumerator DeleteTodoTemplateEnum(Action<bool> onResult = null)

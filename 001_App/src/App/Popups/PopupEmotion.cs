@@ -2,7 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UI = UnityEngine.UI;
 using TMPro;
-using ExternalTools;
+using LangManager = ExternalTools.LangManager;
 using App.Managers;
 using App.WebServices;
 using UnityEngine.Events;
@@ -35,13 +35,13 @@ namespace App.Popups
 
         [Header("PopupEmotion")]
         [SerializeField]
-        private UI.Button _validButton;
+        private UnityEngine.UI.Button _validButton;
         [SerializeField]
         private SpriteLabelAssets _emotionAssets;
         [SerializeField]
         private SkinnedToggleIcon _togglePrefab;
         [SerializeField]
-        private UI.ToggleGroup _toggleGroupPrefab;
+        private UnityEngine.UI.ToggleGroup _toggleGroupPrefab;
         [SerializeField]
         private GameObject _spacePrefab;
         [SerializeField]
@@ -88,7 +88,7 @@ namespace App.Popups
             _currentEmotions = new List<string>();
             _toggleRadioIcons = new List<SkinnedToggleIcon>();
             int i = 0;
-            UI.ToggleGroup toggleGroup = null;
+            UnityEngine.UI.ToggleGroup toggleGroup = null;
 
             foreach (var item in _emotionAssets.spriteLabelList)
             {

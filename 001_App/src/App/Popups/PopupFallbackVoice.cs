@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ExternalTools;
 using ExternalTools.Common.Tools;
 using TMPro;
 using UnityEngine;

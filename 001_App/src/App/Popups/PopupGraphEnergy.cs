@@ -1,6 +1,5 @@
 using App.Managers;
 using App.UI;
-using LanguageUtils;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,8 +3,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using App.Managers;
-using LanguageUtils;
-using UserTags;
+using static UserTags;
 
 namespace App.Popups
 {

@@ -1,5 +1,4 @@
 using App.Guides;
-using LanguageUtils;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;

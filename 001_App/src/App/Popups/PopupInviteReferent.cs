@@ -5,7 +5,6 @@ using App.Social;
 using App.UI;
 using App.WebServices;
 using ExternalTools.LangManager;
-using ExternalTools.Network;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -7,6 +7,7 @@ using ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Popups
 {

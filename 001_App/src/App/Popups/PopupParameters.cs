@@ -1,4 +1,3 @@
-using App.Audio;
 using App.Auth;
 using App.Guides;
 using App.Managers;
@@ -10,6 +9,7 @@ using ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using LangManager = ExternalTools.LangManager;
 
 namespace App.Popups
 {

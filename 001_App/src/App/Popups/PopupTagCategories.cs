@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using UserTags = Common.Data.UserTags;
 
 namespace App.Popups
 {
@@ -128,7 +127,7 @@ namespace App.Popups
         /// </summary>
         private void OnCategoryEvent(PopupEditTagCategory.CategoryEvent catEvent, UserTags.Category cat)
         {
-            if (catEvent == PopupEditTagCategory.CategoryEvent.Valid)
+            if (catEvent == PopupEditTagCategory.CategoryEvent.ADDED)
             {
                 AddView(cat);
                 RefreshEmptyState();
@@ -137,7 +136,7 @@ namespace App.Popups
 
         private void OnTagCategoryEvent(TagCategoryView.TagCategoryEvent tagCatEvent, TagCategoryView view)
         {
-            if (tagCatEvent == TagCategoryView.TagCategoryEvent.DeleteCategory)
+            if (tagCatEvent == TagCategoryView.TagCategoryEvent.DELETE_VIEW)
             {
                 DeleteView(view);
             }

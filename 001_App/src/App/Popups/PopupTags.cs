@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using App.Managers;
-using Common.Data;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using UserTags = Common.Data.UserTags;
 
 namespace App.Popups
 {

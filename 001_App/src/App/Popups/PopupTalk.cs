@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using ExternalTools.Common.UI;
-using App.Common.UI;
-using App.Events;
 using App.Managers;
 using App.WebServices;
 using UnityEngine;
@@ -162,7 +160,7 @@ namespace App.Popups
                 PopupInfo popupInfo = AppManager.instance.popupManager.OpenPopup<PopupInfo>(PopupManager.PopupId.Info);
                 if (popupInfo != null)
                 {
-                    popupInfo.SetTitle();
+                    popupInfo.SetTitle(null);
                     popupInfo.SetBody(ExternalTools.LangManager.L.Get("Social_Error_Generic"));
                 }
 

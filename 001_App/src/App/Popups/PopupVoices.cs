@@ -221,7 +221,7 @@ namespace App.Popups
             StartCoroutine(service.SpeakEnum(
                 ExternalTools.LangManager.L.Get("PopupVoices_ChoiceText"), _currentVoice,
                 _audio, null,
-                onFailed: () => AppManager.instance.Unlock(this)));
+                onSynthesisDone: () => AppManager.instance.Unlock(this)));
         }
 
         // ===== Download / Update =====

@@ -35,7 +35,7 @@ namespace App.Reflective
     /// <summary>Forme d'adresse choisie par l'utilisateur (notamment pour le LLM System Prompt).</summary>
     public enum ReflectiveAddressForm
     {
-        Tu,
-        Vous
+        Vous,
+        Tu
     }
 }

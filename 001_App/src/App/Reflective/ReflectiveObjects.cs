@@ -3,11 +3,6 @@ using ExternalTools.Common.Tools;
 
 namespace App.Reflective
 {
-    public enum ReflectiveStatus { Open, Closed, Archived }
-    public enum ReflectiveRole { System, User, Assistant }
-    public enum ReflectiveAddressForm { Vous, Tu }
-    public enum ReflectivePeriod { Day, Week, Month, SixMonths, Year }
-
     /// <summary>
     /// A reflective chat session over a date range, built from a server response dictionary. A null
     /// dictionary leaves every field at its default.

@@ -1,7 +1,6 @@
 using App.Managers;
 using App.Menus;
 using App.Popups;
-using ExternalTools;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -164,7 +164,7 @@ namespace App.Social
         {
             // No colour string means no override, so the badge falls back to its skin.
             if (cat == null || string.IsNullOrEmpty(cat.Color)) return null;
-            return UtilsColor.FromHTML(cat.Color);
+            return UtilsColor.FromHTML(cat.Color, Color.white);
         }
     }
 }

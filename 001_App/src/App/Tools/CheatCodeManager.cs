@@ -58,7 +58,7 @@ namespace App.Tools {
         private ExternalTools.CheatCodes.CheatCodes _cheatCodes;
         private ExternalTools.Common.Version.ShowVersion _showVersion;
         private ExternalTools.Common.Tools.FPS _fps;
-        private ExternalTools.Common.Tools.ShowSize _showSize;
+        private ShowSize _showSize;
         private ExternalTools.Common.Tools.GCMemory _gcMem;
 
         private IngameDebugConsole.DebugLogManager _debugLogManager;
@@ -153,7 +153,7 @@ namespace App.Tools {
                     break;
                 case CheatCodeType.SIZE:
                     if (_showSize == null) {
-                        _showSize = gameObject.AddComponent<ExternalTools.Common.Tools.ShowSize>();
+                        _showSize = gameObject.AddComponent<ShowSize>();
                         _showSize.m_skin = m_guiSkin;
                         _showSize.m_rectGui = new Rect(Screen.width * 0.5f, 55f, Screen.width * 0.5f - 5.0f, 50f);
                         shownPhrase = "OK";
@@ -229,7 +229,7 @@ namespace App.Tools {
                             if (am.menuManager.CurrentMenu is App.Menus.MenuAgenda ag) target = ag.currentViewedDate;
                         }
                         if (am != null && am.popupManager != null) {
-                            var popup = am.popupManager.OpenPopup<App.Popups.PopupDayMoodCheck>(App.Popups.PopupManager.PopupId.DayMoodCheck, instantiateIfNotExist: true);
+                            var popup = am.popupManager.OpenPopup<App.Popups.PopupDayMoodCheck>(App.Popups.PopupManager.PopupId.DayMoodCheck, true);
                             if (popup != null) popup.Init(target);
                         }
                         shownPhrase = target.ToString("yyyy-MM-dd");

@@ -1,6 +1,6 @@
 using App.Guides;
 using App.Managers;
-using App.Menus.NavBar;
+using static App.Menus.NavBar;
 using App.WebServices;
 using ExternalTools.Common.UI;
 using System;

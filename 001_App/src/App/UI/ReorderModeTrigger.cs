@@ -74,7 +74,7 @@ namespace App.UI
 
         private void OnSlideableEvent(SlideableButton sb, SlideableButton.EventType evt, PointerEventData ped, float value)
         {
-            if (evt == SlideableButton.EventType.BEGIN_DRAG || evt == SlideableButton.EventType.DRAG)
+            if (evt == SlideableButton.EventType.INIT_SCROLL_X || evt == SlideableButton.EventType.INIT_SCROLL_Y || evt == SlideableButton.EventType.SCROLL_X || evt == SlideableButton.EventType.SCROLL_Y)
             {
                 ForwardScrollToParent(ped);
             }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ExternalTools.Common.Tools;
-using ExternalTools.WebServices;
 
 namespace App.WebServices
 {

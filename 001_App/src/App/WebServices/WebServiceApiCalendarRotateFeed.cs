@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ExternalTools.Common.Tools;
 using ExternalTools.LangManager;
-using ExternalTools.WebServices;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,7 +1,6 @@
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
-using ExternalTools.WebServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
-using ExternalTools.WebServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

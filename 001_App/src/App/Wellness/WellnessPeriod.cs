@@ -3,9 +3,13 @@ namespace App.Wellness
     /// <summary>
     /// Chart aggregation window for the wellness menu. One widget, N states,
     /// bars recomputed per state.
+    /// Période d'agrégation des synthèses bien-être (alimente les tables wellness_*_synthesis côté serveur).
     /// </summary>
     public enum WellnessPeriod
     {
+        /// <summary>
+        /// The members must stay aligned with the server's synthesis periods.
+        /// </summary>
         Day,
         Week,
         Month,

@@ -1,13 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ExternalTools.Common.Maths;
-using ExternalTools.Common.Objects;
-using ExternalTools.Common.Objects.Colliders;
 using ExternalTools.Common.Performance;
 using ExternalTools.LangManager;
-using ExternalTools.Nav;
-using Objects.Colliders;
 using UnityEngine;
 
 namespace ExternalTools.Common.Tools {

@@ -7,6 +7,7 @@ using ExternalTools.Tools;
 
 namespace ExternalTools.Common.Tools
 {
+    using UtilsArray = ExternalTools.Tools.UtilsArray;
     /// <summary>
     /// Stores a mesh as flat float and int arrays. Vertices and normals are deduplicated into a
     /// value table plus one key per original vertex, and colours are kept either as one shared

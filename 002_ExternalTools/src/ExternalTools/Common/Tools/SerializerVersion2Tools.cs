@@ -1,15 +1,14 @@
-using ExternalTools.IO.Tools;
 using ExternalTools.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using static ExternalTools.Tools.DicTools;
-using static ExternalTools.Tools.JSONSerializer;
+using static ExternalTools.Common.Tools.DicTools;
 
 namespace ExternalTools.Common.Tools
 {
+	using UtilsArray = ExternalTools.Tools.UtilsArray;
 	//version 2
 	public class SerializerVersion2Tools : SerializerVersionTools
 	{

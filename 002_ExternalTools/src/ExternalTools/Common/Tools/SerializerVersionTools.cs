@@ -43,7 +43,7 @@ namespace ExternalTools.Common.Tools
             public DataError errorType;
             public bool isFixed;
 
-            public Error(string message, Dictionary<string, object> faultyJson, DataError errorType, bool isFixed)
+            public Error(string message, Dictionary<string, object> faultyJson, DataError errorType, bool isFixed = false)
             {
                 this.message = message;
                 // Stores a deep copy made by a serialize and deserialize round trip, so later

@@ -101,7 +101,7 @@ namespace App.Menus.Widgets.Reflective
 
             // Every exit path after this unlock comes before any menu opens, except the last early
             // returns.
-            AppManager.instance.Lock(this, blockEvent: true);
+            AppManager.instance.Lock(this, useBlur: true);
             string token  = AppManager.instance.userManager.token;
             // Without a parent report, the current week anchored on today is used.
             WellnessPeriod period = _parentReport != null ? _parentReport.selectedPeriod : WellnessPeriod.Week;
@@ -111,7 +111,7 @@ namespace App.Menus.Widgets.Reflective
             // before falling back to creating a new session.
             var listWs = new WebServiceApiReflectiveSessionList(
                 token,
-                statusFilter: ReflectiveStatusExtensions.ToApiString(ReflectiveStatus.Open),
+                status: ReflectiveStatusExtensions.ToApiString(ReflectiveStatus.Open),
                 limit: 100,
                 offset: 0);
             // Only the first 100 open sessions are checked. An older match beyond that leads to a
@@ -155,7 +155,7 @@ namespace App.Menus.Widgets.Reflective
                 var chatExisting = AppManager.instance.menuManager.CreateMenu<MenuReflectiveChat>(MenuId.MenuReflectiveChat);
                 if (chatExisting == null) yield break;
 
-                chatExisting.SetSession(match, greeting: null);
+                chatExisting.SetSession(match, seedGreeting: null);
                 chatExisting.Open(AppManager.instance.menuManager.CurrentMenu);
                 yield break;
             }

@@ -1,0 +1,7 @@
+/// <summary>
+/// Emotion names as a profile stores them, in a ';'-separated list; None stands for no emotion.
+/// </summary>
+public enum EmotionType
+{
+    None
+}
