@@ -11,7 +11,6 @@ namespace Server.Endpoints
 	public static class AlertsEndpoints
 	{
 		const int MaxCustomTypes = 5;
-		static readonly (string Key, string Label)[] Builtins = { ("not_well", "Je ne me sens pas bien"), ("crisis", "Je suis en crise"), ("lost", "Je suis perdu(e)"), ("important_question", "J'ai une question importante") };
 		static Table Types => Db.T("alert_types");
 		static Table Invites => Db.T("referent_invites");
 
@@ -104,11 +103,11 @@ namespace Server.Endpoints
 			app.Post("/api/reports", c => { Db.T("reports").Add(c.Uid(), c.Body().Pick("reason", "message_id", "user_id")); return null; });
 		}
 
-		/// <summary>The user's alert types: the built-in ones (created on first use) then the custom ones.</summary>
+		/// <summary>The user's alert types: the built-in ones (seed alert_types, copied on first use) then the custom ones.</summary>
 		static List<JsonObject> AlertTypes(int uid)
 		{
 			if (!Types.Of(uid).Any())
-				foreach (var (key, label) in Builtins) Types.Add(uid, new JsonObject { ["key"] = key, ["label"] = label, ["builtin"] = true });
+				foreach (JsonObject t in Db.Seed.Arr("alert_types")) Types.Add(uid, t.Pick("key", "label").Merge(new JsonObject { ["builtin"] = true }));
 			return Types.Of(uid).ToList();
 		}
 

@@ -10,6 +10,7 @@ namespace Server.Endpoints
 	public static class ContactsEndpoints
 	{
 		static readonly string[] ReferentTypes = { "referent", "tuteur", "aidant" };
+		static readonly (string, string)[] SystemCategories = { ("all", "Tous"), ("pending", "En attente"), ("emergency", "Urgences"), ("default:friends", "Amis"), ("default:teachers", "Enseignants"), ("default:referents", "Référents") };
 		static Table Rels => Db.T("relationships");
 
 		public static bool IsReferentType(string type) => ReferentTypes.Contains(type);
@@ -28,7 +29,8 @@ namespace Server.Endpoints
 			app.Get("/api/relationships", c =>
 			{
 				int uid = c.Uid();
-				return c.Page(Mine(uid).Where(r => (c.Q("type") == null || r.Str("type") == c.Q("type")) && (c.Q("status") == null || r.Str("status") == c.Q("status"))).Select(r => View(uid, r)));
+				// A block is listed only on the blocker's side.
+				return c.Page(Mine(uid).Where(r => (r.Str("status") != "blocked" || r.Int("_blocked_by") == uid) && (c.Q("type") == null || r.Str("type") == c.Q("type")) && (c.Q("status") == null || r.Str("status") == c.Q("status"))).Select(r => View(uid, r)));
 			});
 			app.Get("/api/me/friends", c => { int uid = c.Uid(); return c.Page(Mine(uid).Where(r => r.Str("status") == "accepted").Select(r => View(uid, r))); });
 			app.Get("/api/me/friend-requests", c =>
@@ -76,8 +78,7 @@ namespace Server.Endpoints
 				return View(uid, r);
 			});
 
-			app.MapCategories("/api/me/contact-categories", "contact_categories",
-				new[] { ("all", "Tous"), ("pending", "En attente"), ("emergency", "Urgences"), ("default:friends", "Amis"), ("default:teachers", "Enseignants"), ("default:referents", "Référents") },
+			app.MapCategories("/api/me/contact-categories", "contact_categories", SystemCategories,
 				(uid, k) => Mine(uid).Count(r => k.Str("kind") switch
 				{
 					"all" => r.Str("status") == "accepted",
@@ -128,7 +129,7 @@ namespace Server.Endpoints
 			var kinds = new List<string> { IsReferentType(r.Str("type")) ? "default:referents" : "default:friends" };
 			if (other?.Arr("global_roles")?.Any(x => x?.ToString() == "teacher") == true) kinds.Add("default:teachers");
 			var ids = CategoryIds(side, r);
-			ids.AddRange(Categories(side, "contact_categories", null).Where(k => kinds.Contains(k.Str("kind"))).Select(k => k.Int("id")).Except(ids));
+			ids.AddRange(Categories(side, "contact_categories", SystemCategories).Where(k => kinds.Contains(k.Str("kind"))).Select(k => k.Int("id")).Except(ids));
 			r.Obj("_cats")[side.ToString()] = Api.List(ids);
 		}
 

@@ -55,7 +55,7 @@ namespace Server.Endpoints
 
 		public static void MapGroups(this WebApplication app)
 		{
-			app.Get("/api/groups", c => c.Page(Mine(c.Uid()).Where(g => c.Q("type") == null || g.Str("type") == c.Q("type")).Select(View)));
+			app.Get("/api/groups", c => c.Page(Mine(c.Uid()).Where(g => c.Q("type") == null ? g.Str("type") != "direct" : g.Str("type") == c.Q("type")).Select(View)));
 			app.Post("/api/groups", c =>
 			{
 				var b = c.Body();

@@ -48,7 +48,7 @@ namespace Server.Endpoints
 				};
 				var weights = g.Obj("criteria_weights") ?? new JsonObject();
 				var scored = scores.Where(s => s.Value != null && weights.Int(s.Key, 0) > 0).ToList();
-				int total = scored.Sum(s => weights.Int(s.Key)), percent = total == 0 ? 0 : (int)Math.Round(scored.Sum(s => s.Value.Value * weights.Int(s.Key)) / total);
+				int total = scored.Sum(s => weights.Int(s.Key)), percent = total == 0 ? 50 : (int)Math.Round(scored.Sum(s => s.Value.Value * weights.Int(s.Key)) / total);
 				return new JsonObject
 				{
 					["visual_state"] = percent < 40 ? "dry" : percent < 70 ? "normal" : "lush", ["score_percent"] = percent,
@@ -68,21 +68,23 @@ namespace Server.Endpoints
 
 		static JsonObject Energy(JsonObject u) => u.Obj("energy_settings");
 
-		/// <summary>One indicator: a bar per bucket of the period (day → hours, week/month → days, year → months).</summary>
+		/// <summary>One indicator: a bar per bucket of the period.</summary>
 		static JsonObject Indicator(JsonObject u, string name, string period, DateTime anchor, string grouping)
 		{
-			DateTime start = period switch
+			// day: one bar; week: its 7 days from Monday; month: its days; 6months: the weeks of the anchor's month and the 5 before; year: its months.
+			DateTime month = new DateTime(anchor.Year, anchor.Month, 1);
+			DateTime Monday(DateTime d) => d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
+			var (start, end, step) = period switch
 			{
-				"day" => anchor,
-				"month" => new DateTime(anchor.Year, anchor.Month, 1),
-				"year" => new DateTime(anchor.Year, 1, 1),
-				_ => anchor.AddDays(-(((int)anchor.DayOfWeek + 6) % 7)),
+				"day" => (anchor, anchor.AddDays(1), 1),
+				"month" => (month, month.AddMonths(1), 1),
+				"6months" => (Monday(month.AddMonths(-5)), month.AddMonths(1), 7),
+				"year" => (new DateTime(anchor.Year, 1, 1), new DateTime(anchor.Year + 1, 1, 1), 0),
+				_ => (Monday(anchor), Monday(anchor).AddDays(7), 1),
 			};
 			var buckets = new List<DateTime>();
-			for (var b = start; b < (period == "day" ? start.AddDays(1) : period == "month" ? start.AddMonths(1) : period == "year" ? start.AddYears(1) : start.AddDays(7));
-				b = period == "day" ? b.AddHours(1) : period == "year" ? b.AddMonths(1) : b.AddDays(1))
-				buckets.Add(b);
-			DateTime end = period == "day" ? start.AddDays(1) : period == "year" ? start.AddYears(1) : buckets.Last().AddDays(1);
+			for (var b = start; b < end; b = step == 0 ? b.AddMonths(1) : b.AddDays(step)) buckets.Add(b);
+			if (step > 0) end = buckets.Last().AddDays(step);
 			DateTime Bucket(DateTime t) => buckets.Last(b => b <= t);
 			var bars = buckets.ToDictionary(b => b, b => new Dictionary<string, float>());
 			void Add(DateTime t, string key, float v) { var d = bars[Bucket(t)]; d[key] = d.GetValueOrDefault(key) + v; }
@@ -104,7 +106,7 @@ namespace Server.Endpoints
 				foreach (var (t, item) in TaskItemsAt(u, start, end)) { Add(t, "due_total", 1); Add(t, "done_in_time", item.Bool("is_done") ? 1 : 0); }
 			if (name == "energy")
 			{
-				float limit = Energy(u).Int("threshold_per_day", 15) * (period == "year" ? 30 : 1);
+				float limit = Energy(u).Int("threshold_per_day", 15) * (step == 0 ? 30 : step);
 				foreach (var d in bars.Values.Where(d => d.ContainsKey("energy")))
 				{
 					float total = d["energy"];
