@@ -1,12 +1,17 @@
 // Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest with its download/upload handlers, WWWForm and the
-// texture/multimedia helpers. The request keeps what the code sets; the transport (HttpClient) finishes it through
-// UnityWebRequest.Finish, which fills the reply, feeds the download handler and completes the async operation.
+// texture/multimedia helpers. The request keeps what the code sets; the transport (HttpClient, off the main thread;
+// file:// URLs read from disk) finishes it on the main thread through UnityWebRequest.Finish, which fills the reply,
+// feeds the download handler and completes the async operation. With the setting BACKEND_URL (environment variable,
+// e.g. http://127.0.0.1:5080), a request to any *.example host goes to that address, path and query kept.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
@@ -30,6 +35,8 @@ namespace UnityEngine.Networking
 		Dictionary<string, string> m_ResponseHeaders;
 		UnityWebRequestAsyncOperation m_Operation;
 		bool m_Aborted, m_Disposed;
+		internal CancellationTokenSource m_Cancel;
+		internal volatile float m_DownloadProgress;
 
 		public UnityWebRequest() { method = kHttpVerbGET; }
 		public UnityWebRequest(string url) : this() { this.url = url; }
@@ -49,7 +56,7 @@ namespace UnityEngine.Networking
 		public long responseCode { get; private set; }
 		public bool isDone { get; private set; }
 		public bool isModifiable => m_Operation == null;
-		public float downloadProgress => isDone ? 1f : m_Operation == null ? -1f : 0f;
+		public float downloadProgress => isDone ? 1f : m_Operation == null ? -1f : m_DownloadProgress;
 
 		public void SetRequestHeader(string name, string value)
 		{
@@ -58,10 +65,9 @@ namespace UnityEngine.Networking
 			if (!isModifiable) throw new InvalidOperationException("UnityWebRequest has already been sent and its request headers cannot be altered");
 			m_RequestHeaders[name] = value;
 		}
-		internal IReadOnlyDictionary<string, string> RequestHeaders => m_RequestHeaders;
 		public string GetResponseHeader(string name) => m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
 
-		/// Hands the request to the transport (the player-loop task plugs HttpClient in through Sending).
+		/// Hands the request to the transport (HttpTransport.Send unless a test plugs in another).
 		public UnityWebRequestAsyncOperation SendWebRequest()
 		{
 			if (m_Operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin request");
@@ -69,12 +75,13 @@ namespace UnityEngine.Networking
 			Sending?.Invoke(this);
 			return m_Operation;
 		}
-		internal static Action<UnityWebRequest> Sending;
+		internal static Action<UnityWebRequest> Sending = HttpTransport.Send;
 
 		/// Ends the request with the transport's outcome: a reply (status, headers, body) or a connection error.
 		internal void Finish(long status, Dictionary<string, string> headers, byte[] body, string connectionError)
 		{
 			if (isDone) return;
+			m_Cancel?.Dispose();
 			responseCode = status;
 			m_ResponseHeaders = headers != null ? new Dictionary<string, string>(headers, StringComparer.OrdinalIgnoreCase) : null;
 			if (connectionError != null) { result = Result.ConnectionError; error = connectionError; }
@@ -90,6 +97,7 @@ namespace UnityEngine.Networking
 		}
 		static string ReasonPhrase(long status)
 		{
+			if (!Enum.IsDefined(typeof(HttpStatusCode), (int)status)) return "Unknown HTTP Error";
 			string s = ((HttpStatusCode)status).ToString();
 			return string.Concat(s.Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString()));
 		}
@@ -97,6 +105,7 @@ namespace UnityEngine.Networking
 		{
 			if (isDone || m_Aborted) return;
 			m_Aborted = true;
+			m_Cancel?.Cancel();
 			downloadHandler?.Aborted();
 			result = Result.ConnectionError; error = "Request aborted"; isDone = true;
 			m_Operation?.Complete();
@@ -127,6 +136,63 @@ namespace UnityEngine.Networking
 		}
 	}
 
+	/// Sends a request with HttpClient off the main thread (a file:// URL is read from disk) and posts its outcome to
+	/// the main thread; errors read as Unity words them.
+	static class HttpTransport
+	{
+		static readonly HttpClient s_Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+
+		/// The URL to call: a *.example host goes to BACKEND_URL when it is set, path and query kept.
+		internal static string Resolve(string url)
+		{
+			string backend = Environment.GetEnvironmentVariable("BACKEND_URL");
+			if (string.IsNullOrEmpty(backend) || !Uri.TryCreate(url, UriKind.Absolute, out Uri u) || !u.Host.EndsWith(".example", StringComparison.OrdinalIgnoreCase)) return url;
+			return backend.TrimEnd('/') + u.PathAndQuery;
+		}
+
+		internal static void Send(UnityWebRequest r)
+		{
+			var cts = r.m_Cancel = new CancellationTokenSource();
+			if (r.timeout > 0) cts.CancelAfter(TimeSpan.FromSeconds(r.timeout));
+			string url = Resolve(r.url), method = r.method, contentType = r.uploadHandler?.contentType ?? "application/octet-stream";
+			byte[] upload = r.uploadHandler?.data;
+			var headers = r.m_RequestHeaders.ToList();
+			Task.Run(async () =>
+			{
+				long status = 0; var replyHeaders = new Dictionary<string, string>(); byte[] body = null; string error = null;
+				try
+				{
+					if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) body = await File.ReadAllBytesAsync(new Uri(url).LocalPath, cts.Token);
+					else
+					{
+						using var msg = new HttpRequestMessage(new HttpMethod(method), url);
+						if (upload != null) { msg.Content = new ByteArrayContent(upload); msg.Content.Headers.TryAddWithoutValidation("Content-Type", contentType); }
+						foreach (var h in headers)
+							if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value) && msg.Content != null) { msg.Content.Headers.Remove(h.Key); msg.Content.Headers.TryAddWithoutValidation(h.Key, h.Value); }
+						using HttpResponseMessage resp = await s_Client.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+						status = (long)resp.StatusCode;
+						foreach (var h in resp.Headers.Concat(resp.Content.Headers)) replyHeaders[h.Key] = string.Join(", ", h.Value);
+						long total = resp.Content.Headers.ContentLength ?? -1;
+						using Stream s = await resp.Content.ReadAsStreamAsync(cts.Token);
+						var ms = new MemoryStream(); var buf = new byte[81920]; int n;
+						while ((n = await s.ReadAsync(buf, 0, buf.Length, cts.Token)) > 0) { ms.Write(buf, 0, n); if (total > 0) r.m_DownloadProgress = (float)ms.Length / total; }
+						body = ms.ToArray();
+					}
+				}
+				catch (Exception e)
+				{
+					status = 0;
+					error = cts.IsCancellationRequested ? "Request timeout"
+						: e is UriFormatException || e is InvalidOperationException ? "Malformed URL"
+						: (e as HttpRequestException)?.HttpRequestError == HttpRequestError.NameResolutionError ? "Cannot resolve destination host"
+						: (e as HttpRequestException)?.HttpRequestError == HttpRequestError.SecureConnectionError ? "Unable to complete SSL connection"
+						: "Cannot connect to destination host";
+				}
+				EngineLoop.Post(() => r.Finish(status, replyHeaders, body, error));
+			});
+		}
+	}
+
 	public class DownloadHandler : IDisposable
 	{
 		protected byte[] m_Data;
@@ -135,7 +201,7 @@ namespace UnityEngine.Networking
 		public byte[] data => GetData();
 		public string text => GetText();
 		protected virtual byte[] GetData() => m_Data;
-		protected virtual string GetText() { byte[] d = GetData(); return d == null ? null : Encoding.UTF8.GetString(d); }
+		protected virtual string GetText() { byte[] d = GetData(); return d == null ? "" : Encoding.UTF8.GetString(d); }
 		/// Takes the reply body; returns an error text when the content can't be used.
 		internal string Receive(byte[] body, string contentType)
 		{

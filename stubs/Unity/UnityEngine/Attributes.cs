@@ -82,7 +82,7 @@ namespace UnityEngine
 
 	public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
 
-	/// Marks a static method the loader calls at start-up (the later player-loop task runs them).
+	/// Marks a static method the loader calls at start-up (EngineHost runs them, by load type).
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
 	public class RuntimeInitializeOnLoadMethodAttribute : Scripting.PreserveAttribute
 	{

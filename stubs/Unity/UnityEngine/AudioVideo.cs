@@ -1,7 +1,9 @@
 // Stand-in for the UnityEngine audio and camera devices (Unity engine): AudioClip with a real sample buffer (and WAV
 // decoding), AudioSource keeping play state on a real clock (no sound output), AudioListener, AudioSettings,
-// Microphone and WebCamTexture (no device: no input).
+// Microphone and WebCamTexture: no device, no input, unless a setting (environment variable) names a file to read,
+// APP_MICROPHONE_WAV (a WAV the microphone plays in) or APP_CAMERA_IMAGE (an image the camera shows).
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 
@@ -14,7 +16,7 @@ namespace UnityEngine
 	{
 		public delegate void PCMReaderCallback(float[] data);
 		public delegate void PCMSetPositionCallback(int position);
-		float[] m_Data = new float[0];
+		internal float[] m_Data = new float[0];
 		int m_Samples, m_Channels = 1, m_Frequency = 44100;
 		AudioClip() { }
 
@@ -104,7 +106,7 @@ namespace UnityEngine
 	/// Playback is tracked on the real clock (position, end of clip, loop); nothing is heard.
 	public sealed class AudioSource : AudioBehaviour
 	{
-		AudioClip m_Clip;
+		[SerializeField] AudioClip m_Clip;
 		bool m_Playing, m_Paused;
 		double m_StartedAt, m_PausedPos, m_OneShotEnd;
 		public AudioClip clip { get => m_Clip; set { m_Clip = value; m_Playing = false; m_Paused = false; m_PausedPos = 0; } }
@@ -151,18 +153,45 @@ namespace UnityEngine
 		public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
 	}
 
-	/// No microphone on this machine: no device, no recording.
+	/// A microphone only when the setting APP_MICROPHONE_WAV names a WAV file: the clip being recorded is filled from
+	/// it (mixed to mono, resampled, looping) as real time passes. Otherwise no device, no recording.
 	public sealed class Microphone
 	{
-		public static string[] devices => new string[0];
+		static AudioClip s_Source, s_Clip;
+		static bool s_Loop, s_Recording;
+		static double s_StartedAt;
+		static long s_Written;
+
+		public static string[] devices => global::NativeGallery.SettingFile("APP_MICROPHONE_WAV") != null ? new[] { "WAV microphone" } : new string[0];
 		public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
 		{
-			Debug.LogError("Microphone.Start: no microphone device found");
-			return null;
+			string path = global::NativeGallery.SettingFile("APP_MICROPHONE_WAV");
+			s_Source = path != null ? AudioClip.FromWav(Path.GetFileNameWithoutExtension(path), File.ReadAllBytes(path)) : null;
+			if (s_Source == null) { Debug.LogError("Microphone.Start: no microphone device found"); return null; }
+			s_Clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
+			s_Loop = loop; s_Recording = true; s_Written = 0; s_StartedAt = Time.realtimeSinceStartupAsDouble;
+			return s_Clip;
 		}
-		public static void End(string deviceName) { }
-		public static bool IsRecording(string deviceName) => false;
-		public static int GetPosition(string deviceName) => 0;
+		public static void End(string deviceName) { Advance(); s_Recording = false; }
+		public static bool IsRecording(string deviceName) { Advance(); return s_Recording; }
+		public static int GetPosition(string deviceName) { Advance(); return s_Clip == null ? 0 : (int)(s_Loop ? s_Written % s_Clip.samples : s_Written); }
+
+		/// Writes into the clip the source samples due since the last call; a clip without loop stops when full.
+		static void Advance()
+		{
+			if (!s_Recording) return;
+			int n = s_Clip.samples, ch = s_Source.channels;
+			long due = (long)((Time.realtimeSinceStartupAsDouble - s_StartedAt) * s_Clip.frequency);
+			if (!s_Loop && due >= n) { due = n; s_Recording = false; }
+			for (long i = Math.Max(s_Written, due - n); i < due; i++)
+			{
+				long src = i * s_Source.frequency / s_Clip.frequency % s_Source.samples * ch;
+				float sum = 0;
+				for (int c = 0; c < ch; c++) sum += s_Source.m_Data[src + c];
+				s_Clip.m_Data[i % n] = sum / ch;
+			}
+			s_Written = due;
+		}
 	}
 
 	public struct WebCamDevice
@@ -171,10 +200,13 @@ namespace UnityEngine
 		public bool isFrontFacing { get; internal set; }
 	}
 
-	/// No camera on this machine: no device, no frames.
+	/// A camera only when the setting APP_CAMERA_IMAGE names an image: while playing, each frame shows that image's
+	/// pixels (scaled to the requested size). Otherwise no device, no frames.
 	public sealed class WebCamTexture : Texture
 	{
-		public static WebCamDevice[] devices => new WebCamDevice[0];
+		Color32[] m_Pixels;
+		bool m_Playing;
+		public static WebCamDevice[] devices => global::NativeGallery.SettingFile("APP_CAMERA_IMAGE") != null ? new[] { new WebCamDevice { name = "Image camera", isFrontFacing = true } } : new WebCamDevice[0];
 		public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS)
 		{
 			this.deviceName = deviceName; this.requestedWidth = requestedWidth; this.requestedHeight = requestedHeight; this.requestedFPS = requestedFPS;
@@ -184,11 +216,26 @@ namespace UnityEngine
 		public float requestedFPS { get; set; }
 		public int requestedWidth { get; set; }
 		public int requestedHeight { get; set; }
-		public bool isPlaying => false;
-		public bool didUpdateThisFrame => false;
-		public void Play() => Debug.LogWarning("WebCamTexture.Play: no camera device found");
-		public void Pause() { }
-		public void Stop() { }
-		public Color32[] GetPixels32(Color32[] colors) { colors = colors ?? new Color32[m_Width * m_Height]; Array.Clear(colors, 0, colors.Length); return colors; }
+		public bool isPlaying => m_Playing;
+		public bool didUpdateThisFrame => m_Playing;
+		public void Play()
+		{
+			string path = global::NativeGallery.SettingFile("APP_CAMERA_IMAGE");
+			var tex = new Texture2D(2, 2);
+			if (path == null || !tex.LoadImage(File.ReadAllBytes(path))) { Debug.LogWarning("WebCamTexture.Play: no camera device found"); return; }
+			int w = requestedWidth > 0 ? requestedWidth : tex.width, h = requestedHeight > 0 ? requestedHeight : tex.height;
+			m_Pixels = Resample(tex.ReadAll(), tex.width, tex.height, w, h);
+			m_Width = w; m_Height = h; m_Playing = true;
+		}
+		public void Pause() { m_Playing = false; }
+		public void Stop() { m_Playing = false; }
+		internal override Color32[] ReadAll() => m_Pixels ?? base.ReadAll();
+		public Color32[] GetPixels32(Color32[] colors)
+		{
+			Color32[] px = ReadAll();
+			colors = colors ?? new Color32[px.Length];
+			Array.Copy(px, colors, Math.Min(px.Length, colors.Length));
+			return colors;
+		}
 	}
 }

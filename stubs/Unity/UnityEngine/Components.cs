@@ -23,13 +23,16 @@ namespace UnityEngine
 		public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
 	}
 
+	/// A change sends OnCanvasGroupChanged to the object and its children.
 	public sealed class CanvasGroup : Behaviour
 	{
-		float m_Alpha = 1f;
-		public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
-		public bool interactable { get; set; } = true;
-		public bool blocksRaycasts { get; set; } = true;
+		[SerializeField] float m_Alpha = 1f;
+		[SerializeField] bool m_Interactable = true, m_BlocksRaycasts = true;
+		public float alpha { get => m_Alpha; set => Set(ref m_Alpha, Mathf.Clamp01(value)); }
+		public bool interactable { get => m_Interactable; set => Set(ref m_Interactable, value); }
+		public bool blocksRaycasts { get => m_BlocksRaycasts; set => Set(ref m_BlocksRaycasts, value); }
 		public bool ignoreParentGroups { get; set; }
+		void Set<T>(ref T field, T value) { if (Equals(field, value)) return; field = value; EngineLoop.CanvasGroupChanged(this); }
 	}
 
 	public sealed class CanvasRenderer : Component
@@ -91,7 +94,7 @@ namespace UnityEngine
 
 	public class Renderer : Component
 	{
-		Material[] m_Materials = new Material[0];
+		[SerializeField] Material[] m_Materials = new Material[0];
 		public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
 		public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
 		/// The first read makes the renderer's own copies of its materials, as Unity does.
@@ -118,7 +121,7 @@ namespace UnityEngine
 	public class MeshRenderer : Renderer { }
 	public sealed class MeshFilter : Component
 	{
-		Mesh m_Mesh;
+		[SerializeField] Mesh m_Mesh;
 		public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
 	}
 

@@ -1,8 +1,10 @@
 // Stand-in for UnityEngine.JsonUtility (Unity engine): reflection over Unity's serialized fields (public or
 // [SerializeField], not static/readonly/[NonSerialized]; primitives, strings, enums as numbers, arrays and List<T>,
-// [Serializable] classes and structs, Unity value types; no dictionaries, properties or nested collections).
+// [Serializable] classes and structs of the project, Unity value types; no .NET library types such as dictionaries or
+// DateTime, no properties or nested collections).
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -55,7 +57,10 @@ namespace UnityEngine
 			catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
 		}
 
-		internal static IEnumerable<FieldInfo> SerializedFields(Type type)
+		static readonly ConcurrentDictionary<Type, FieldInfo[]> s_Fields = new ConcurrentDictionary<Type, FieldInfo[]>();
+		/// The fields Unity serializes, base class first (cached).
+		internal static FieldInfo[] SerializedFields(Type type) => s_Fields.GetOrAdd(type, t => FindSerializedFields(t).ToArray());
+		static IEnumerable<FieldInfo> FindSerializedFields(Type type)
 		{
 			var chain = new List<Type>();
 			for (Type t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType) chain.Insert(0, t);
@@ -68,18 +73,19 @@ namespace UnityEngine
 				}
 		}
 		static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
-		static Type ElementOf(Type t) => t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null;
-		static bool IsLeaf(Type t) => t.IsPrimitive || t == typeof(string) || t.IsEnum || t == typeof(decimal);
-		static bool IsComposite(Type t) =>
+		internal static Type ElementOf(Type t) => t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null;
+		internal static bool IsLeaf(Type t) => t.IsPrimitive || t == typeof(string) || t.IsEnum || t == typeof(decimal);
+		/// A [Serializable] class or struct of the project (not of the .NET library), or a Unity value type.
+		internal static bool IsComposite(Type t) =>
 			!t.IsAbstract && !t.IsGenericTypeDefinition && !typeof(Delegate).IsAssignableFrom(t) &&
-			(t.IsDefined(typeof(SerializableAttribute), false) || (t.IsValueType && t.Namespace == "UnityEngine")) && !t.IsPrimitive && ElementOf(t) == null && !(typeof(IDictionary).IsAssignableFrom(t));
+			(t.IsDefined(typeof(SerializableAttribute), false) || (t.IsValueType && t.Namespace == "UnityEngine")) && !t.IsPrimitive && ElementOf(t) == null && !(t.Namespace ?? "").StartsWith("System");
 		static bool IsSupported(Type t)
 		{
 			Type e = ElementOf(t);
 			if (e != null) return (t.IsArray ? t.GetArrayRank() == 1 : true) && ElementOf(e) == null && (IsLeaf(e) || typeof(Object).IsAssignableFrom(e) || IsComposite(e));
 			return IsLeaf(t) || typeof(Object).IsAssignableFrom(t) || IsComposite(t);
 		}
-		static object New(Type t)
+		internal static object New(Type t)
 		{
 			if (t == typeof(string)) return "";
 			if (t.IsValueType) return Activator.CreateInstance(t);

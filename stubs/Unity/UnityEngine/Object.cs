@@ -76,11 +76,11 @@ namespace UnityEngine
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
 
 		/// Every live object of the type: components on scene GameObjects, GameObjects, ScriptableObjects.
-		internal static IEnumerable<Object> AllLive(Type type, bool includeInactive)
+		internal static IEnumerable<Object> AllLive(Type type, bool includeInactive, bool assets = false)
 		{
 			foreach (GameObject go in GameObject.s_All.Values.ToArray())
 			{
-				if (go.m_Destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+				if (go.m_Destroyed || (!includeInactive && !go.activeInHierarchy) || (!assets && go.isAsset)) continue;
 				if (type.IsInstanceOfType(go)) yield return go;
 				foreach (Component c in go.m_Components.ToArray())
 					if (type.IsInstanceOfType(c)) yield return c;
@@ -128,7 +128,7 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		bool m_Enabled = true;
+		internal bool m_Enabled = true;
 		public bool enabled
 		{
 			get => m_Enabled;
@@ -139,6 +139,8 @@ namespace UnityEngine
 
 	public class MonoBehaviour : Behaviour
 	{
+		/// Player-loop state: Awake sent, OnEnable sent (and not yet OnDisable), Start sent.
+		internal bool m_Awoken, m_EnableSent, m_Started;
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
 			if (routine == null) throw new NullReferenceException("routine is null");
@@ -181,6 +183,9 @@ namespace UnityEngine
 		internal readonly List<Component> m_Components = new List<Component>();
 		internal Transform m_Transform;
 		internal bool m_Active = true;
+		/// A prefab or other asset outside the scene: it receives no messages and no Find sees it.
+		internal bool m_Asset;
+		internal bool isAsset => m_Transform.root.m_GameObject.m_Asset;
 		string m_Tag = "Untagged";
 
 		public GameObject() : this("New Game Object") { }

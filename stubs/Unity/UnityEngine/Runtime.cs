@@ -72,6 +72,8 @@ namespace UnityEngine
 		}
 		public static NetworkReachability internetReachability =>
 			System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
+		/// Ends the player loop (EngineHost.RunUntilQuit returns).
+		public static void Quit() => EngineLoop.s_QuitRequested = true;
 		/// No browser here: the request is logged.
 		public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);
 	}
@@ -289,7 +291,8 @@ namespace UnityEngine
 	}
 
 	/// Loads assets shipped as files under Application.dataPath/Resources (path without extension, as in Unity):
-	/// text (TextAsset), PNG/JPEG (Texture2D, Sprite), WAV (AudioClip); anything else gives a blank object of the type.
+	/// text (TextAsset), PNG/JPEG (Texture2D, Sprite), WAV (AudioClip); anything else gives a blank asset of the type
+	/// (SceneData: blank data; a component comes on a prefab-like GameObject outside the scene).
 	public sealed class Resources
 	{
 		static readonly Dictionary<string, Object> s_Cache = new Dictionary<string, Object>();
@@ -328,24 +331,7 @@ namespace UnityEngine
 			}
 			if ((t == typeof(Object) || t == typeof(AudioClip)) && (f = FindFile(path, s_AudioExt)) != null) return AudioClip.FromWav(Path.GetFileNameWithoutExtension(f), File.ReadAllBytes(f));
 			if (t == typeof(Object)) return null;
-			return Placeholder(t, Path.GetFileName(path));
-		}
-		/// A blank object of the type: a ScriptableObject instance, an empty asset, or an inactive GameObject holding the component.
-		internal static Object Placeholder(Type t, string name)
-		{
-			if (typeof(ScriptableObject).IsAssignableFrom(t)) return ScriptableObject.CreateInstance(t);
-			if (t == typeof(TextAsset)) return new TextAsset("");
-			if (t == typeof(Texture2D) || t == typeof(Texture)) return new Texture2D(4, 4);
-			if (t == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
-			if (t == typeof(AudioClip)) return AudioClip.Create(name, 1, 1, 44100, false);
-			if (t == typeof(Material)) return new Material((Shader)null);
-			if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
-			{
-				var go = new GameObject(name);
-				go.SetActive(false);
-				return t == typeof(GameObject) ? go : go.GetComponent(t) ?? go.AddComponent(t);
-			}
-			return null;
+			return SceneData.Blank(t, Path.GetFileName(path), null, new List<Type>());
 		}
 		public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 		/// Every live object of the type, including inactive ones and loaded assets.
@@ -353,7 +339,7 @@ namespace UnityEngine
 		{
 			IEnumerable<Object> assets;
 			lock (s_Cache) assets = s_Cache.Values.Where(type.IsInstanceOfType).ToList();
-			return Object.AllLive(type, true).Concat(assets).Distinct().ToArray();
+			return Object.AllLive(type, true, true).Concat(assets).Distinct().ToArray();
 		}
 	}
 }
