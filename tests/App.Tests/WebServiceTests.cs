@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -20,8 +19,6 @@ namespace App.Tests
 	[Collection("Engine")]
 	public class WebServiceTests : IDisposable
 	{
-		class Runner : MonoBehaviour { }
-
 		readonly HttpListener _listener = new HttpListener();
 		readonly string _previousBackend = Environment.GetEnvironmentVariable("BACKEND_URL");
 		readonly List<string> _received = new List<string>();
@@ -68,24 +65,13 @@ namespace App.Tests
 			}
 		}
 
-		/// <summary>Runs the request's Run coroutine on a scene object until it ends.</summary>
-		static void RunOnLoop(WebServiceBase ws)
-		{
-			GameObject root = EngineHost.LoadSceneObject("Runner", typeof(Runner));
-			EngineHost.Activate(root);
-			bool done = false;
-			IEnumerator Wrap() { yield return ws.Run(); done = true; }
-			root.GetComponent<Runner>().StartCoroutine(Wrap());
-			Assert.True(EngineHost.RunUntil(() => done, 10));
-		}
-
 		/// <summary>The startup GET goes to the listener at /startup and its JSON reply is parsed.</summary>
 		[Fact]
 		public void StartupInfo_IsFetchedThroughBackendUrl()
 		{
 			_body = "{\"minVersion\":\"2.1.0\",\"maintenance\":false}";
 			var ws = new WebServiceGetStartupInfo();
-			RunOnLoop(ws);
+			Loop.Run(ws);
 
 			Assert.False(ws.hasFailed);
 			Assert.Equal(new[] { "GET /startup   " }, _received);
@@ -101,7 +87,7 @@ namespace App.Tests
 			_status = 401;
 			_body = "{\"error\":\"INVALID_CREDENTIALS\",\"message\":\"Wrong password\"}";
 			var ws = new WebServiceLogin("ana@school.example", "secret");
-			RunOnLoop(ws);
+			Loop.Run(ws);
 
 			Assert.Equal(new[] { "POST /login application/json  {\"identifier\":\"ana@school.example\",\"password\":\"secret\"}" }, _received);
 			Assert.True(ws.hasFailed);
@@ -118,7 +104,7 @@ namespace App.Tests
 		{
 			_listener.Close();
 			var ws = new WebServiceGetStartupInfo();
-			RunOnLoop(ws);
+			Loop.Run(ws);
 
 			Assert.True(ws.hasFailed);
 			Assert.Equal(0, ws.errorCode);

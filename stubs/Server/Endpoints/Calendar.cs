@@ -333,7 +333,12 @@ namespace Server.Endpoints
 			if (!IsInternal(ev))
 			{
 				var (occ, range, series) = NotesFor(uid, ev);
-				o["annotation"] = (occ ?? range ?? series)?["annotation"]?.DeepClone();
+				// Without a note, the default the app makes itself (source colour, no energy, no tags): a null would leave
+				// the app's cached annotation in place after a reset (CalendarItem.UpdateAnnotation).
+				o["annotation"] = (occ ?? range ?? series)?["annotation"]?.DeepClone() ?? new JsonObject
+				{
+					["color"] = Sources.Find(ev.Int("source_id"))?.Str("color"), ["energy_planned_points"] = 0, ["energy_points"] = null, ["extra"] = null, ["tags"] = new JsonArray(),
+				};
 				o["annotation_source"] = new JsonObject
 				{
 					["has_series_base"] = series != null, ["has_range_override"] = range != null,
