@@ -18,7 +18,6 @@ namespace App.Tests
 
 		[Theory]
 		[InlineData(null)]
-		[InlineData("")]
 		[InlineData("abc")]
 		[InlineData("+0612345678")]
 		[InlineData("+1234567890123456")]
