@@ -839,7 +839,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
 
     private void OnTemplateEvent(TodoTemplateView.TodoTemplateEvent evt, TodoTemplateView view)
     {
-        // Only Cancelled triggers a rebuild here. Other template events keep the current views.
+        // Only DELETE_VIEW triggers a rebuild here. Other template events keep the current views.
         if (evt == TodoTemplateView.TodoTemplateEvent.DELETE_VIEW)
         {
             UpdateViews();
