@@ -2,12 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using App.Guides;
 using App.Managers;
 using App.Menus;
 using App.Popups;
 using App.Tools;
+using App.UI;
+using App.Views;
+using ExternalTools.Common.UI;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static MenuHomeViewAssets;
+using Skin = ExternalTools.Common.UI.UISkinDefinition.SkinColorDefinitions;
 
 namespace Host
 {
@@ -25,6 +32,31 @@ namespace Host
 		static readonly MenuId[] s_rootMenus = { MenuId.MenuIntro, MenuId.MenuLogin, MenuId.MenuHome, MenuId.MenuAgenda, MenuId.MenuSocial, MenuId.MenuWidgets };
 		static readonly MenuId[] s_menusWithoutNavBar = { MenuId.MenuIntro, MenuId.MenuLogin, MenuId.MenuRegister, MenuId.MenuActivation, MenuId.MenuQuestions };
 
+		/// <summary>The component that a field of a type holds in the app's scenes: labels and images are skinned.</summary>
+		static readonly Dictionary<Type, Type> s_sceneComponents = new Dictionary<Type, Type>
+		{
+			{ typeof(TextMeshProUGUI), typeof(SkinnedTMProUGUI) }, { typeof(Image), typeof(SkinnedImage) },
+		};
+		/// <summary>
+		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
+		/// each): a button's label, the contacts screen's alert button, the badges. Each menu that looks up its top bar has one.
+		/// </summary>
+		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
+		{
+			{ typeof(Button), new[] { new[] { typeof(SkinnedTMProUGUI), typeof(TextLocalisation) } } },
+			{ typeof(MenuContacts), new[] { new[] { typeof(ContactsOnBottom) } } },
+			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
+			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
+		};
+		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
+		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
+		{
+			(EViewCategory.Infos, Skin.Palette1_500, new[] { EViewType.MyInfos, EViewType.CampusInfos, EViewType.UsefullAppsInfos }),
+			(EViewCategory.Orga, Skin.Palette2_500, new[] { EViewType.ToDoLists, EViewType.TimeTimer, EViewType.MyEnergy, EViewType.UsefullAppsOrga }),
+			(EViewCategory.Understand, Skin.Palette3_500, new[] { EViewType.ActivityReport, EViewType.NoiseLevel, EViewType.LightLevel, EViewType.MyGarden, EViewType.UsefullAppsUnderstand }),
+			(EViewCategory.Care, Skin.Palette4_500, new[] { EViewType.CalmMeDown, EViewType.PreRecordedMessages, EViewType.MySounds, EViewType.ReflexiveTime, EViewType.MyAmbiances, EViewType.UsefullAppsCare }),
+		};
+
 		static void Main()
 		{
 			EngineHost.Activate(LoadScene());
@@ -34,6 +66,7 @@ namespace Host
 		/// <summary>The scene's roots, loaded inactive: AppManager with its prefab tables filled, and CheatCodeManager.</summary>
 		public static GameObject[] LoadScene()
 		{
+			SceneRules();
 			GameObject root = EngineHost.LoadSceneObject("AppManager", typeof(AppManager));
 			var app = root.GetComponent<AppManager>();
 			var menuManager = Field<MenuManager>(app, "_menuManagerPrefab");
@@ -57,15 +90,44 @@ namespace Host
 				NavBar navBar = Field<NavBar>(menuManager, bar);
 				for (int i = 0; i < 4; i++)
 				{
-					var elem = (NavBarElem)EngineHost.LoadPrefab(typeof(NavBarElem));
+					var elem = EngineHost.LoadPrefab<NavBarElem>();
 					elem.transform.SetParent(navBar.transform, false);
 					Field<List<NavBarElem>>(navBar, "_elems").Add(elem);
 				}
 			}
+			var categories = Field<MenuWidgets.CategoriesVisualPrefab>(menus[MenuId.MenuWidgets], "_categoryPrefabs");
+			foreach (var c in s_widgetCategories) categories[c.category] = EngineHost.LoadPrefab<MenuHomeCategories>(name: c.category.ToString());
+			// The guide overlay's four dims, around the hole.
+			var overlay = Resources.Load<GuideOverlay>("Guides/GuideOverlay");
+			Set(overlay, "_dims", Enumerable.Range(0, 4).Select(i => (RectTransform)new GameObject("Dim", typeof(RectTransform), typeof(SkinnedImage)).transform).ToArray());
+			foreach (RectTransform dim in Field<RectTransform[]>(overlay, "_dims")) dim.SetParent(overlay.transform, false);
 			return new[] { root, EngineHost.LoadSceneObject("CheatCodeManager", typeof(CheatCodeManager)) };
 		}
 
-		static Component Prefab(string className) => EngineHost.LoadPrefab(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));
+		/// <summary>What the app's scenes hold beyond blank data (the tables above), and the one widget table they share.</summary>
+		static void SceneRules()
+		{
+			foreach (var kv in s_sceneComponents) EngineHost.SceneComponents[kv.Key] = kv.Value;
+			foreach (var kv in s_sceneChildren) EngineHost.SceneChildren[kv.Key] = kv.Value;
+			foreach (Type menu in typeof(AppManager).Assembly.GetTypes().Where(t => typeof(Menu).IsAssignableFrom(t)))
+				if (menu.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Any(f => f.FieldType == typeof(MenuWidget_Top) && !f.IsDefined(typeof(SerializeField))))
+					EngineHost.SceneChildren[menu] = (s_sceneChildren.TryGetValue(menu, out Type[][] others) ? others : new Type[0][]).Append(new[] { typeof(MenuWidget_Top) }).ToArray();
+			var views = EngineHost.LoadPrefab<MenuHomeViewAssets>();
+			foreach (var c in s_widgetCategories)
+			{
+				Field<CategorySkin>(views, "_categorySkin")[c.category] = c.skin;
+				foreach (EViewType type in c.widgets)
+				{
+					var tile = EngineHost.LoadPrefab<MenuHomeView>(name: type.ToString());
+					tile.gameObject.AddComponent<SlideableButton>();
+					Field<ViewTypes>(views, "_viewsPrefab")[type] = new ViewSizes { [EViewSize.Size_2x1] = tile };
+					Field<ViewCategories>(views, "_viewsCategories")[type] = c.category;
+				}
+			}
+			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+		}
+
+		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));
 
 		/// <summary>A serialized field of a component (declared on its class or a base class), read by reflection.</summary>
 		public static T Field<T>(object o, string name) => (T)Info(o, name).GetValue(o);

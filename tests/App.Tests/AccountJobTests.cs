@@ -18,60 +18,10 @@ namespace App.Tests
 	/// log out, delete, demo, social sign-in), run from the program as the host starts it against the in-process
 	/// server: fields are typed and buttons clicked on the screens, results checked on the server and on screen.
 	/// </summary>
-	[Collection("Engine")]
-	public class AccountJobTests : BackendFixture
+	public class AccountJobTests : JobTest
 	{
-		static AppManager App => AppManager.instance;
-
-		/// <summary>Starts the program as the host does (the intro waits 3 s) and waits for the menu T.</summary>
-		static T Start<T>() where T : Menu
-		{
-			EngineHost.Activate(LoadScene());
-			return Shown<T>();
-		}
-
-		/// <summary>Runs the loop until a T other than the given one is the current menu, opened and out of its transition.</summary>
-		static T Shown<T>(Menu other = null) where T : Menu
-		{
-			MenuManager menus = App.menuManager;
-			Assert.True(EngineHost.RunUntil(() => menus.CurrentMenu is T m && m != other && !m.Opening && !menus.isInTransition, 20), typeof(T).Name + " not shown; current: " + menus.CurrentMenu?.name);
-			return (T)menus.CurrentMenu;
-		}
-
-		/// <summary>Runs the loop until the top popup is a T.</summary>
-		static T Popup<T>() where T : Popup
-		{
-			Assert.True(EngineHost.RunUntil(() => App.popupManager.topPopup is T, 10), typeof(T).Name + " not shown");
-			return (T)App.popupManager.topPopup;
-		}
-
-		static void Type(Component screen, string field, string text) => Field<TMP_InputField>(screen, field).text = text;
-		static void Click(Component screen, string button) => Field<Button>(screen, button).onClick.Invoke();
-		static string Text(Component screen, string label) => Field<TMP_Text>(screen, label).text;
-
-		/// <summary>Runs the loop until the label shows something, and returns it.</summary>
-		static string Answer(Component screen, string label)
-		{
-			Assert.True(EngineHost.RunUntil(() => Text(screen, label) != "", 10), label + " stays empty");
-			return Text(screen, label);
-		}
-
-		static JsonObject Account(string email) { lock (Db.Lock) return Accounts.Find(email); }
-
-		/// <summary>Types the identifier and password in MenuLogin and clicks its login button.</summary>
-		static void LogIn(MenuLogin login, string email, string password)
-		{
-			Type(login, "_email", email);
-			Type(login, "_pass", password);
-			Click(login, "_loginButton");
-		}
-
 		/// <summary>Logs a seeded user in from a fresh start and opens the parameters popup on MenuHome.</summary>
-		static PopupParameters ParametersOnHome(string email = "lea@campus.example")
-		{
-			LogIn(Start<MenuLogin>(), email, "password123");
-			return Parameters(Shown<MenuHome>());
-		}
+		static PopupParameters ParametersOnHome(string email = "lea@campus.example") => Parameters(Home(email));
 
 		static PopupParameters Parameters(MenuHome home)
 		{

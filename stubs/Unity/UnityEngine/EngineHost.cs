@@ -1,6 +1,6 @@
 // Stand-in for the host part of the Unity player (Unity engine): loads scene objects with their blank scene data,
 // activates them, runs the [RuntimeInitializeOnLoadMethod] methods and the player loop, sends focus and pause.
-// For the program's start (host/) and for tests; see tools/ENGINE-HOST.md.
+// For the program's start (host/) and for tests.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,6 +14,13 @@ namespace UnityEngine
 	public static class EngineHost
 	{
 		static bool s_BeforeSceneLoadDone, s_AfterSceneLoadDone;
+
+		/// What the scenes hold beyond blank data, set by the host before it loads them: the component that a field of a
+		/// type holds (a subclass of the type), the children that a blank object holding a component of a type has though
+		/// no field points at them, and the one asset that every field of a type points at.
+		public static readonly Dictionary<Type, Type> SceneComponents = new Dictionary<Type, Type>();
+		public static readonly Dictionary<Type, Type[][]> SceneChildren = new Dictionary<Type, Type[][]>();
+		public static readonly Dictionary<Type, Object> SceneAssets = new Dictionary<Type, Object>();
 
 		/// Creates a scene root GameObject, kept inactive, with the components and the blank data a scene gives them.
 		/// The caller then sets what the scene holds and calls Activate. The first call runs the start-up methods that
@@ -34,8 +41,8 @@ namespace UnityEngine
 		}
 
 		/// A blank prefab (an asset outside the scene, named after the type) holding the component, with its blank data:
-		/// what a scene's prefab table holds. Instantiate gives live copies.
-		public static Component LoadPrefab(Type componentType) => (Component)SceneData.Blank(componentType, componentType.Name, null, new List<Type>());
+		/// what a scene's prefab table holds. Instantiate gives live copies. For a ScriptableObject type, a blank asset.
+		public static T LoadPrefab<T>(Type type = null, string name = null) where T : Object => (T)SceneData.Blank(type ?? typeof(T), name ?? (type ?? typeof(T)).Name, null, new List<Type>());
 
 		/// Activates loaded scene objects (Awake, OnEnable), then, the first time, runs the AfterSceneLoad start-up methods.
 		public static void Activate(params GameObject[] roots)
@@ -62,9 +69,14 @@ namespace UnityEngine
 			return true;
 		}
 
+		/// Keys typed on the device's keyboard, as its console hands them on (Escape as U+001B), for the next frame.
+		public static void Type(string keys) => ConsoleKeyboard.Type(keys);
+
 		/// Runs frames at Application.targetFrameRate (60 when unset) until Application.Quit, then saves PlayerPrefs.
+		/// The console is the device's keyboard.
 		public static void RunUntilQuit()
 		{
+			ConsoleKeyboard.Attach();
 			var clock = Stopwatch.StartNew();
 			while (!EngineLoop.s_QuitRequested)
 			{

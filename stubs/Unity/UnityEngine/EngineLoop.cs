@@ -389,6 +389,7 @@ namespace UnityEngine
 		{
 			EnsureContext();
 			Time.Tick();
+			ConsoleKeyboard.Poll();
 			DrainPosted();
 			for (bool started = true; started;)
 			{

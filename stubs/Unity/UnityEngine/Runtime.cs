@@ -1,5 +1,5 @@
 // Stand-in for the UnityEngine runtime services (Unity engine): Application, Screen, Time (real clock), Debug (console),
-// PlayerPrefs (a file under persistentDataPath), Input (no device input), Resources (files under a Resources folder),
+// PlayerPrefs (a file under persistentDataPath), Input (the console's keys, no mouse or touch), Resources (files under a Resources folder),
 // QualitySettings, TouchScreenKeyboard and the related enums.
 using System;
 using System.Collections.Generic;
@@ -269,11 +269,12 @@ namespace UnityEngine
 		Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329
 	}
 
-	/// The legacy input manager: no device here, so no key, button or touch is ever down.
+	/// The legacy input manager: no mouse or touch here, so no button or touch is ever down; the keys typed this frame
+	/// on the device's keyboard (ConsoleKeyboard) are in inputString.
 	public class Input
 	{
 		public static Vector3 mousePosition => Vector3.zero;
-		public static string inputString => "";
+		public static string inputString => ConsoleKeyboard.s_Typed;
 		public static bool GetMouseButtonDown(int button) => false;
 		public static bool GetMouseButtonUp(int button) => false;
 		public static bool GetKeyDown(KeyCode key) => false;

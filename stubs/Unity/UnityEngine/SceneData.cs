@@ -131,7 +131,8 @@ namespace UnityEngine
 	/// strings "", lists and arrays empty, [Serializable] classes created, and each empty reference to a component,
 	/// ScriptableObject or asset filled with a blank object of the field's type. A field whose name says Prefab gets
 	/// an object outside the scene, one whose name says Template an inactive child, any other an active child; art is
-	/// a blank placeholder. A type already being filled further up the chain is not filled again.
+	/// a blank placeholder. A type already being filled further up the chain is not filled again. What the host says a
+	/// scene holds beyond that (EngineHost.SceneComponents, SceneChildren, SceneAssets) is given too.
 	internal static class SceneData
 	{
 		/// Abstract field types and the concrete type a scene holds for them (else their only concrete type, if one).
@@ -170,7 +171,9 @@ namespace UnityEngine
 		/// A blank object of the type for a field named name of an object that owner holds (owner null: an asset).
 		internal static Object Blank(Type t, string name, GameObject owner, List<Type> chain)
 		{
+			if (EngineHost.SceneAssets.TryGetValue(t, out Object shared) && shared != null) return shared;
 			if (t.IsAbstract) t = s_Concrete.TryGetValue(t, out Type c) ? c : s_Concrete[t] = SingleConcrete(t);
+			if (t != null && EngineHost.SceneComponents.TryGetValue(t, out Type held)) t = held;
 			if (t == null || chain.Contains(t)) return null;
 			if (typeof(ScriptableObject).IsAssignableFrom(t))
 			{
@@ -191,6 +194,11 @@ namespace UnityEngine
 					go.m_Transform.m_Parent = owner.m_Transform; owner.m_Transform.m_Children.Add(go.m_Transform);
 				}
 				Component comp = t == typeof(GameObject) ? null : go.GetComponent(t) ?? go.AddComponent(t);
+				foreach (var kids in EngineHost.SceneChildren)
+					if (comp != null && kids.Key.IsAssignableFrom(t))
+						foreach (Type[] child in kids.Value)
+							if (Blank(child[0], child[0].Name, go, chain) is Component first)
+								foreach (Type more in child.Skip(1)) Fill(first.gameObject.AddComponent(more), first.gameObject, chain);
 				FillGameObject(go, chain);
 				return (Object)comp ?? go;
 			}

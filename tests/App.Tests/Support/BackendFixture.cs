@@ -44,6 +44,8 @@ namespace App.Tests
 			string path = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(path);
 			Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", path);
+			// APP_TEST_LOG names a file that gets the program's console (its log) for the run.
+			if (Environment.GetEnvironmentVariable("APP_TEST_LOG") is string log) { var w = new StreamWriter(log) { AutoFlush = true }; Console.SetOut(w); Console.SetError(w); }
 		}
 
 		/// <summary>Fresh engine, empty PlayerPrefs, reloaded server store, BACKEND_URL set, seed access-token lifetime.</summary>
