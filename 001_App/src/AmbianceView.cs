@@ -1,5 +1,6 @@
 using App.Managers;
 using App.Views;
+using ExternalTools;
 using System;
 using System.Collections;
 using System.IO;

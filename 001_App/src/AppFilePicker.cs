@@ -1,4 +1,5 @@
 using System;
+using ExternalTools;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using App.Managers;
 using UnityEngine;
+using ExternalTools;
 
 /// <summary>
 /// Materialises the built-in (bundled) Ambiance compositions and library

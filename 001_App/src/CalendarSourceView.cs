@@ -1,5 +1,6 @@
 using App.Popups;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using TMPro;

@@ -4,6 +4,7 @@ using App.Energy;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ExternalTools;
 using Unity.Samples.ScreenReader;
 
 public class EnergyGraphView : MonoBehaviour

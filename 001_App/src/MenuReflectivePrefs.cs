@@ -1,3 +1,4 @@
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using System.Collections;

@@ -1,3 +1,4 @@
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using System.Collections.Generic;

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 
 /// <summary>

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using App.Managers;
 using App.Popups;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;

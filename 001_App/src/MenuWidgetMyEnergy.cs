@@ -9,6 +9,7 @@ using App.WebServices;
 using App.Managers;
 using App.Popups;
 using App.Guides;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 
 public class MenuWidgetMyEnergy : MenuWidgetBase

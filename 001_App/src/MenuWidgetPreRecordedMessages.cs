@@ -1,6 +1,7 @@
 using App;
 using App.Managers;
 using App.Popups;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.Tools;
 using System.Collections;

@@ -10,6 +10,7 @@ using App.Reflective;
 using App.UI;
 using App.Wellness;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using TMPro;

@@ -1,3 +1,4 @@
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using System;
@@ -839,7 +840,7 @@ public class MenuWidgetToDoLists : MenuWidgetBase
 
     private void OnTemplateEvent(TodoTemplateView.TodoTemplateEvent evt, TodoTemplateView view)
     {
-        // Only DELETE_VIEW triggers a rebuild here. Other template events keep the current views.
+        // A deleted template view triggers a rebuild.
         if (evt == TodoTemplateView.TodoTemplateEvent.DELETE_VIEW)
         {
             UpdateViews();

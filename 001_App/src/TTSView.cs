@@ -88,7 +88,7 @@ public class TTSView : MonoBehaviour
         if ( _synthesizing ) return;
         service.Stop();
         _synthesizing = true;
-        // The lock is released in onComplete, or in OnDisable if the row goes away before the
+        // The lock is released in onDone, or in OnDisable if the row goes away before the
         // utterance completes.
         AppManager.instance.Lock( this, false, 0.5f );
         StartCoroutine( service.SpeakEnum( _title.text, voiceId, _audio, onDone: () => {

@@ -6,6 +6,7 @@ using App.UI;
 using App.Views;
 using App.WebServices;
 using DG.Tweening;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using System.Collections;
 using System.Collections.Generic;

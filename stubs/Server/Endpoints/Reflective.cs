@@ -120,7 +120,7 @@ namespace Server.Endpoints
 
 		static JsonObject Prefs(JsonObject u) => u.Obj("_reflective_prefs") ?? (JsonObject)(u["_reflective_prefs"] = new JsonObject
 		{
-			["enabled"] = true, ["address_form"] = "tu", ["warmth"] = 3, ["encouragement"] = 3, ["default_period"] = "week", ["send_indicator_summary"] = false,
+			["enabled"] = true, ["address_form"] = "tu", ["warmth"] = 60, ["encouragement"] = 50, ["default_period"] = "week", ["send_indicator_summary"] = true,
 		});
 
 		static JsonObject Say(JsonObject session, string role, string content) => Messages.Add(session.Int("_uid"), new JsonObject

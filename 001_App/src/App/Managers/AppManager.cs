@@ -4,6 +4,7 @@ using App.Popups;
 using App.Realtime;
 using App.Tools;
 using App.UI;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using System;

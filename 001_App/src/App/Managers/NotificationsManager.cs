@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using App.Popups;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.Tools;
 using UnityEngine;

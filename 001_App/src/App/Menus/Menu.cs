@@ -1,3 +1,4 @@
+using ExternalTools;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ExternalTools;
 using ExternalTools.App.Menus;
 using App.Managers;
 using App.Popups;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using App.Garden;
 using App.UI;

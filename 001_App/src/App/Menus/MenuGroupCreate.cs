@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using App.Managers;
 using App.Social;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.Tools;
 using TMPro;

@@ -7,6 +7,7 @@ using App.Popups;
 using App.Social;
 using App.WebServices;
 
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 
 using TMPro;

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using App.Managers;

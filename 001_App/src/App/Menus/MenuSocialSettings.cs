@@ -1,4 +1,5 @@
 using App.Managers;
+using ExternalTools.Common;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

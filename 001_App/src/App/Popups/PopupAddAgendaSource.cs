@@ -1,5 +1,6 @@
 using App.Managers;
 using App.UI;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using System;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
+using ExternalTools;
 using ExternalTools.App.Menus;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Managers;
 using App.UI;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using UnityEngine;
 using UnityEngine.UI;

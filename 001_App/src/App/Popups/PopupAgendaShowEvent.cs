@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using App.Managers;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using TMPro;
@@ -239,8 +240,7 @@ namespace App.Popups
             {
                 var view = Instantiate(_todoListViewPrefab, _todoListViewsRoot);
                 view.Init(list, false, expand: true, insideAgenda: true, itemFilter: TodoListView.ItemFilter.All);
-                // Hidden lists call SetHeaderHidden again after Init, as well as passing
-                // hideHeader.
+                // Hidden lists hide their header after Init.
                 view.SetHeaderHidden(true);
                 _todoListViews.Add(view);
             }

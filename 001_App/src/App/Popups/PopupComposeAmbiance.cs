@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using ExternalTools;
 using App.Managers;
 using App.WebServices;
 using TMPro;

@@ -4,6 +4,7 @@ using App.Managers;
 using App.Menus;
 using App.Social;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using UnityEngine;
 using UnityEngine.UI;

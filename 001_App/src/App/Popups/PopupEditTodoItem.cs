@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.Common.UI;
 using UnityEngine.Events;

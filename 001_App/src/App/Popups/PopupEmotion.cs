@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UI = UnityEngine.UI;
 using TMPro;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using App.Managers;
 using App.WebServices;

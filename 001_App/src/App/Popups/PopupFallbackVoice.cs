@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ExternalTools;
 using ExternalTools.Common.Tools;
 using TMPro;
 using UnityEngine;

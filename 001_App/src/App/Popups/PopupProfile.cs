@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using App.Managers;
 using App.UI;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using ExternalTools.App.Menus;
 using ExternalTools.Common.Tools;

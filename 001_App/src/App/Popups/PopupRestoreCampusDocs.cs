@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,5 @@
 using System;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;

@@ -215,7 +215,7 @@ namespace App.Popups
             if (service == null) return;
 
             service.Stop();
-            // The lock and the failure unlock keep further taps out while the preview starts.
+            // The lock, released once synthesis is done, keeps further taps out while the preview starts.
             AppManager.instance.Lock(this, false, 0.5f);
 
             StartCoroutine(service.SpeakEnum(

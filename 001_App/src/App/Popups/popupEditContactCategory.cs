@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using System;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using App.Managers;
 using App.WebServices;

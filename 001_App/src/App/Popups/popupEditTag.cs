@@ -2,6 +2,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 using UnityEngine.Events;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using App.Managers;
 using ExternalTools.Common.UI;

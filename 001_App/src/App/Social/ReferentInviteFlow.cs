@@ -1,6 +1,7 @@
 using App.Managers;
 using App.Menus;
 using App.Popups;
+using ExternalTools;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -101,7 +101,7 @@ namespace App.UI
             }
         }
 
-        // SlideableButton's own slide gesture fires BEGIN_DRAG off whatever
+        // SlideableButton's own slide gesture fires INIT_SCROLL_X/Y off whatever
         // drag threshold the prefab sets - often well before Unity's
         // ScrollRect would agree to scroll - while this tile sits on top
         // of, and stops propagation to, the ScrollRect's own drag

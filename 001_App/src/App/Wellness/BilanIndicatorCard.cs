@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using App.Managers;
+using ExternalTools;
 using TMPro;
 using UnityEngine;
 

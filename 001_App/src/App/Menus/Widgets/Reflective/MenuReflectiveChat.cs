@@ -5,6 +5,7 @@ using App.Managers;
 using App.Popups;
 using App.Reflective;
 using App.WebServices;
+using ExternalTools;
 using LangManager = ExternalTools.LangManager;
 using TMPro;
 using UnityEngine;
