@@ -78,6 +78,12 @@ namespace Host
 				menu.ShowNavBar = !s_menusWithoutNavBar.Contains(id);
 			}
 			Set(menus[MenuId.MenuLightSettings], "_kind", MenuDetectionSettings.Kind.Light);
+			// The conversation's bubbles fill its scroll view's content, a vertical layout; each bubble's height is its layout element's.
+			Menu chat = menus[MenuId.MenuConversationDetail];
+			RectTransform messages = Field<ScrollRect>(chat, "_scrollRect").content;
+			Set(chat, "_messagesParent", messages);
+			messages.gameObject.AddComponent<VerticalLayoutGroup>();
+			Field<MessageBubble>(chat, "_bubblePrefab").gameObject.AddComponent<LayoutElement>();
 			var popups = Field<PopupManager.PopupArray>(Field<PopupManager>(app, "_popupManagerPrefab"), "_popupPrefabs");
 			foreach (PopupManager.PopupId id in Enum.GetValues(typeof(PopupManager.PopupId)))
 			{

@@ -45,7 +45,11 @@ namespace Server.Endpoints
 				string type = c.Body().Str("type") ?? "ami";
 				if (to == me) throw Api.Fail(400, "self_relationship", "You can't add yourself");
 				if (Accounts.User(to) == null) throw Api.NotFound("user");
-				return View(me, Request(me, to, type));
+				string before = Between(me, to)?.ToJsonString();
+				var r = Request(me, to, type);
+				// 201 when a request is filed; 200 when the existing link is returned as it was.
+				if (r.ToJsonString() != before) c.Response.StatusCode = 201;
+				return View(me, r);
 			});
 			app.Patch("/api/relationships/{id}", c =>
 			{

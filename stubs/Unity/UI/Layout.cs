@@ -1,7 +1,8 @@
 // Stand-in for the UnityEngine.UI layout system (Unity uGUI package): the ILayout* interfaces, LayoutElement,
 // LayoutGroup, Horizontal/Vertical/Grid layout groups, LayoutRebuilder, LayoutUtility and CanvasUpdateRegistry.
 // Plain: groups stack their children from the top-left corner (child alignment is not applied); a rebuild computes
-// sizes children first, then places them parents first, as Unity does; marked rebuilds run when the canvases update.
+// sizes children first, then places them parents first, as Unity does; marked rebuilds run when the canvases update;
+// a scroll view's content filled by a group takes the group's preferred size (its prefab's content size fitter).
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -270,9 +271,21 @@ namespace UnityEngine.UI
 		{
 			if (layoutRoot == null) return;
 			Calc(layoutRoot, e => e.CalculateLayoutInputHorizontal());
-			Set(layoutRoot, c => c.SetLayoutHorizontal());
+			Set(layoutRoot, c => c.SetLayoutHorizontal(), 0);
 			Calc(layoutRoot, e => e.CalculateLayoutInputVertical());
-			Set(layoutRoot, c => c.SetLayoutVertical());
+			Set(layoutRoot, c => c.SetLayoutVertical(), 1);
+		}
+
+		/// A scroll view's content that a layout group fills takes the group's preferred size along the axis the group
+		/// stacks on (both for a grid) when the view scrolls that way, as the content size fitter beside the group does in
+		/// the app's prefabs.
+		private static void FitScrollContent(Transform t, int axis)
+		{
+			if (!(t is RectTransform rt) || !(t.GetComponent<LayoutGroup>() is LayoutGroup g) || !g.isActiveAndEnabled) return;
+			if (g is HorizontalOrVerticalLayoutGroup && (g is VerticalLayoutGroup) != (axis == 1)) return;
+			ScrollRect scroll = t.GetComponentInParent<ScrollRect>();
+			if (scroll != null && scroll.content == rt && (axis == 0 ? scroll.horizontal : scroll.vertical))
+				rt.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, LayoutUtility.GetPreferredSize(rt, axis));
 		}
 
 		private static bool Valid(Component c) => !(c is Behaviour b) || b.isActiveAndEnabled;
@@ -284,13 +297,14 @@ namespace UnityEngine.UI
 			foreach (var c in t.GetComponents<Component>()) if (c is ILayoutElement e && Valid(c)) action(e);
 		}
 
-		private static void Set(Transform t, Action<ILayoutController> action)
+		private static void Set(Transform t, Action<ILayoutController> action, int axis)
 		{
 			if (!t.gameObject.activeInHierarchy) return;
 			var comps = t.GetComponents<Component>();
 			foreach (var c in comps) if (c is ILayoutSelfController s && Valid(c)) action(s);
+			FitScrollContent(t, axis);
 			foreach (var c in comps) if (c is ILayoutController s && !(c is ILayoutSelfController) && Valid(c)) action(s);
-			for (int i = 0; i < t.childCount; i++) Set(t.GetChild(i), action);
+			for (int i = 0; i < t.childCount; i++) Set(t.GetChild(i), action, axis);
 		}
 	}
 

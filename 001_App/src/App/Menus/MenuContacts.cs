@@ -201,9 +201,16 @@ namespace App.Menus
         }
 
         // ================================================================================
+        /// <summary>
+        /// On a category tab the add screen files an existing contact in that category; elsewhere
+        /// it sends a contact request.
+        /// </summary>
         private void OnAddClicked()
         {
-            AppManager.instance.menuManager.GetMenu<MenuRelationshipRequest>(MenuId.MenuRelationshipRequest).Open();
+            MenuRelationshipRequest add = AppManager.instance.menuManager.GetMenu<MenuRelationshipRequest>(MenuId.MenuRelationshipRequest);
+            ContactCategory tab = _categories.Find(c => TabId(c) == _selectedTab);
+            if (tab != null && tab.IsAssignable) { add.SetCategoryContext(tab.Id, tab.DisplayName, null); }
+            add.Open();
         }
 
         // ================================================================================
@@ -215,6 +222,7 @@ namespace App.Menus
                 x => StartCoroutine(ActionEnum(new WebServiceApiRelationshipCreate(Token, x.OtherUserId(Me), Relationship.TYPE_REFERENT))),
                 x => Confirm("MenuContacts_Action_Block", x, new WebServiceApiRelationshipBlock(Token, x.Id)),
                 x => Confirm("MenuContacts_Action_Delete", x, new WebServiceApiRelationshipDelete(Token, x.Id)));
+            popup.SetOnRemoveReferent(x => MenuReferents.ConfirmRemoveReferent(x.Id.ToString(), x.OtherUserDisplayName(Me), Refresh));
             // After a report, ReportFlow offers to block as well.
             popup.SetOnReport(x => ReportFlow.ForUser(x.OtherUserId(Me), x.OtherUserDisplayName(Me),
                 () => StartCoroutine(ActionEnum(new WebServiceApiRelationshipBlock(Token, x.Id)))));

@@ -33,8 +33,8 @@ namespace App.WebServices
 		protected string _error;
 		protected string _errorExplicit;
 		/// <summary>
-		/// HTTP status of the failed response; 0 when none was received, such as a timeout or DNS
-		/// failure.
+		/// HTTP status of the failed response (of a successful POST, PATCH or PUT too); 0 when none
+		/// was received, such as a timeout or DNS failure.
 		/// </summary>
 		protected int _errorCode;
 		/// <summary>Champ JSON <c>error</c> du backend (ex. TOKEN_EXPIRED, INVALID_CREDENTIALS).</summary>
@@ -343,6 +343,7 @@ namespace App.WebServices
 				if (_request.result == UnityWebRequest.Result.Success)
 				{
 					_response = _request.downloadHandler.text;
+					_errorCode = (int)_request.responseCode;
 					LogWsSuccess(_response);
 				}
 				else
