@@ -292,5 +292,187 @@ namespace App.Tests
 			Assert.Equal("Projets", Label(Rows<CategoryRow>(categories, 2)[1]));
 			Assert.Equal(new[] { "Tous", "Projets" }, Rows("group_categories", Lea).Select(k => k.Str("name")));
 		}
+		static JsonObject Group(string name) { lock (Db.Lock) return Db.T("groups").Rows.FirstOrDefault(g => g.Str("name") == name)?.DeepClone().AsObject(); }
+
+		static int[] Members(string name) => Group(name).Arr("_members").Select(m => m["user_id"].GetValue<int>()).OrderBy(x => x).ToArray();
+
+		[Fact]
+		public void J74_CreateAGroupWithAFriend_AddAMember_RenameMuteAndDeleteIt_ANamelessGroupIsRefused()
+		{
+			Befriend(Lea, Tom);
+			Befriend(Lea, Prof);
+			Home();
+			Click(Social(), "_groupsTile");
+			MenuGroups groups = Shown<MenuGroups>();
+			Click(groups, "_createButton");
+			MenuGroupCreate create = Shown<MenuGroupCreate>();
+			SelectableFriendRow[] friends = Rows<SelectableFriendRow>(create, 2);
+			Click(create, "_submitButton");
+			Assert.Equal(L.Get("Social_Error_Generic"), Text(create, "_statusLabel"));
+			Assert.False(Field<UnityEngine.UI.Button>(create, "_submitButton").interactable);
+			Type(create, "_nameInput", "Révisions");
+			friends.First(r => Label(r) == "Tom Bernard").Toggle.isOn = true;
+			Click(create, "_submitButton");
+			MenuGroupDetail detail = Shown<MenuGroupDetail>();
+			Rows<GroupMemberRow>(detail, 2);
+			Assert.Equal(new[] { Id(Lea), Id(Tom) }.OrderBy(x => x), Members("Révisions"));
+
+			Click(detail, "_addMemberButton");
+			MenuRelationshipRequest add = Shown<MenuRelationshipRequest>();
+			Click(Rows<UserSearchRow>(add, 1)[0], "_addButton");
+			Assert.Same(detail, Shown<MenuGroupDetail>());
+			Rows<GroupMemberRow>(detail, 3);
+			Assert.Equal(3, Members("Révisions").Length);
+
+			Click(detail, "_editButton");
+			MenuGroupCreate edit = Shown<MenuGroupCreate>();
+			Type(edit, "_nameInput", "Révisions du bac");
+			Click(edit, "_submitButton");
+			Assert.Same(detail, Shown<MenuGroupDetail>());
+			Assert.True(EngineHost.RunUntil(() => Text(detail, "_nameLabel") == "Révisions du bac", 5));
+			int conversation = Group("Révisions du bac").Int("conversation_id");
+			Field<SkinnedToggleIcon>(detail, "_muteToggle").toggle.isOn = false;
+			Assert.True(EngineHost.RunUntil(() => { lock (Db.Lock) return Db.T("conversations").Find(conversation).Obj("_muted").Bool(Id(Lea).ToString()); }, 5));
+
+			Click(detail, "_deleteButton");
+			Confirm();
+			Assert.Same(groups, Shown<MenuGroups>());
+			Assert.Null(Group("Révisions du bac"));
+			Assert.Equal(L.Get("MenuGroups_Empty"), Answer(groups, "_emptyLabel"));
+		}
+
+		[Fact]
+		public void J75_BrowseGroupsByType_AnEmptyFilterSaysSo_AndAGroupOpensItsChat()
+		{
+			Befriend(Tom, Lea);
+			Befriend(Prof, Lea);
+			foreach (var (owner, name, type) in new[] { (Tom, "Foot du jeudi", "friends"), (Prof, "L2 Psycho", "class") })
+			{
+				string token = Token(owner);
+				int group = System.Convert.ToInt32(Ok(new WebServiceApiGroupCreate(token, name, type)).GetResultAsDic()["id"]);
+				Ok(new WebServiceApiGroupMemberAdd(token, group, Id(Lea)));
+			}
+			Home();
+			Click(Social(), "_groupsTile");
+			MenuGroups groups = Shown<MenuGroups>();
+			Assert.Equal(new[] { "Foot du jeudi", "L2 Psycho" }, Rows<GroupRow>(groups, 2).Select(r => Label(r)).OrderBy(n => n));
+			Tab(groups, "_filterScrollBase", "thematic");
+			Rows<GroupRow>(groups, 0);
+			Assert.Equal(L.Get("MenuGroups_Empty"), Answer(groups, "_emptyLabel"));
+			Tab(groups, "_filterScrollBase", "class");
+			Click(Rows<GroupRow>(groups, 1)[0], "_rowButton");
+			MenuConversationDetail chat = Shown<MenuConversationDetail>();
+			Assert.True(EngineHost.RunUntil(() => Text(chat, "_titleLabel") == "L2 Psycho", 5));
+			Type(chat, "_input", "Bonjour la promo");
+			Click(chat, "_sendButton");
+			Rows<App.UI.MessageBubble>(chat, 1);
+			lock (Db.Lock) Assert.Equal(Group("L2 Psycho").Int("conversation_id"), Db.T("messages").Of(Id(Lea)).Single().Int("conversation_id"));
+		}
+		[Fact]
+		public void J77_Notifications_AnEmptyListSaysSo_ATapMarksOneAndOpensTheRequests_MarkAllReadsTheRest()
+		{
+			Home();
+			Click(Social(), "_notificationsTile");
+			MenuNotifications notes = Shown<MenuNotifications>();
+			Assert.Equal(L.Get("MenuNotifications_Empty"), Answer(notes, "_emptyLabel"));
+			Assert.False(Field<UnityEngine.UI.Button>(notes, "_markAllReadButton").gameObject.activeSelf);
+			Back(notes);
+			Ok(new WebServiceApiRelationshipCreate(Token(Tom), Id(Lea)));
+			Ok(new WebServiceApiRelationshipCreate(Token(Prof), Id(Lea)));
+
+			Click(Shown<MenuSocial>(notes), "_notificationsTile");
+			notes = Shown<MenuNotifications>();
+			Click(Rows<NotificationRow>(notes, 2).First(r => Text(r, "_bodyText").StartsWith("Tom")), "_rowButton");
+			MenuContacts contacts = Shown<MenuContacts>();
+			Assert.Equal(new[] { "Claire Dubois", "Tom Bernard" }, Rows<ContactRow>(contacts, 2).Select(r => Label(r)).OrderBy(n => n));
+			Assert.True(EngineHost.RunUntil(() => Rows("notifications", Lea).Count(n => n["read_at"] != null) == 1, 5));
+			Assert.StartsWith("Tom", Rows("notifications", Lea).Single(n => n["read_at"] != null).Str("body"));
+			var badge = App.menuManager.visibleNavBar.GetComponentInChildren<App.UI.NavBarUnreadBadge>();
+			Assert.Equal("1", Answer(badge, "_countLabel"));
+
+			Back(contacts);
+			Click(Shown<MenuNotifications>(contacts), "_markAllReadButton");
+			Assert.True(EngineHost.RunUntil(() => Rows("notifications", Lea).All(n => n["read_at"] != null), 5));
+			Assert.True(EngineHost.RunUntil(() => !Field<GameObject>(badge, "_badgeContainer").activeSelf, 5));
+		}
+
+		static System.Reflection.FieldInfo Static(System.Type type, string name) => type.GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+
+		/// <summary>
+		/// A push as Firebase hands it to the app: the stand-in has no push service, so the test raises
+		/// FirebaseMessaging.MessageReceived, its only way in (once FirebaseManager has subscribed).
+		/// </summary>
+		static void Push(bool tapped, params (string, string)[] data)
+		{
+			var received = Static(typeof(Firebase.Messaging.FirebaseMessaging), "MessageReceived");
+			Assert.True(EngineHost.RunUntil(() => received.GetValue(null) != null, 5), "nobody listens to pushes");
+			var message = new Firebase.Messaging.FirebaseMessage { NotificationOpened = tapped, Data = data.ToDictionary(d => d.Item1, d => d.Item2) };
+			((System.Delegate)received.GetValue(null)).DynamicInvoke(null, new Firebase.Messaging.MessageReceivedEventArgs(message));
+		}
+
+		/// <summary>The app launched by a tap on a push: a new process, where the dispatcher has not seen the app ready yet.</summary>
+		static void LaunchedByATap() => Static(typeof(App.Notifications.PushDispatcher), "_appReady").SetValue(null, false);
+
+		static Menu[] Stack() => Field<System.Collections.Generic.List<Menu>>(App.menuManager, "currentMenus").ToArray();
+
+		static void Back(Menu screen) => Click(Field<MenuWidget_Top>(screen, "_top"), "_backButton");
+
+		[Fact]
+		public void J78_ATappedPushWaitsForTheLoginToLandOnHome_AnUntappedOneRefreshesTheBadge_ABadIdOpensNothing()
+		{
+			Ok(new WebServiceApiRelationshipCreate(Token(Tom), Id(Lea)));
+			Befriend(Lea, Prof);
+			int conversation = Conversation(Prof, Lea);
+			LaunchedByATap();
+			MenuLogin login = Start<MenuLogin>();
+			Push(true, ("kind", "relationship_request"));
+			LogIn(login, Lea, "password123");
+			MenuContacts contacts = Shown<MenuContacts>();
+			Assert.Equal("Tom Bernard", Label(Rows<ContactRow>(contacts, 1)[0]));
+			Assert.IsType<MenuHome>(Stack()[0]);
+			Back(contacts);
+			Shown<MenuHome>(contacts);
+			// The device's token, when Firebase hands one over, reaches the server.
+			((System.Delegate)Static(typeof(Firebase.Messaging.FirebaseMessaging), "TokenReceived").GetValue(null)).DynamicInvoke(null, new Firebase.Messaging.TokenReceivedEventArgs("fcm-lea-1"));
+			Assert.True(EngineHost.RunUntil(() => Rows("push_devices", Lea).Any(d => d.Str("fcm_token") == "fcm-lea-1"), 5));
+
+			var badge = App.menuManager.visibleNavBar.GetComponentInChildren<App.UI.NavBarUnreadBadge>();
+			Assert.Equal("1", Answer(badge, "_countLabel"));
+			Ok(new WebServiceApiRelationshipCreate(Token("demo@campus.example", "demo-password"), Id(Lea)));
+			Push(false, ("kind", "relationship_request"));
+			Assert.True(EngineHost.RunUntil(() => Text(badge, "_countLabel") == "2", 5));
+			Assert.IsType<MenuHome>(App.menuManager.CurrentMenu);
+
+			Push(true, ("kind", "broadcast"), ("conversation_id", "zero"));
+			EngineHost.RunFrames(10);
+			Assert.IsType<MenuHome>(App.menuManager.CurrentMenu);
+			Push(true, ("kind", "broadcast"), ("conversation_id", conversation.ToString()));
+			MenuConversationDetail chat = Shown<MenuConversationDetail>();
+			Assert.True(EngineHost.RunUntil(() => Text(chat, "_titleLabel") == "Claire Dubois", 5));
+		}
+
+		[Fact]
+		public void ColdStartByAPush_WithAKeptSession_OpensOverHome_AndHomeTappedAboveTheSocialRootBecomesCurrent()
+		{
+			Befriend(Lea, Tom);
+			Ok(new WebServiceApiRelationshipCreate(Token(Prof), Id(Lea)));
+			Home();
+			EngineHost.Reset();
+			LaunchedByATap();
+			EngineHost.Activate(LoadScene());
+			Push(true, ("kind", "relationship_request"));
+			MenuContacts contacts = Shown<MenuContacts>();
+			Assert.Equal("Claire Dubois", Label(Rows<ContactRow>(contacts, 1)[0]));
+			Assert.IsType<MenuHome>(Stack()[0]);
+
+			// Home, tapped from two menus above the Social root, is the current menu.
+			Click(Card("Tom Bernard"), "_chatButton");
+			Shown<MenuConversationDetail>();
+			Assert.Equal(3, Stack().Length);
+			App.menuManager.visibleNavBar.SelectNavBarElem(NavBar.NavBarElemType.Home);
+			MenuHome home = Shown<MenuHome>();
+			Assert.True(EngineHost.RunUntil(() => Stack().Length == 1, 5));
+			Assert.Same(home, App.menuManager.CurrentMenu);
+		}
 	}
 }

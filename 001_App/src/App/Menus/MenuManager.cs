@@ -817,6 +817,9 @@ namespace App.Menus
                 {
                     currentMenus.Add(menu);
                 }
+                // Each menu closed above the old root made the next one current: the new root is
+                // current again.
+                currentMenu = menu;
                 m_bIsInTransitionCrossFade = false;
                 weOwnCrossFadeFlag = false;
 

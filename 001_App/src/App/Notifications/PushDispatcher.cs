@@ -30,6 +30,19 @@ namespace App.Notifications
             Action act = _pendingNavigation;
             _pendingNavigation = null;
             if (!SignedIn()) return;
+            AppManager.instance.StartCoroutine(RunOnLandingEnum(act));
+        }
+
+        /// <summary>
+        /// The login flow opens its landing menu right after OnAppReady, and an open asked during
+        /// that transition is dropped: the held navigation waits until that menu is shown.
+        /// </summary>
+        private static System.Collections.IEnumerator RunOnLandingEnum(Action act)
+        {
+            MenuManager menus = AppManager.instance.menuManager;
+            Menu before = menus.CurrentMenu;
+            while (menus.CurrentMenu == before || menus.CurrentMenu == null || menus.isInTransition)
+                yield return null;
             try { act(); }
             catch (Exception e) { Debug.LogWarning("[Push] Pending nav failed: " + e.Message); }
         }
