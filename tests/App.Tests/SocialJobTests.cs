@@ -67,6 +67,9 @@ namespace App.Tests
 
 		protected static string Label(Component row, string label = "_nameLabel") => Text(row, label);
 
+		/// <summary>Clicks the back button of the screen's top bar.</summary>
+		protected static void Back(Menu screen) => Click(Field<MenuWidget_Top>(screen, "_top"), "_backButton");
+
 		/// <summary>Runs the loop until the top popup is a PopupConfirm, and clicks its valid button.</summary>
 		protected static void Confirm() => Click(Popup<PopupConfirm>(), "_validButton");
 
@@ -97,7 +100,8 @@ namespace App.Tests
 		{
 			Home();
 			Click(Social(), "_contactsTile");
-			Click(Shown<MenuContacts>(), "_addButton");
+			MenuContacts contacts = Shown<MenuContacts>();
+			Click(contacts, "_addButton");
 			MenuRelationshipRequest search = Shown<MenuRelationshipRequest>();
 			Click(search, "_searchButton");
 			EngineHost.RunFrames(10);
@@ -108,11 +112,11 @@ namespace App.Tests
 			Assert.Equal("tom", Label(Rows<UserSearchRow>(search, 1)[0]));
 			Click(search.GetComponentInChildren<UserSearchRow>(), "_addButton");
 			Assert.Equal(L.Get("MenuAddFriend_Success"), Answer(search, "_statusLabel"));
-			Shown<MenuContacts>();
+			Assert.Same(contacts, Shown<MenuContacts>());
 			Assert.Equal(("pending", Id(Lea)), (Link(Lea, Tom).Str("status"), Link(Lea, Tom).Int("from_user_id")));
 
 			// Prof is found; before lea adds her, prof asks lea: the add meets prof's request.
-			Click(App.menuManager.CurrentMenu, "_addButton");
+			Click(contacts, "_addButton");
 			search = Shown<MenuRelationshipRequest>();
 			Type(search, "_searchInput", "claire");
 			Click(search, "_searchButton");
@@ -122,6 +126,7 @@ namespace App.Tests
 			Assert.Equal(L.Get("MenuAddFriend_AlreadyLinked"), Answer(search, "_statusLabel"));
 			Assert.Equal(Id(Prof), Link(Lea, Prof).Int("from_user_id"));
 		}
+
 		[Fact]
 		public void J70_Contacts_AcceptARequest_FileAContactInACategory_AndRemoveAnEmergencyContact()
 		{
@@ -415,7 +420,6 @@ namespace App.Tests
 
 		static Menu[] Stack() => Field<System.Collections.Generic.List<Menu>>(App.menuManager, "currentMenus").ToArray();
 
-		static void Back(Menu screen) => Click(Field<MenuWidget_Top>(screen, "_top"), "_backButton");
 
 		[Fact]
 		public void J78_ATappedPushWaitsForTheLoginToLandOnHome_AnUntappedOneRefreshesTheBadge_ABadIdOpensNothing()
