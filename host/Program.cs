@@ -78,7 +78,7 @@ namespace Host
 				menu.ShowNavBar = !s_menusWithoutNavBar.Contains(id);
 			}
 			Set(menus[MenuId.MenuLightSettings], "_kind", MenuDetectionSettings.Kind.Light);
-			// The conversation's bubbles fill its scroll view's content, a vertical layout; each bubble's height is its layout element's.
+			// The conversation's bubbles fill its scroll view's content, a vertical layout; a bubble's height is its layout element's.
 			Menu chat = menus[MenuId.MenuConversationDetail];
 			RectTransform messages = Field<ScrollRect>(chat, "_scrollRect").content;
 			Set(chat, "_messagesParent", messages);
