@@ -9,6 +9,7 @@ using App.Popups;
 using App.Tools;
 using App.UI;
 using App.Views;
+using DanielLochner.Assets.SimpleScrollSnap;
 using ExternalTools.Common.UI;
 using TMPro;
 using UnityEngine;
@@ -32,10 +33,10 @@ namespace Host
 		static readonly MenuId[] s_rootMenus = { MenuId.MenuIntro, MenuId.MenuLogin, MenuId.MenuHome, MenuId.MenuAgenda, MenuId.MenuSocial, MenuId.MenuWidgets };
 		static readonly MenuId[] s_menusWithoutNavBar = { MenuId.MenuIntro, MenuId.MenuLogin, MenuId.MenuRegister, MenuId.MenuActivation, MenuId.MenuQuestions };
 
-		/// <summary>The component that a field of a type holds in the app's scenes: labels and images are skinned.</summary>
+		/// <summary>The component that a field of a type holds in the app's scenes: labels and images are skinned, a pager's arrows are buttons.</summary>
 		static readonly Dictionary<Type, Type> s_sceneComponents = new Dictionary<Type, Type>
 		{
-			{ typeof(TextMeshProUGUI), typeof(SkinnedTMProUGUI) }, { typeof(Image), typeof(SkinnedImage) },
+			{ typeof(TextMeshProUGUI), typeof(SkinnedTMProUGUI) }, { typeof(Image), typeof(SkinnedImage) }, { typeof(Selectable), typeof(Button) },
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
@@ -56,6 +57,14 @@ namespace Host
 			(EViewCategory.Understand, Skin.Palette3_500, new[] { EViewType.ActivityReport, EViewType.NoiseLevel, EViewType.LightLevel, EViewType.MyGarden, EViewType.UsefullAppsUnderstand }),
 			(EViewCategory.Care, Skin.Palette4_500, new[] { EViewType.CalmMeDown, EViewType.PreRecordedMessages, EViewType.MySounds, EViewType.ReflexiveTime, EViewType.MyAmbiances, EViewType.UsefullAppsCare }),
 		};
+
+		/// <summary>The choices that the fields of a name list (mood, talk status): one per value of the enum, labelled by key.</summary>
+		static readonly (string field, Type values, string labelPrefix)[] s_choiceLists =
+		{
+			("_emotionAssets", typeof(EmotionType), "Emotion_"), ("_talkAssets", typeof(CanTalkType), "Talk_"),
+		};
+		/// <summary>The questionnaire's scale range: its centre is the neutral answer.</summary>
+		const int QuestionMin = -1, QuestionMax = 1;
 
 		static void Main()
 		{
@@ -97,16 +106,27 @@ namespace Host
 			}
 			var categories = Field<MenuWidgets.CategoriesVisualPrefab>(menus[MenuId.MenuWidgets], "_categoryPrefabs");
 			foreach (var c in s_widgetCategories) categories[c.category] = EngineHost.LoadPrefab<MenuHomeCategories>(name: c.category.ToString());
+			// The menus lie on the main canvas; a category's widgets lie in its grid, placed in their order.
+			menuManager.MenuList.SetParent(menuManager.MainCanvas.transform, false);
+			foreach (MenuHomeCategories category in s_widgetCategories.Select(c => categories[c.category]).Append(Field<MenuHomeCategories>(menus[MenuId.MenuHome], "_categoriesPrefab")))
+			{
+				category.boxSizing.ElementSortMode = ExternalTools.Common.UI.BoxSizing.BoxSizingGrid.BoxSizingGridSortMode.SortOrder;
+				Set(category, "_content", category.boxSizing.transform);
+			}
 			// The guide overlay's four dims, around the hole.
 			var overlay = Resources.Load<GuideOverlay>("Guides/GuideOverlay");
 			Set(overlay, "_dims", Enumerable.Range(0, 4).Select(i => (RectTransform)new GameObject("Dim", typeof(RectTransform), typeof(SkinnedImage)).transform).ToArray());
 			foreach (RectTransform dim in Field<RectTransform[]>(overlay, "_dims")) dim.SetParent(overlay.transform, false);
+			SettingsRows(popups);
+			QuestionnairePages((MenuQuestions)menus[MenuId.MenuQuestions]);
 			return new[] { root, EngineHost.LoadSceneObject("CheatCodeManager", typeof(CheatCodeManager)) };
 		}
 
 		/// <summary>What the app's scenes hold beyond blank data (the tables above), and the one widget table they share.</summary>
 		static void SceneRules()
 		{
+			EngineHost.SceneAssets.Clear();
+			EngineHost.SceneFieldAssets.Clear();
 			foreach (var kv in s_sceneComponents) EngineHost.SceneComponents[kv.Key] = kv.Value;
 			foreach (var kv in s_sceneChildren) EngineHost.SceneChildren[kv.Key] = kv.Value;
 			foreach (Type menu in typeof(AppManager).Assembly.GetTypes().Where(t => typeof(Menu).IsAssignableFrom(t)))
@@ -125,6 +145,68 @@ namespace Host
 				}
 			}
 			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+			foreach (var (field, values, prefix) in s_choiceLists)
+			{
+				var choices = ScriptableObject.CreateInstance<SpriteLabelAssets>();
+				Set(choices, "_spriteLabelList", Enum.GetNames(values).Select(v => new SpriteLabelAssets.SpriteLabel { name = v, label = prefix + v }).ToList());
+				EngineHost.SceneFieldAssets[field] = choices;
+			}
+			// The default skin (AppManager's) and its dark variant.
+			var skins = ScriptableObject.CreateInstance<SkinListAssets>();
+			UISkinModel light = EngineHost.LoadPrefab<UISkinModel>(name: "default"), dark = EngineHost.LoadPrefab<UISkinModel>(name: "dark");
+			skins.skins.Add(new SkinListAssets.SkinEntry { id = light.name, model = light, darkVariantId = dark.name });
+			skins.skins.Add(new SkinListAssets.SkinEntry { id = dark.name, model = dark });
+			EngineHost.SceneAssets[typeof(SkinListAssets)] = skins;
+			EngineHost.SceneAssets[typeof(UISkinModel)] = light;
+		}
+
+		/// <summary>
+		/// The settings popups' rows and pages: a volume slider per audio channel, a page per profile tab (the phone code's row
+		/// hidden), a row per notification type (its time and days-ahead controls where the type has them).
+		/// </summary>
+		static void SettingsRows(PopupManager.PopupArray popups)
+		{
+			foreach (AudioVolumes.Channel channel in Enum.GetValues(typeof(AudioVolumes.Channel)))
+				Set(Child<VolumeSliderRow>(popups[PopupManager.PopupId.AudioSettings], channel.ToString()), "_channel", channel);
+			Popup profile = popups[PopupManager.PopupId.Profile];
+			Set(profile, "_pages", Enum.GetNames(typeof(PopupProfile.ProfileTab)).Select(tab => Child<RectTransform>(profile, tab).gameObject).ToArray());
+			Field<GameObject>(profile, "_codeRoot").SetActive(false); // shown once a code is sent
+			Popup notifications = popups[PopupManager.PopupId.NotificationSettings];
+			var rows = Field<List<PopupNotificationSettings.Row>>(notifications, "_rows");
+			foreach (NotificationsManager.Type type in Enum.GetValues(typeof(NotificationsManager.Type)))
+			{
+				bool days = NotificationsManager.HasConfigurableDaysAhead(type);
+				rows.Add(new PopupNotificationSettings.Row
+				{
+					type = type, skinnedToggle = Child<SkinnedToggleIcon>(notifications, type.ToString()), mechanismHint = Child<TextMeshProUGUI>(notifications, "Hint"),
+					timeField = NotificationsManager.HasConfigurableTime(type) ? Child<FieldLabeledTime>(notifications, "Time") : null,
+					daysAheadSlider = days ? Child<Slider>(notifications, "DaysAhead") : null, daysAheadLabel = days ? Child<TextMeshProUGUI>(notifications, "DaysAheadLabel") : null,
+				});
+			}
+		}
+
+		/// <summary>The questionnaire's pages in its scroll, one per question key (a slider each), the wishes' toggles on the last page.</summary>
+		static void QuestionnairePages(MenuQuestions questions)
+		{
+			string[] Keys(string name) => (string[])typeof(MenuQuestions).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			Transform content = Field<SimpleScrollSnap>(questions, "_scroll").Content;
+			var pages = Keys("QUESTION_KEYS").Select(key => Child<MenuPage>(content, key)).ToList();
+			Set(questions, "_pages", pages);
+			Set(questions, "_inputs", pages.Select(p => Field<InputQuestion>(p, "_inputQuestion")).ToArray());
+			foreach (InputQuestion input in Field<InputQuestion[]>(questions, "_inputs"))
+			{
+				Field<Slider>(input, "_slider").wholeNumbers = true;
+				input.SetRange(QuestionMin, QuestionMax);
+			}
+			Set(questions, "_toggles", Keys("WISH_KEYS").Select(key => Child<Toggle>(pages.Last(), key)).ToArray());
+		}
+
+		/// <summary>A blank child (its component's blank data) that a prefab holds.</summary>
+		static T Child<T>(Component parent, string name) where T : Component
+		{
+			var child = EngineHost.LoadPrefab<T>(name: name);
+			child.transform.SetParent(parent.transform, false);
+			return child;
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));

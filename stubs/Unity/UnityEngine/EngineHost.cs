@@ -17,10 +17,12 @@ namespace UnityEngine
 
 		/// What the scenes hold beyond blank data, set by the host before it loads them: the component that a field of a
 		/// type holds (a subclass of the type), the children that a blank object holding a component of a type has though
-		/// no field points at them, and the one asset that every field of a type points at.
+		/// no field points at them, the one asset that every field of a type points at, and the one asset that every field
+		/// of a name points at (where fields of one type point at different assets).
 		public static readonly Dictionary<Type, Type> SceneComponents = new Dictionary<Type, Type>();
 		public static readonly Dictionary<Type, Type[][]> SceneChildren = new Dictionary<Type, Type[][]>();
 		public static readonly Dictionary<Type, Object> SceneAssets = new Dictionary<Type, Object>();
+		public static readonly Dictionary<string, Object> SceneFieldAssets = new Dictionary<string, Object>();
 
 		/// Creates a scene root GameObject, kept inactive, with the components and the blank data a scene gives them.
 		/// The caller then sets what the scene holds and calls Activate. The first call runs the start-up methods that

@@ -74,8 +74,8 @@ namespace UnityEngine
 			System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable;
 		/// Ends the player loop (EngineHost.RunUntilQuit returns).
 		public static void Quit() => EngineLoop.s_QuitRequested = true;
-		/// No browser here: the request is logged.
-		public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);
+		/// No browser here: the address is written on the console (whatever the app's log filter).
+		public static void OpenURL(string url) => Console.Out.WriteLine("[Application.OpenURL] " + url);
 	}
 
 	public struct Resolution

@@ -132,7 +132,7 @@ namespace UnityEngine
 	/// ScriptableObject or asset filled with a blank object of the field's type. A field whose name says Prefab gets
 	/// an object outside the scene, one whose name says Template an inactive child, any other an active child; art is
 	/// a blank placeholder. A type already being filled further up the chain is not filled again. What the host says a
-	/// scene holds beyond that (EngineHost.SceneComponents, SceneChildren, SceneAssets) is given too.
+	/// scene holds beyond that (EngineHost.SceneComponents, SceneChildren, SceneAssets, SceneFieldAssets) is given too.
 	internal static class SceneData
 	{
 		/// Abstract field types and the concrete type a scene holds for them (else their only concrete type, if one).
@@ -172,6 +172,7 @@ namespace UnityEngine
 		internal static Object Blank(Type t, string name, GameObject owner, List<Type> chain)
 		{
 			if (EngineHost.SceneAssets.TryGetValue(t, out Object shared) && shared != null) return shared;
+			if (EngineHost.SceneFieldAssets.TryGetValue(name, out Object named) && t.IsInstanceOfType(named)) return named;
 			if (t.IsAbstract) t = s_Concrete.TryGetValue(t, out Type c) ? c : s_Concrete[t] = SingleConcrete(t);
 			if (t != null && EngineHost.SceneComponents.TryGetValue(t, out Type held)) t = held;
 			if (t == null || chain.Contains(t)) return null;

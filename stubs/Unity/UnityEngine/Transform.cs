@@ -176,8 +176,8 @@ namespace UnityEngine
 			if (dimensions) EngineLoop.RectTransformDimensionsChanged(this);
 		}
 
-		/// A root canvas in a screen-space mode covers the screen: centred on it, sized to it over its scale factor.
-		Canvas ScreenCanvas => m_Parent == null && m_GameObject != null && m_GameObject.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace ? c : null;
+		/// A root canvas (no canvas above it) in a screen-space mode covers the screen: centred on it, sized to it over its scale factor.
+		Canvas ScreenCanvas => m_GameObject != null && m_GameObject.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace && (m_Parent == null || m_Parent.GetComponentInParent<Canvas>(true) == null) ? c : null;
 		static Vector2 ScreenSize(Canvas c) { float s = c.scaleFactor > 0 ? c.scaleFactor : 1f; return new Vector2(Screen.width / s, Screen.height / s); }
 		internal override Vector3 GetLocalScale() { Canvas c = ScreenCanvas; return c != null ? Vector3.one * (c.scaleFactor > 0 ? c.scaleFactor : 1f) : m_LocalScale; }
 

@@ -67,10 +67,9 @@ namespace App.Menus
         }
 
         /// <summary>
-        /// The panel index argument is ignored and the centred panel is read from the scroll
-        /// itself.
+        /// The selected panel's index: the scroll centres it only after this event.
         /// </summary>
-        private void OnPanelSelected(int numPage) => ActivatePage(_scroll.CenteredPanel);
+        private void OnPanelSelected(int numPage) => ActivatePage(numPage);
 
         protected virtual void ActivatePage(int numPage)
         {
