@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using App.Garden;
 using App.Guides;
 using App.Managers;
 using App.Menus;
@@ -47,6 +48,8 @@ namespace Host
 			{ typeof(MenuContacts), new[] { new[] { typeof(ContactsOnBottom) } } },
 			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
 			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
+			{ typeof(Menu), new[] { new[] { typeof(MenuHelpButton) } } },
+			{ typeof(PopupInviteReferent), new[] { new[] { typeof(HelpBubble) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
@@ -55,6 +58,23 @@ namespace Host
 			(EViewCategory.Orga, Skin.Palette2_500, new[] { EViewType.ToDoLists, EViewType.TimeTimer, EViewType.MyEnergy, EViewType.UsefullAppsOrga }),
 			(EViewCategory.Understand, Skin.Palette3_500, new[] { EViewType.ActivityReport, EViewType.NoiseLevel, EViewType.LightLevel, EViewType.MyGarden, EViewType.UsefullAppsUnderstand }),
 			(EViewCategory.Care, Skin.Palette4_500, new[] { EViewType.CalmMeDown, EViewType.PreRecordedMessages, EViewType.MySounds, EViewType.ReflexiveTime, EViewType.MyAmbiances, EViewType.UsefullAppsCare }),
+		};
+
+		/// <summary>The campus documents shipped in the build (name, text).</summary>
+		static readonly (string name, string text)[] s_shippedCampusDocs =
+		{
+			("Numéros d'urgence", "SAMU 15 · Police 17 · Pompiers 18 · Urgences 112"),
+			("Écoute étudiante", "Une ligne d'écoute anonyme, tenue par des étudiants, chaque soir de 21h à 2h30."),
+		};
+		/// <summary>
+		/// The parts that the garden's stages (1–4) hold and that the code finds by looking, with their art lists of blank
+		/// placeholders: a bird per stage above the first, the fountain's jets (flow 0–4), and on stage 4 a slot for each
+		/// animal and fish the server counts (0–5).
+		/// </summary>
+		static readonly (Type part, int[] stages, string art, int count)[] s_gardenParts =
+		{
+			(typeof(BirdFlight), new[] { 2, 3, 3, 4, 4, 4 }, null, 0), (typeof(GardenFountain), new[] { 1, 2, 3, 4 }, "_jets", 4),
+			(typeof(GardenAnimals), new[] { 4 }, "_animals", 5), (typeof(GardenFishPond), new[] { 4 }, "_variants", 5),
 		};
 
 		static void Main()
@@ -78,6 +98,17 @@ namespace Host
 				menu.ShowNavBar = !s_menusWithoutNavBar.Contains(id);
 			}
 			Set(menus[MenuId.MenuLightSettings], "_kind", MenuDetectionSettings.Kind.Light);
+			Set(menus[MenuId.MenuWidgetCampusInfos], "_localDocs", s_shippedCampusDocs.Select(d => new UserDocument(new Dictionary<string, object> { ["name"] = d.name, ["type"] = UserDocument.TYPE_TEXT, ["text_content"] = d.text })).ToList());
+			foreach (var p in s_gardenParts)
+				foreach (int stage in p.stages)
+				{
+					var part = (Component)Child(Field<GameObject>(menus[MenuId.MenuWidgetMyGarden], "_stage" + stage + "Root"), p.part);
+					if (p.art == null) continue;
+					Type art = Info(part, p.art).FieldType.GetElementType();
+					var slots = Array.CreateInstance(art, p.count);
+					for (int i = 0; i < p.count; i++) slots.SetValue(Child(part.gameObject, art), i);
+					Set(part, p.art, slots);
+				}
 			var popups = Field<PopupManager.PopupArray>(Field<PopupManager>(app, "_popupManagerPrefab"), "_popupPrefabs");
 			foreach (PopupManager.PopupId id in Enum.GetValues(typeof(PopupManager.PopupId)))
 			{
@@ -125,6 +156,14 @@ namespace Host
 				}
 			}
 			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+		}
+
+		/// <summary>A blank object of the type (a GameObject or one holding the component) placed under parent.</summary>
+		static UnityEngine.Object Child(GameObject parent, Type type)
+		{
+			var o = EngineHost.LoadPrefab<UnityEngine.Object>(type);
+			(o as GameObject ?? ((Component)o).gameObject).transform.SetParent(parent.transform, false);
+			return o;
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));

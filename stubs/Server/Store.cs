@@ -60,7 +60,7 @@ namespace Server
 		/// <summary>seed.json as loaded (read-only content: config, texts, help, guides, …).</summary>
 		public static JsonObject Seed;
 
-		/// <summary>Uploaded files by relative URL ("/uploads/…"), served without auth.</summary>
+		/// <summary>Uploaded files by relative URL, unescaped as a request's path reads it ("/uploads/…"), served without auth.</summary>
 		public static readonly Dictionary<string, (byte[] Data, string Mime)> Files = new Dictionary<string, (byte[], string)>();
 
 		public static int NextId() => ++_lastId;
@@ -84,7 +84,7 @@ namespace Server
 		public static string SaveFile(byte[] data, string mime, string name)
 		{
 			string url = "/uploads/" + Api.Token(8) + "/" + Uri.EscapeDataString(string.IsNullOrEmpty(name) ? "file" : name);
-			Files[url] = (data, string.IsNullOrEmpty(mime) ? "application/octet-stream" : mime);
+			Files[Uri.UnescapeDataString(url)] = (data, string.IsNullOrEmpty(mime) ? "application/octet-stream" : mime);
 			return url;
 		}
 

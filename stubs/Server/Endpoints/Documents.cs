@@ -97,9 +97,9 @@ namespace Server.Endpoints
 		static string Meta(string html, string key)
 		{
 			string k = Regex.Escape(key);
-			var m = Regex.Match(html, $@"<meta[^>]+(?:property|name)\s*=\s*[""']{k}[""'][^>]*content\s*=\s*[""']([^""']*)", RegexOptions.IgnoreCase);
-			if (!m.Success) m = Regex.Match(html, $@"<meta[^>]+content\s*=\s*[""']([^""']*)[""'][^>]*(?:property|name)\s*=\s*[""']{k}[""']", RegexOptions.IgnoreCase);
-			return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value).Trim() : null;
+			var m = Regex.Match(html, $@"<meta[^>]+(?:property|name)\s*=\s*[""']{k}[""'][^>]*content\s*=\s*(?:""(?<v>[^""]*)""|'(?<v>[^']*)')", RegexOptions.IgnoreCase);
+			if (!m.Success) m = Regex.Match(html, $@"<meta[^>]+content\s*=\s*(?:""(?<v>[^""]*)""|'(?<v>[^']*)')[^>]*(?:property|name)\s*=\s*[""']{k}[""']", RegexOptions.IgnoreCase);
+			return m.Success ? WebUtility.HtmlDecode(m.Groups["v"].Value).Trim() : null;
 		}
 	}
 }
