@@ -40,7 +40,8 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges, each screen's help button, the invite's
+		/// help bubble. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -68,8 +69,8 @@ namespace Host
 		};
 		/// <summary>
 		/// The parts that the garden's stages (1–4) hold and that the code finds by looking, with their art lists of blank
-		/// placeholders: a bird per stage above the first, the fountain's jets (flow 0–4), and on stage 4 a slot for each
-		/// animal and fish the server counts (0–5).
+		/// placeholders: one bird more on each stage above the first (their song grows stage by stage), the fountain's jets
+		/// (flow 0–4), and on stage 4 a slot for each animal and fish the server counts (0–5).
 		/// </summary>
 		static readonly (Type part, int[] stages, string art, int count)[] s_gardenParts =
 		{

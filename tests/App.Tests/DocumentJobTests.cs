@@ -47,9 +47,10 @@ namespace App.Tests
 			return Shown<T>(widgets);
 		}
 
-		static JsonObject[] Docs(string email = "lea@campus.example")
+		/// <summary>lea's documents as the server holds them.</summary>
+		static JsonObject[] Docs()
 		{
-			lock (Db.Lock) return Db.T("documents").Of(Account(email).Int("id")).Select(d => (JsonObject)d.DeepClone()).ToArray();
+			lock (Db.Lock) return Db.T("documents").Of(Account("lea@campus.example").Int("id")).Select(d => (JsonObject)d.DeepClone()).ToArray();
 		}
 
 		/// <summary>The titles of the document cards under a parent, in order, once the card count is reached.</summary>
@@ -60,12 +61,10 @@ namespace App.Tests
 			return under.GetComponentsInChildren<DocumentView>().Select(v => Text(v, "_title")).ToArray();
 		}
 
-		static bool Shows(Component c, string field) => Field<Component>(c, field).gameObject.activeSelf;
-
-		/// <summary>Seeds a text note of the user on the server.</summary>
-		static void Note(string name, string text, string context = "personal")
+		/// <summary>Seeds a text note of lea's on the server.</summary>
+		static void Note(string name, string text)
 		{
-			lock (Db.Lock) Db.T("documents").Add(Account("lea@campus.example").Int("id"), new JsonObject { ["name"] = name, ["type"] = "text", ["context"] = context, ["text_content"] = text });
+			lock (Db.Lock) Db.T("documents").Add(Account("lea@campus.example").Int("id"), new JsonObject { ["name"] = name, ["type"] = "text", ["context"] = "personal", ["text_content"] = text });
 		}
 
 		[Fact]
@@ -82,7 +81,7 @@ namespace App.Tests
 			PopupDocument popup = Popup<PopupDocument>();
 			Click(popup, "_okButton");
 			Assert.Equal(L.Get("PopupDocument_Error_MissingName"), Text(popup, "_errorLabel"));
-			Assert.True(Shows(popup, "_errorLabel"));
+			Assert.True(Field<Component>(popup, "_errorLabel").gameObject.activeSelf);
 
 			Click(popup, "_typeUrlButton");
 			Type(popup, "_urlInput", Url + "/uploads/pages/bourses.html");

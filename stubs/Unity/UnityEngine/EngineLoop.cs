@@ -427,6 +427,7 @@ namespace UnityEngine
 			DG.Tweening.Core.TweenManager.s_Tweens.Clear();
 			s_QuitRequested = false;
 			Time.timeScale = 1f;
+			Application.targetFrameRate = -1;
 		}
 		/// OnApplicationFocus / OnApplicationPause to every active and enabled behaviour.
 		internal static void SendToAll(string message, bool value)
