@@ -185,5 +185,30 @@ namespace App.Tests
 			Assert.True(EngineHost.RunUntil(() => Apps(care).Length > 0, 10));
 			Assert.Equal(new[] { "Respiration | https://apps.example/breathe | Exercices de respiration guidée." }, Apps(care));
 		}
+
+		/// <summary>
+		/// The server's link preview (through the app's request class): og tags in either attribute order and either quote,
+		/// relative images made absolute, the page title when there is no og:title, and a URL that is not http(s) refused.
+		/// </summary>
+		[Fact]
+		public void UrlPreview_ReadsEitherAttributeOrderAndQuote_FallsBackOnTheTitle_AndRefusesOtherSchemes()
+		{
+			string token = Token("lea@campus.example");
+			App.WebServices.WebServiceApiDocumentGetUrlPreview Preview(string page)
+			{
+				lock (Db.Lock) Db.Files["/uploads/p/page.html"] = (Encoding.UTF8.GetBytes(page), "text/html");
+				var ws = new App.WebServices.WebServiceApiDocumentGetUrlPreview(token, Url + "/uploads/p/page.html");
+				Loop.Run(ws);
+				return ws;
+			}
+
+			var ws = Preview("<meta content='Le \"Guide\" d&#39;accueil' property=\"og:title\"><meta name='og:image' content='/img/a.png'><meta content=\"Tout savoir\" name=\"description\">");
+			Assert.Equal(("Le \"Guide\" d'accueil", "Tout savoir", Url + "/img/a.png"), (ws.GetTitle(), ws.GetDescription(), ws.GetImageUrl()));
+			ws = Preview("<html><title> Aides au logement </title></html>");
+			Assert.Equal(("Aides au logement", "", ""), (ws.GetTitle(), ws.GetDescription(), ws.GetImageUrl()));
+			var refused = new App.WebServices.WebServiceApiDocumentGetUrlPreview(token, "ftp://files.example/a");
+			Loop.Run(refused);
+			Assert.Equal((true, 400), (refused.hasFailed, refused.errorCode));
+		}
 	}
 }
