@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using App.Garden;
 using App.Guides;
 using App.Managers;
 using App.Menus;
@@ -40,7 +41,8 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges, each screen's help button, the invite's
+		/// help bubble. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -48,6 +50,8 @@ namespace Host
 			{ typeof(MenuContacts), new[] { new[] { typeof(ContactsOnBottom) } } },
 			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
 			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
+			{ typeof(Menu), new[] { new[] { typeof(MenuHelpButton) } } },
+			{ typeof(PopupInviteReferent), new[] { new[] { typeof(HelpBubble) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
@@ -65,6 +69,22 @@ namespace Host
 		};
 		/// <summary>The questionnaire's scale range: its centre is the neutral answer.</summary>
 		const int QuestionMin = -1, QuestionMax = 1;
+		/// <summary>The campus documents shipped in the build (name, text).</summary>
+		static readonly (string name, string text)[] s_shippedCampusDocs =
+		{
+			("Numéros d'urgence", "SAMU 15 · Police 17 · Pompiers 18 · Urgences 112"),
+			("Écoute étudiante", "Une ligne d'écoute anonyme, tenue par des étudiants, chaque soir de 21h à 2h30."),
+		};
+		/// <summary>
+		/// The parts that the garden's stages (1–4) hold and that the code finds by looking, with their art lists of blank
+		/// placeholders: one bird more on each stage above the first (their song grows stage by stage), the fountain's jets
+		/// (flow 0–4), and on stage 4 a slot for each animal and fish the server counts (0–5).
+		/// </summary>
+		static readonly (Type part, int[] stages, string art, int count)[] s_gardenParts =
+		{
+			(typeof(BirdFlight), new[] { 2, 3, 3, 4, 4, 4 }, null, 0), (typeof(GardenFountain), new[] { 1, 2, 3, 4 }, "_jets", 4),
+			(typeof(GardenAnimals), new[] { 4 }, "_animals", 5), (typeof(GardenFishPond), new[] { 4 }, "_variants", 5),
+		};
 
 		static void Main()
 		{
@@ -93,6 +113,17 @@ namespace Host
 			Set(chat, "_messagesParent", messages);
 			messages.gameObject.AddComponent<VerticalLayoutGroup>();
 			Field<MessageBubble>(chat, "_bubblePrefab").gameObject.AddComponent<LayoutElement>();
+			Set(menus[MenuId.MenuWidgetCampusInfos], "_localDocs", s_shippedCampusDocs.Select(d => new UserDocument(new Dictionary<string, object> { ["name"] = d.name, ["type"] = UserDocument.TYPE_TEXT, ["text_content"] = d.text })).ToList());
+			foreach (var p in s_gardenParts)
+				foreach (int stage in p.stages)
+				{
+					var part = (Component)Child(Field<GameObject>(menus[MenuId.MenuWidgetMyGarden], "_stage" + stage + "Root"), p.part);
+					if (p.art == null) continue;
+					Type art = Info(part, p.art).FieldType.GetElementType();
+					var slots = Array.CreateInstance(art, p.count);
+					for (int i = 0; i < p.count; i++) slots.SetValue(Child(part.gameObject, art), i);
+					Set(part, p.art, slots);
+				}
 			var popups = Field<PopupManager.PopupArray>(Field<PopupManager>(app, "_popupManagerPrefab"), "_popupPrefabs");
 			foreach (PopupManager.PopupId id in Enum.GetValues(typeof(PopupManager.PopupId)))
 			{
@@ -208,11 +239,14 @@ namespace Host
 		}
 
 		/// <summary>A blank child (its component's blank data) that a prefab holds.</summary>
-		static T Child<T>(Component parent, string name) where T : Component
+		static T Child<T>(Component parent, string name) where T : Component => (T)Child(parent.gameObject, typeof(T), name);
+
+		/// <summary>A blank object of the type (a GameObject or one holding the component) placed under parent.</summary>
+		static UnityEngine.Object Child(GameObject parent, Type type, string name = null)
 		{
-			var child = EngineHost.LoadPrefab<T>(name: name);
-			child.transform.SetParent(parent.transform, false);
-			return child;
+			var o = EngineHost.LoadPrefab<UnityEngine.Object>(type, name);
+			(o as GameObject ?? ((Component)o).gameObject).transform.SetParent(parent.transform, false);
+			return o;
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));
