@@ -39,7 +39,7 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges, the reflective-time prefs button. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -47,6 +47,7 @@ namespace Host
 			{ typeof(MenuContacts), new[] { new[] { typeof(ContactsOnBottom) } } },
 			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
 			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
+			{ typeof(MenuWidgetReflexiveTime), new[] { new[] { typeof(OpenReflectivePrefsButton) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
