@@ -39,7 +39,7 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges, the reflective-time prefs button. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges, the reflective-time prefs button, the calm screen's breathing animation. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -48,6 +48,7 @@ namespace Host
 			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
 			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
 			{ typeof(MenuWidgetReflexiveTime), new[] { new[] { typeof(OpenReflectivePrefsButton) } } },
+			{ typeof(MenuWidgetWidgetCalmMeDown), new[] { new[] { typeof(BreathingAnimator) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
@@ -79,12 +80,19 @@ namespace Host
 				menu.ShowNavBar = !s_menusWithoutNavBar.Contains(id);
 			}
 			Set(menus[MenuId.MenuLightSettings], "_kind", MenuDetectionSettings.Kind.Light);
+			// The built-in sounds: a silent second under each sound name the code gives (BuiltinAmbiances' *_SND_ID).
+			Field<List<AudioClip>>(menus[MenuId.MenuWidgetMySounds], "_predefinedSounds").AddRange(BuiltinIds("_SND_ID").Select(id => AudioClip.Create(id, 44100, 1, 44100, false)));
+			// The calm screen's breathing animation scales the image it fades.
+			var breathing = menus[MenuId.MenuWidgetCalmMeDown].GetComponentInChildren<BreathingAnimator>(true);
+			Set(breathing, "_scaleTarget", Field<Image>(breathing, "_target").transform);
 			var popups = Field<PopupManager.PopupArray>(Field<PopupManager>(app, "_popupManagerPrefab"), "_popupPrefabs");
 			foreach (PopupManager.PopupId id in Enum.GetValues(typeof(PopupManager.PopupId)))
 			{
 				Popup popup = popups[id] = (Popup)Prefab("Popup" + id);
 				Field<Button>(popup, "_backgroundButton").gameObject.AddComponent<RawImage>();
 			}
+			// The ambiance popup's GIF player draws on the popup's animated image.
+			Set(Field<GifPlayer>(popups[PopupManager.PopupId.PlayAmbiance], "_gifPlayer"), "_target", Field<RawImage>(popups[PopupManager.PopupId.PlayAmbiance], "_imageAnimated"));
 			// Each navigation bar lists its four tabs (NavBar.NavBarElemType).
 			foreach (string bar in new[] { "_navBar", "_navBarLeft" })
 			{
@@ -126,6 +134,26 @@ namespace Host
 				}
 			}
 			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+			EngineHost.SceneAssets[typeof(AmbianceCatalog)] = BuiltinCatalog();
+		}
+
+		/// <summary>The values of BuiltinAmbiances' constants whose name ends so (the built-in ids the code names).</summary>
+		static IEnumerable<string> BuiltinIds(string suffix) => typeof(BuiltinAmbiances).GetFields().Where(f => f.IsLiteral && f.Name.EndsWith(suffix)).Select(f => (string)f.GetValue(null));
+
+		/// <summary>
+		/// The built-in ambiances under the ids the code names: a composition for each image and sound pair (id + "_gif",
+		/// id + "_audio"), a library asset for each other id; their bytes a blank GIF and a silent MP3.
+		/// </summary>
+		static AmbianceCatalog BuiltinCatalog()
+		{
+			var catalog = EngineHost.LoadPrefab<AmbianceCatalog>();
+			TextAsset gif = Resources.Load<TextAsset>("Ambiances/blank_gif"), mp3 = Resources.Load<TextAsset>("Ambiances/silence");
+			string[] images = BuiltinIds("_IMG_ID").ToArray(), sounds = BuiltinIds("_SND_ID").ToArray();
+			string[] pairs = images.Select(id => id.Substring(0, id.Length - "_gif".Length)).Where(id => sounds.Contains(id + "_audio")).ToArray();
+			Set(catalog, "_compositions", pairs.Select(id => new AmbianceCatalog.Composition { id = id, title = id, gifBytes = gif, audioBytes = mp3 }).ToArray());
+			Set(catalog, "_libraryAssets", images.Concat(sounds).Where(id => !pairs.Any(p => id.StartsWith(p + "_"))).Select(id => new AmbianceCatalog.Asset
+				{ id = id, title = id, kind = sounds.Contains(id) ? AmbianceAsset.Kind.Sound : AmbianceAsset.Kind.ImageAnimated, bytes = sounds.Contains(id) ? mp3 : gif }).ToArray());
+			return catalog;
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));
