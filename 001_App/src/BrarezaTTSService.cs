@@ -873,6 +873,12 @@ public class BrarezaTTSService : MonoBehaviour
         _instance = this;
         // Register the French phonemiser for Piper voices.
         PiperPhonemiserRegistry.Register("fr", new FrenchPhonemiser());
+        // One-time cache wipe for the OrtEnvironment migration: PCM bytes can drift
+        // between the legacy and ORT build for the same (phonemes + voice). Wiping
+        // the disk WAV cache forces every line to re-synthesize on the new path.
+        // Flagged so we only pay this cost once per install. It runs before the
+        // EdgeCache below creates its folder inside tts_cache.
+        WipeTtsCacheOnce();
         // Warm the lazy EdgeCache now so its load happens before the
         // first TTS request.
         var _ = EdgeCache;
@@ -880,12 +886,6 @@ public class BrarezaTTSService : MonoBehaviour
 
     private async void Start()
     {
-        // One-time cache wipe for the OrtEnvironment migration: PCM bytes can drift
-        // between the legacy and ORT build for the same (phonemes + voice). Wiping
-        // the disk WAV cache forces every line to re-synthesize on the new path.
-        // Flagged so we only pay this cost once per install.
-        WipeTtsCacheOnce();
-
         // Drop any entry that has no backend data — can happen if a user
         // upgrades while an old runtime-pack entry is still in the list.
         _voices.RemoveAll(v => v == null || !HasVoiceData(v));

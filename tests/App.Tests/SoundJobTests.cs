@@ -16,15 +16,17 @@ using ViewType = MenuHomeViewAssets.EViewType;
 namespace App.Tests
 {
 	/// <summary>
-	/// The calm jobs (J54–J58) from the start: built-in sounds, the calm-me-down screen, ambiances played, own files
-	/// added and deleted, ambiances composed and deleted; each entered from the Widgets tab, results read on screen, in
-	/// the files the app writes and on the server.
+	/// The calm and voice jobs (J54–J61) from the start: built-in sounds, the calm-me-down screen, ambiances played, own
+	/// files added and deleted, ambiances composed and deleted, messages written and read aloud, recorded, the voices
+	/// downloaded; each entered from the Widgets tab, results read on screen, in the files the app writes and on the
+	/// server.
 	/// </summary>
 	public class SoundJobTests : JobTest
 	{
 		public override void Dispose()
 		{
 			Environment.SetEnvironmentVariable("APP_PICK_FILE", null);
+			Environment.SetEnvironmentVariable("APP_MICROPHONE_WAV", null);
 			base.Dispose();
 		}
 
@@ -52,10 +54,11 @@ namespace App.Tests
 
 		static void Tap(AmbianceAssetTile tile) => Click(tile, "_button");
 
-		/// <summary>Presses the player's play button once its sound is loaded (the scene's blank clip lasts one sample).</summary>
+		/// <summary>Presses the player's play button once its sound is loaded (the scene's blank clip lasts one sample) and its Start has hooked the button.</summary>
 		static void Play(AudioPlayer player)
 		{
 			Assert.True(EngineHost.RunUntil(() => player.audioSource.clip.samples > 1, 10));
+			EngineHost.Step();
 			player.playPauseButton.onClick.Invoke();
 		}
 
@@ -68,13 +71,14 @@ namespace App.Tests
 			return Path.Combine(dir, name);
 		}
 
-		/// <summary>Half a second of 16-bit mono silence at 8 kHz, as a WAV file.</summary>
-		static byte[] Wav()
+		/// <summary>Half a second of a 16-bit mono 440 Hz tone at 8 kHz (silent when quiet), as a WAV file.</summary>
+		static byte[] Wav(bool quiet = true)
 		{
 			var ms = new MemoryStream();
 			var w = new BinaryWriter(ms);
 			w.Write("RIFF".ToCharArray()); w.Write(36 + 8000); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
-			w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(8000); w.Write(new byte[8000]);
+			w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(8000);
+			for (int i = 0; i < 4000; i++) w.Write(quiet ? (short)0 : (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 8000)));
 			return ms.ToArray();
 		}
 
@@ -196,6 +200,145 @@ namespace App.Tests
 			Click(Popup<PopupConfirm>(), "_validButton");
 			Assert.True(EngineHost.RunUntil(() => Views(menu).Length == 3, 10));
 			Assert.Equal(new[] { "Forêt" }, Rows("ambiances").Select(a => a.Str("title")));
+		}
+	
+		static MenuWidgetPreRecordedMessages Messages()
+		{
+			Home();
+			return Widget<MenuWidgetPreRecordedMessages>(ViewType.PreRecordedMessages);
+		}
+
+		static TTSView[] Written(MenuWidgetPreRecordedMessages menu) => Field<Transform>(menu, "_viewsParent").GetComponentsInChildren<TTSView>();
+
+		static void Write(MenuWidgetPreRecordedMessages menu, string button, string text, Component view = null)
+		{
+			Click((Component)view ?? menu, button);
+			var edit = Popup<PopupEditMessage>();
+			Type(edit, "_label", text);
+			Click(edit, "_okButton");
+			EngineHost.RunFrames(2);
+		}
+
+		static string EdgeCache => Path.Combine(Application.persistentDataPath, "tts_cache", "edge");
+
+		[Fact]
+		public void Messages_TwoWritten_AreReadAloudByTheServerAndCached_ShownFullScreen_Edited_AndDeletedOnlyOnConfirm()
+		{
+			MenuWidgetPreRecordedMessages menu = Messages();
+			Assert.Equal(6, Written(menu).Length);
+			Write(menu, "_writeButton", "J'ai besoin d'une pause");
+			Write(menu, "_writeButton", "Parle plus lentement");
+			Assert.Equal(new[] { "J'ai besoin d'une pause", "Parle plus lentement" }, Written(menu).Skip(6).Select(v => v.text));
+			Assert.Contains("Parle plus lentement", PlayerPrefs.GetString("messages_key"));
+
+			TTSView pause = Written(menu)[6];
+			Click(pause, "_playButton");
+			AudioSource voice = Field<AudioSource>(pause, "_audio");
+			Assert.True(EngineHost.RunUntil(() => voice.isPlaying, 10));
+			Assert.InRange(voice.clip.length, 0.5f + 0.06f * pause.text.Length - 0.05f, 0.5f + 0.06f * pause.text.Length + 0.05f); // the server's render
+			Assert.Single(Directory.GetFiles(EdgeCache, "*.mp3"));
+			Click(pause, "_bkgButton");
+			Assert.Equal("J'ai besoin d'une pause", Text(Popup<PopupShowMessage>(), "_label"));
+			Click(Popup<PopupShowMessage>(), "_okButton");
+
+			Write(menu, "_editButton", "Parle plus lentement, s'il te plaît", Written(menu)[7]);
+			Assert.Equal("Parle plus lentement, s'il te plaît", Written(menu)[7].text);
+			Click(Written(menu)[6], "_deleteButton");
+			Click(Popup<PopupConfirm>(), "_cancelButton");
+			EngineHost.RunFrames(2);
+			Assert.Equal(8, Written(menu).Length);
+			Click(Written(menu)[6], "_deleteButton");
+			Click(Popup<PopupConfirm>(), "_validButton");
+			EngineHost.RunFrames(2);
+			Assert.Equal(new[] { "Parle plus lentement, s'il te plaît" }, Written(menu).Skip(6).Select(v => v.text));
+			Assert.DoesNotContain("pause", PlayerPrefs.GetString("messages_key"));
+		}
+
+		[Fact]
+		public void Recording_FromTheMicrophone_IsSavedAsAWavUnderItsName_AndPlaysBack()
+		{
+			Environment.SetEnvironmentVariable("APP_MICROPHONE_WAV", TempFile("voix.wav", Wav(quiet: false)));
+			MenuWidgetPreRecordedMessages menu = Messages();
+			Click(menu, "_recordButton");
+			var record = Popup<PopupRecordMic>();
+			Click(record, "_startButton");
+			float start = Time.time;
+			EngineHost.RunUntil(() => Time.time > start + 0.5f, 5);
+			Click(record, "_stopButton");
+			Type(record, "_inputName", "maman");
+			Click(record, "_saveButton");
+
+			SoundMessageView message = null;
+			Assert.True(EngineHost.RunUntil(() => (message = menu.GetComponentInChildren<SoundMessageView>()) != null, 10));
+			Assert.Equal("maman", Text(message, "_title"));
+			string wav = Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "RecordedWaves"), "maman_*.wav"));
+			Assert.Equal(wav, message.id);
+			Assert.InRange(message.GetComponentInChildren<AudioSource>().clip.length, 0.4f, 1.5f);
+			Play(Field<AudioPlayer>(message, "_player"));
+			Assert.True(Field<AudioPlayer>(message, "_player").audioSource.isPlaying);
+		}
+
+		static VoiceRowView Row(PopupVoices popup, string id) => popup.GetComponentsInChildren<VoiceRowView>().FirstOrDefault(r => r.id == id);
+		static bool Registered(string id) => BrarezaTTSService.instance.voices.Any(v => v.id == id);
+		static string Voices => Path.Combine(Application.persistentDataPath, "voices");
+		const string Local = "fr_FR-siwis-medium", Edge = "fr-FR-edge-male-1";
+
+		static PopupVoices OpenVoices(MenuWidgetPreRecordedMessages menu)
+		{
+			Click(menu, "_voiceButton");
+			var popup = Popup<PopupVoices>();
+			Assert.True(EngineHost.RunUntil(() => popup.GetComponentsInChildren<VoiceRowView>().Length == 3, 10));
+			return popup;
+		}
+
+		static void Await(VoiceRowView row, VoiceRowView.RowState state) => Assert.True(EngineHost.RunUntil(() => Field<VoiceRowView.RowState>(row, "_state") == state, 10), state.ToString());
+
+		[Fact]
+		public void Voices_ALocalVoiceIsCancelledDownloadedUpdatedAndChosen_AnEdgeVoiceComesBack_AndADeletedChoiceIsNotKept()
+		{
+			MenuWidgetPreRecordedMessages menu = Messages();
+			PopupVoices popup = OpenVoices(menu);
+			VoiceRowView local = Row(popup, Local);
+			Click(local, "_downloadButton");
+			Click(local, "_cancelButton");
+			Await(local, VoiceRowView.RowState.Available);
+			EngineHost.RunFrames(5);
+			Assert.False(File.Exists(Path.Combine(Voices, Local + ".meta.json")) || Registered(Local));
+
+			Click(local, "_downloadButton");
+			Await(local, VoiceRowView.RowState.Downloaded);
+			Assert.True(Registered(Local));
+			Assert.Equal("placeholder model, version 1", File.ReadAllText(Path.Combine(Voices, Local + ".onnx")));
+			popup.ClosePopup();
+			lock (Db.Lock) Db.Seed.Obj("voice_files")[Local + ".onnx"] = "placeholder model, version 2";
+			popup = OpenVoices(menu);
+			local = Row(popup, Local);
+			Assert.Equal(VoiceRowView.RowState.Updatable, Field<VoiceRowView.RowState>(local, "_state"));
+			Click(local, "_updateButton");
+			Await(local, VoiceRowView.RowState.Downloaded);
+			Assert.Equal("placeholder model, version 2", File.ReadAllText(Path.Combine(Voices, Local + ".onnx")));
+
+			VoiceRowView edge = Row(popup, Edge);
+			Click(edge, "_deleteButton");
+			Assert.False(Registered(Edge));
+			Click(edge, "_downloadButton");
+			Await(edge, VoiceRowView.RowState.Downloaded);
+			Assert.True(Registered(Edge));
+
+			Click(popup, "_fallbackButton");
+			var fallback = Popup<PopupFallbackVoice>();
+			EngineHost.RunFrames(2);
+			VoiceRowView[] choices = fallback.GetComponentsInChildren<VoiceRowView>();
+			Assert.Equal(new[] { PopupFallbackVoice.ValueOs, "local:" + Local }, choices.Select(r => r.id));
+			choices[1].toggleRadio.toggle.isOn = true;
+			Click(fallback, "_okButton");
+			Assert.Equal("local:" + Local, PlayerPrefs.GetString("tts_voice_fallback"));
+
+			local.toggleRadio.toggle.isOn = true; // chosen, then deleted: OK keeps no voice
+			Click(local, "_deleteButton");
+			Assert.False(File.Exists(Path.Combine(Voices, Local + ".onnx")));
+			Click(popup, "_okButton");
+			Assert.NotEqual(Local, PlayerPrefs.GetString("tts_voice"));
 		}
 	}
 }

@@ -33,9 +33,24 @@ namespace Server.Endpoints
 			});
 			app.Get("/api/wellness/criteria", c => { c.Uid(); return Seeded("wellness_criteria"); });
 			app.Get("/api/admin/users", c => { c.Uid(); return c.Page(Db.Users.Rows); });
-			app.Get("/api/public/tts/voices/manifest.json", c => Seeded("voice_manifest"));
+			// Each file of a local voice: the bytes voice_files holds, its size and SHA-256 computed from them.
+			app.Get("/api/public/tts/voices/manifest.json", c =>
+			{
+				var manifest = Seeded("voice_manifest");
+				foreach (JsonObject f in manifest.AsObject().Arr("voices").SelectMany(v => v.AsObject().Arr("files")).OfType<JsonObject>())
+				{
+					byte[] data = VoiceFile(f.Str("name"));
+					f["size"] = data.Length;
+					f["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)).ToLowerInvariant();
+				}
+				return manifest;
+			});
+			app.Get("/api/public/tts/voices/files/{name}", c => Results.Bytes(VoiceFile(c.Route("name")), "application/octet-stream"));
 			app.Get("/uploads/{**path}", c => Db.Files.TryGetValue(c.Request.Path.Value, out var f) ? Results.Bytes(f.Data, f.Mime) : throw Api.NotFound("file"));
 		}
+
+		/// <summary>A voice file's bytes (the seed's voice_files text); 404 when unknown.</summary>
+		static byte[] VoiceFile(string name) => Db.Seed.Obj("voice_files")?.Str(name) is string text ? System.Text.Encoding.UTF8.GetBytes(text) : throw Api.NotFound("voice file");
 
 		/// <summary>The seeded help topic; 404 when unknown.</summary>
 		static JsonObject Topic(string topic) => SeededRows("help_topics").FirstOrDefault(t => t.Str("topic") == topic) ?? throw Api.NotFound("help topic");

@@ -282,7 +282,9 @@ namespace App.Popups
                 try
                 {
                     // An update reloads the files already on disk, while a fresh download adds the
-                    // voice. If either fails, the row counts as not downloaded.
+                    // voice. If either fails, the row counts as not downloaded. An Edge voice
+                    // writes no files: it is registered again from its manifest entry.
+                    BrarezaTTSService.instance.RegisterEdgeVoice(entry.voice);
                     if (isUpdate) await BrarezaTTSService.instance.ReloadVoiceFromDisk(voiceId);
                     else          await BrarezaTTSService.instance.AddVoiceFromDisk(voiceId);
                 }
