@@ -39,7 +39,8 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges, the reflective-time prefs button, the calm screen's breathing animation. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges, the reflective-time prefs button, the calm
+		/// screen's breathing animation. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{

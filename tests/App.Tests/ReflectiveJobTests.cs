@@ -5,7 +5,6 @@ using App.Menus;
 using App.Menus.Widgets.Reflective;
 using App.Popups;
 using App.UI;
-using App.Views;
 using ExternalTools.App.Menus;
 using Server;
 using UnityEngine;
@@ -36,7 +35,8 @@ namespace App.Tests
 
 		internal static void Back(Menu screen) => Click(screen.GetComponentInChildren<MenuWidget_Top>(), "_backButton");
 
-		static JsonObject[] Rows(string table) { lock (Db.Lock) return Db.T(table).Rows.Select(r => (JsonObject)r.DeepClone()).ToArray(); }
+		/// <summary>Copies of the rows the server holds in a table.</summary>
+		internal static JsonObject[] Rows(string table) { lock (Db.Lock) return Db.T(table).Rows.Select(r => (JsonObject)r.DeepClone()).ToArray(); }
 
 		static MenuWidgetReflexiveTime Sessions()
 		{

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.Json.Nodes;
 using App.Menus;
 using App.Popups;
-using App.Views;
 using Server;
 using UnityEngine;
 using UnityEngine.UI;
@@ -29,8 +27,6 @@ namespace App.Tests
 			Environment.SetEnvironmentVariable("APP_MICROPHONE_WAV", null);
 			base.Dispose();
 		}
-
-		internal static JsonObject[] Rows(string table) { lock (Db.Lock) return Db.T(table).Rows.Select(r => (JsonObject)r.DeepClone()).ToArray(); }
 
 		static bool Used(string eventType, ViewType widget)
 			=> Rows("usage_events").Any(e => e.Str("event_type") == eventType && e.Obj("data").Str("feature") == widget.ToString());
@@ -62,10 +58,10 @@ namespace App.Tests
 			player.playPauseButton.onClick.Invoke();
 		}
 
-		/// <summary>A file of the given bytes under a temporary folder, named so.</summary>
+		/// <summary>A file of the given bytes, named so, where a picker or a microphone setting can name it.</summary>
 		static string TempFile(string name, byte[] bytes)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "app-tests-files");
+			string dir = Path.Combine(Application.persistentDataPath, "picked");
 			Directory.CreateDirectory(dir);
 			File.WriteAllBytes(Path.Combine(dir, name), bytes);
 			return Path.Combine(dir, name);

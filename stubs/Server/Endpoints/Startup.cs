@@ -1,4 +1,4 @@
-// Replacement backend (stands in for the app's server): startup config, texts, public content, fixtures, uploaded files (§2.1).
+// Replacement backend (stands in for the app's server): startup config, texts, public content, fixtures, voice files, uploaded files (§2.1).
 using System.Text.Json.Nodes;
 
 namespace Server.Endpoints
