@@ -57,6 +57,19 @@ namespace Host
 			(EViewCategory.Care, Skin.Palette4_500, new[] { EViewType.CalmMeDown, EViewType.PreRecordedMessages, EViewType.MySounds, EViewType.ReflexiveTime, EViewType.MyAmbiances, EViewType.UsefullAppsCare }),
 		};
 
+		/// <summary>
+		/// What a blank component holds in the app's prefabs beyond blank data: a row handle's row is the row it sits in,
+		/// a reorder list's container is where its owner puts the rows, and the timer screen's (see TimerScreen).
+		/// </summary>
+		static readonly Dictionary<Type, Action<Component>> s_sceneSettings = new Dictionary<Type, Action<Component>>
+		{
+			{ typeof(ReorderableRowHandle), h => Set(h, "_rowRoot", h.transform.parent) },
+			{ typeof(TodoListView), v => Set(Field<ReorderableList>(v, "_reorderList"), "_container", Field<RectTransform>(v, "_viewsRT")) },
+			{ typeof(MenuWidgetToDoLists), m => Set(Field<ReorderableList>(m, "_viewsReorder"), "_container", Field<Transform>(m, "_viewsRoot")) },
+			{ typeof(PopupAgendaEvent), p => Set(Field<ReorderableList>(p, "_todoListReorder"), "_container", Field<Transform>(p, "_todoListViewsRoot")) },
+			{ typeof(MenuWidgetTimeTimer), TimerScreen },
+		};
+
 		static void Main()
 		{
 			EngineHost.Activate(LoadScene());
@@ -109,6 +122,7 @@ namespace Host
 		{
 			foreach (var kv in s_sceneComponents) EngineHost.SceneComponents[kv.Key] = kv.Value;
 			foreach (var kv in s_sceneChildren) EngineHost.SceneChildren[kv.Key] = kv.Value;
+			foreach (var kv in s_sceneSettings) EngineHost.SceneSettings[kv.Key] = kv.Value;
 			foreach (Type menu in typeof(AppManager).Assembly.GetTypes().Where(t => typeof(Menu).IsAssignableFrom(t)))
 				if (menu.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Any(f => f.FieldType == typeof(MenuWidget_Top) && !f.IsDefined(typeof(SerializeField))))
 					EngineHost.SceneChildren[menu] = (s_sceneChildren.TryGetValue(menu, out Type[][] others) ? others : new Type[0][]).Append(new[] { typeof(MenuWidget_Top) }).ToArray();
@@ -125,6 +139,24 @@ namespace Host
 				}
 			}
 			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+			// The timer's sound bank, shared by its screen and its settings: blank clips in each of its two lists.
+			var bank = EngineHost.LoadPrefab<TimerSoundBank>();
+			bank.endSounds = Enumerable.Range(1, 2).Select(i => AudioClip.Create("endSounds " + i, 1, 1, 44100, false)).ToArray();
+			bank.checkpointSounds = Enumerable.Range(1, 2).Select(i => AudioClip.Create("checkpointSounds " + i, 1, 1, 44100, false)).ToArray();
+			EngineHost.SceneAssets[typeof(TimerSoundBank)] = bank;
+		}
+
+		/// <summary>
+		/// The timer screen's dial waits for Start (autoStart off), it has one quick pick per recent duration it keeps
+		/// (LAST_DURATIONS_MAX, 5), each with its label.
+		/// </summary>
+		static void TimerScreen(Component timer)
+		{
+			Field<VisualTimer>(timer, "_visualTimer").autoStart = false;
+			Button[] picks = Enumerable.Range(0, 5).Select(i => EngineHost.LoadPrefab<Button>(name: "QuickPick")).ToArray();
+			foreach (Button pick in picks) pick.transform.SetParent(Field<GameObject>(timer, "_quickPicksRoot").transform, false);
+			Set(timer, "_quickPickButtons", picks);
+			Set(timer, "_quickPickLabels", picks.Select(b => b.GetComponentInChildren<TextMeshProUGUI>()).ToArray());
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));

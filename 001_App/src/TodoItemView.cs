@@ -124,6 +124,7 @@ public class TodoItemView : MonoBehaviour
 				// date part or the read-only state.
 				Init( item, _todoListId, _canEdit, _eventLine );
 				break;
+			case PopupEditTodoItem.TodoItemEvent.ADDED: // a relink: the task left this list for another
 			case PopupEditTodoItem.TodoItemEvent.DELETED:
 				// The bool argument has no meaning for DELETE_VIEW.
 				onTodoItemViewEvent?.Invoke( this, TodoItemViewEvent.DELETE_VIEW, false );

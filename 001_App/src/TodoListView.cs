@@ -357,6 +357,7 @@ public class TodoListView : MonoBehaviour
         switch (todoItemEvent)
         {
             case TodoItemEvent.ADDED:
+                _todoList.UpdateTodoItem(item); // the popup adds it to the cached list, which may be another copy
                 AddView(item);
                 _addItemTr.SetAsLastSibling();
                 break;
@@ -381,6 +382,8 @@ public class TodoListView : MonoBehaviour
         {
             case PopupEditTodoList.TodoListEvent.UPDATED:
                 UpdateView(todoList);
+                // An edit can move the list elsewhere (another event or none): the parent rebuilds.
+                onTodoListEvent?.Invoke(TodoListEvent.COMPLETION_CHANGED, this);
                 break;
             case PopupEditTodoList.TodoListEvent.DELETED:
                 onTodoListEvent?.Invoke(TodoListEvent.DELETE_VIEW, this);

@@ -21,6 +21,9 @@ namespace UnityEngine
 		public static readonly Dictionary<Type, Type> SceneComponents = new Dictionary<Type, Type>();
 		public static readonly Dictionary<Type, Type[][]> SceneChildren = new Dictionary<Type, Type[][]>();
 		public static readonly Dictionary<Type, Object> SceneAssets = new Dictionary<Type, Object>();
+		/// What a blank component of a type holds beyond blank data, set once its data is filled: a setting its prefab
+		/// holds, or a reference the prefab joins between two of its parts.
+		public static readonly Dictionary<Type, Action<Component>> SceneSettings = new Dictionary<Type, Action<Component>>();
 
 		/// Creates a scene root GameObject, kept inactive, with the components and the blank data a scene gives them.
 		/// The caller then sets what the scene holds and calls Activate. The first call runs the start-up methods that

@@ -132,7 +132,7 @@ namespace UnityEngine
 	/// ScriptableObject or asset filled with a blank object of the field's type. A field whose name says Prefab gets
 	/// an object outside the scene, one whose name says Template an inactive child, any other an active child; art is
 	/// a blank placeholder. A type already being filled further up the chain is not filled again. What the host says a
-	/// scene holds beyond that (EngineHost.SceneComponents, SceneChildren, SceneAssets) is given too.
+	/// scene holds beyond that (EngineHost.SceneComponents, SceneChildren, SceneAssets, SceneSettings) is given too.
 	internal static class SceneData
 	{
 		/// Abstract field types and the concrete type a scene holds for them (else their only concrete type, if one).
@@ -200,6 +200,8 @@ namespace UnityEngine
 							if (Blank(child[0], child[0].Name, go, chain) is Component first)
 								foreach (Type more in child.Skip(1)) Fill(first.gameObject.AddComponent(more), first.gameObject, chain);
 				FillGameObject(go, chain);
+				foreach (var set in EngineHost.SceneSettings)
+					if (comp != null && set.Key.IsAssignableFrom(t)) set.Value(comp);
 				return (Object)comp ?? go;
 			}
 			if (t == typeof(TextAsset)) return new TextAsset("") { name = name };

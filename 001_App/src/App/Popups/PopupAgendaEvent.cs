@@ -985,7 +985,7 @@ namespace App.Popups
 
         private void OnTodoListEvent(TodoListView.TodoListEvent todoListEvent, TodoListView view)
         {
-            if (todoListEvent == TodoListView.TodoListEvent.COMPLETION_CHANGED)
+            if (todoListEvent == TodoListView.TodoListEvent.COMPLETION_CHANGED || todoListEvent == TodoListView.TodoListEvent.DELETE_VIEW)
             {
                 UpdateTodoListViews();
             }
