@@ -39,7 +39,8 @@ namespace Host
 		};
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
-		/// each): a button's label, the contacts screen's alert button, the badges. Each menu that looks up its top bar has one.
+		/// each): a button's label, the contacts screen's alert button, the badges; and the report's button that opens the
+		/// wellness consent, which wires itself. Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -47,6 +48,7 @@ namespace Host
 			{ typeof(MenuContacts), new[] { new[] { typeof(ContactsOnBottom) } } },
 			{ typeof(MenuSocial), new[] { new[] { typeof(SocialPendingBadge) } } },
 			{ typeof(NavBar), new[] { new[] { typeof(NavBarUnreadBadge) } } },
+			{ typeof(MenuWidgetActivityReport), new[] { new[] { typeof(Button), typeof(OpenWellnessConsentButton) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =

@@ -135,7 +135,8 @@ namespace Server.Endpoints
 			{
 				DateTime s = Api.Date(e.Str("start")) ?? DateTime.MinValue, end = Api.Date(e.Str("end")) ?? s;
 				var a = e.Obj("annotation");
-				return new Ev(e, Local(s), (float)(end - s).TotalHours, a?["energy_points"] != null ? a.Int("energy_points") : a.Int("energy_planned_points"));
+				// Points spent: the app gives a cost as negative points (a rest as positive).
+				return new Ev(e, Local(s), (float)(end - s).TotalHours, -(a?["energy_points"] != null ? a.Int("energy_points") : a.Int("energy_planned_points")));
 			}).Where(e => e.Start >= from && e.Start < to);
 
 		static IEnumerable<(DateTime, JsonObject)> Usage(JsonObject u, string type, DateTime from, DateTime to) =>
