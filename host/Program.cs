@@ -61,7 +61,7 @@ namespace Host
 
 		/// <summary>
 		/// What a blank component holds in the app's prefabs beyond blank data: a row handle's row is the row it sits in,
-		/// a reorder list's container is where its owner puts the rows, and the timer screen's (see TimerScreen).
+		/// a reorder list's container is where its owner puts the rows; the timer screen's are in TimerScreen.
 		/// </summary>
 		static readonly Dictionary<Type, Action<Component>> s_sceneSettings = new Dictionary<Type, Action<Component>>
 		{
@@ -149,13 +149,14 @@ namespace Host
 		}
 
 		/// <summary>
-		/// The timer screen's dial waits for Start (autoStart off), it has one quick pick per recent duration it keeps
-		/// (LAST_DURATIONS_MAX, 5), each with its label.
+		/// The timer screen's dial waits for Start (autoStart off), and it has one quick pick per recent duration it keeps
+		/// (LAST_DURATIONS_MAX), each with its label.
 		/// </summary>
 		static void TimerScreen(Component timer)
 		{
 			Field<VisualTimer>(timer, "_visualTimer").autoStart = false;
-			Button[] picks = Enumerable.Range(0, 5).Select(i => EngineHost.LoadPrefab<Button>(name: "QuickPick")).ToArray();
+			int kept = (int)typeof(MenuWidgetTimeTimer).GetField("LAST_DURATIONS_MAX", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Button[] picks = Enumerable.Range(0, kept).Select(i => EngineHost.LoadPrefab<Button>(name: "QuickPick")).ToArray();
 			foreach (Button pick in picks) pick.transform.SetParent(Field<GameObject>(timer, "_quickPicksRoot").transform, false);
 			Set(timer, "_quickPickButtons", picks);
 			Set(timer, "_quickPickLabels", picks.Select(b => b.GetComponentInChildren<TextMeshProUGUI>()).ToArray());

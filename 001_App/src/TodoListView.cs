@@ -26,7 +26,7 @@ public class TodoListView : MonoBehaviour
     public enum TodoListEvent
     {
         DELETE_VIEW,
-        COMPLETION_CHANGED   // a task's Done state changed
+        COMPLETION_CHANGED   // a task's Done state changed, or the list was edited (its place may change)
     }
 
     public enum ItemFilter
