@@ -42,8 +42,8 @@ namespace Host
 		/// <summary>
 		/// Children that the app's screens hold and that the code finds by looking rather than by a field (the components of
 		/// each): a button's label, the contacts screen's alert button, the badges, each screen's help button, the invite's
-		/// help bubble, the reflective-time prefs button, the calm screen's breathing animation. Each menu that looks up its
-		/// top bar has one.
+		/// help bubble, the reflective-time prefs button, the calm screen's breathing animation, the report's button that
+		/// opens the wellness consent (it wires itself). Each menu that looks up its top bar has one.
 		/// </summary>
 		static readonly Dictionary<Type, Type[][]> s_sceneChildren = new Dictionary<Type, Type[][]>
 		{
@@ -55,6 +55,7 @@ namespace Host
 			{ typeof(PopupInviteReferent), new[] { new[] { typeof(HelpBubble) } } },
 			{ typeof(MenuWidgetReflexiveTime), new[] { new[] { typeof(OpenReflectivePrefsButton) } } },
 			{ typeof(MenuWidgetWidgetCalmMeDown), new[] { new[] { typeof(BreathingAnimator) } } },
+			{ typeof(MenuWidgetActivityReport), new[] { new[] { typeof(Button), typeof(OpenWellnessConsentButton) } } },
 		};
 		/// <summary>The widgets of each category of the Home and Widgets screens, and the category's skin.</summary>
 		static readonly (EViewCategory category, Skin skin, EViewType[] widgets)[] s_widgetCategories =
@@ -87,6 +88,18 @@ namespace Host
 		{
 			(typeof(BirdFlight), new[] { 2, 3, 3, 4, 4, 4 }, null, 0), (typeof(GardenFountain), new[] { 1, 2, 3, 4 }, "_jets", 4),
 			(typeof(GardenAnimals), new[] { 4 }, "_animals", 5), (typeof(GardenFishPond), new[] { 4 }, "_variants", 5),
+		};
+		/// <summary>
+		/// What a blank component holds in the app's prefabs beyond blank data: a row handle's row is the row it sits in,
+		/// a reorder list's container is where its owner puts the rows; the timer screen's are in TimerScreen.
+		/// </summary>
+		static readonly Dictionary<Type, Action<Component>> s_sceneSettings = new Dictionary<Type, Action<Component>>
+		{
+			{ typeof(ReorderableRowHandle), h => Set(h, "_rowRoot", h.transform.parent) },
+			{ typeof(TodoListView), v => Set(Field<ReorderableList>(v, "_reorderList"), "_container", Field<RectTransform>(v, "_viewsRT")) },
+			{ typeof(MenuWidgetToDoLists), m => Set(Field<ReorderableList>(m, "_viewsReorder"), "_container", Field<Transform>(m, "_viewsRoot")) },
+			{ typeof(PopupAgendaEvent), p => Set(Field<ReorderableList>(p, "_todoListReorder"), "_container", Field<Transform>(p, "_todoListViewsRoot")) },
+			{ typeof(MenuWidgetTimeTimer), TimerScreen },
 		};
 
 		static void Main()
@@ -176,6 +189,7 @@ namespace Host
 			EngineHost.SceneFieldAssets.Clear();
 			foreach (var kv in s_sceneComponents) EngineHost.SceneComponents[kv.Key] = kv.Value;
 			foreach (var kv in s_sceneChildren) EngineHost.SceneChildren[kv.Key] = kv.Value;
+			foreach (var kv in s_sceneSettings) EngineHost.SceneSettings[kv.Key] = kv.Value;
 			foreach (Type menu in typeof(AppManager).Assembly.GetTypes().Where(t => typeof(Menu).IsAssignableFrom(t)))
 				if (menu.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Any(f => f.FieldType == typeof(MenuWidget_Top) && !f.IsDefined(typeof(SerializeField))))
 					EngineHost.SceneChildren[menu] = (s_sceneChildren.TryGetValue(menu, out Type[][] others) ? others : new Type[0][]).Append(new[] { typeof(MenuWidget_Top) }).ToArray();
@@ -197,8 +211,7 @@ namespace Host
 				var choices = ScriptableObject.CreateInstance<SpriteLabelAssets>();
 				Set(choices, "_spriteLabelList", Enum.GetNames(values).Select(v => new SpriteLabelAssets.SpriteLabel { name = v, label = prefix + v }).ToList());
 				EngineHost.SceneFieldAssets[field] = choices;
-				EngineHost.SceneAssets[typeof(AmbianceCatalog)] = BuiltinCatalog();
-		}
+			}
 			// The default skin (AppManager's) and its dark variant.
 			var skins = ScriptableObject.CreateInstance<SkinListAssets>();
 			UISkinModel light = EngineHost.LoadPrefab<UISkinModel>(name: "default"), dark = EngineHost.LoadPrefab<UISkinModel>(name: "dark");
@@ -206,6 +219,12 @@ namespace Host
 			skins.skins.Add(new SkinListAssets.SkinEntry { id = dark.name, model = dark });
 			EngineHost.SceneAssets[typeof(SkinListAssets)] = skins;
 			EngineHost.SceneAssets[typeof(UISkinModel)] = light;
+			EngineHost.SceneAssets[typeof(AmbianceCatalog)] = BuiltinCatalog();
+			// The timer's sound bank, shared by its screen and its settings: blank clips in each of its two lists.
+			var bank = EngineHost.LoadPrefab<TimerSoundBank>();
+			bank.endSounds = Enumerable.Range(1, 2).Select(i => AudioClip.Create("endSounds " + i, 1, 1, 44100, false)).ToArray();
+			bank.checkpointSounds = Enumerable.Range(1, 2).Select(i => AudioClip.Create("checkpointSounds " + i, 1, 1, 44100, false)).ToArray();
+			EngineHost.SceneAssets[typeof(TimerSoundBank)] = bank;
 		}
 
 		/// <summary>
@@ -277,6 +296,20 @@ namespace Host
 			Set(catalog, "_libraryAssets", images.Concat(sounds).Where(id => !pairs.Any(p => id.StartsWith(p + "_"))).Select(id => new AmbianceCatalog.Asset
 				{ id = id, title = id, kind = sounds.Contains(id) ? AmbianceAsset.Kind.Sound : AmbianceAsset.Kind.ImageAnimated, bytes = sounds.Contains(id) ? mp3 : gif }).ToArray());
 			return catalog;
+		}
+
+		/// <summary>
+		/// The timer screen's dial waits for Start (autoStart off), and it has one quick pick per recent duration it keeps
+		/// (LAST_DURATIONS_MAX), each with its label.
+		/// </summary>
+		static void TimerScreen(Component timer)
+		{
+			Field<VisualTimer>(timer, "_visualTimer").autoStart = false;
+			int kept = (int)typeof(MenuWidgetTimeTimer).GetField("LAST_DURATIONS_MAX", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			Button[] picks = Enumerable.Range(0, kept).Select(i => EngineHost.LoadPrefab<Button>(name: "QuickPick")).ToArray();
+			foreach (Button pick in picks) pick.transform.SetParent(Field<GameObject>(timer, "_quickPicksRoot").transform, false);
+			Set(timer, "_quickPickButtons", picks);
+			Set(timer, "_quickPickLabels", picks.Select(b => b.GetComponentInChildren<TextMeshProUGUI>()).ToArray());
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));
