@@ -95,6 +95,7 @@ namespace Host
 					Field<List<NavBarElem>>(navBar, "_elems").Add(elem);
 				}
 			}
+			AgendaWeek((MenuAgenda)menus[MenuId.MenuAgenda]);
 			var categories = Field<MenuWidgets.CategoriesVisualPrefab>(menus[MenuId.MenuWidgets], "_categoryPrefabs");
 			foreach (var c in s_widgetCategories) categories[c.category] = EngineHost.LoadPrefab<MenuHomeCategories>(name: c.category.ToString());
 			// The guide overlay's four dims, around the hole.
@@ -125,6 +126,24 @@ namespace Host
 				}
 			}
 			EngineHost.SceneAssets[typeof(MenuHomeViewAssets)] = views;
+		}
+
+		/// <summary>The agenda's week, one entry per day it shows: each page's all-day column, the header's day button with its label and today marker.</summary>
+		static void AgendaWeek(MenuAgenda agenda)
+		{
+			foreach (AgendaContainer page in agenda.GetComponentsInChildren<AgendaContainer>(true))
+				Field<List<Transform>>(page, "_allDayRootList").AddRange(Enumerable.Range(0, 7).Select(i => Child<RectTransform>(Field<RectTransform>(page, "_allDayRT"))));
+			var days = Field<List<Button>>(agenda, "_weekDayButtons");
+			days.AddRange(Enumerable.Range(0, 7).Select(i => Child<Button>(Field<GameObject>(agenda, "_weekDaysRoot").transform)));
+			Field<List<TextMeshProUGUI>>(agenda, "_weekDayList").AddRange(days.Select(b => b.GetComponentInChildren<TextMeshProUGUI>()));
+			Field<List<GameObject>>(agenda, "_weekDayTodayMarkers").AddRange(days.Select(b => Child<RectTransform>(b.transform).gameObject));
+		}
+
+		static T Child<T>(Transform parent) where T : Component
+		{
+			var c = EngineHost.LoadPrefab<T>();
+			c.transform.SetParent(parent, false);
+			return c;
 		}
 
 		static Component Prefab(string className) => EngineHost.LoadPrefab<Component>(typeof(AppManager).Assembly.GetTypes().First(t => t.Name == className && typeof(Component).IsAssignableFrom(t)));

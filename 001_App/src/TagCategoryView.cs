@@ -88,11 +88,11 @@ public class TagCategoryView : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A new tag is added as a row only on UPDATED; the button is moved back to the end afterwards.
+	/// A new tag is added as a row on ADDED; the button is moved back to the end afterwards.
 	/// </summary>
 	private void OnTagEvent( PopupEditTag.TagEvent tagEvent, UserTags.Tag tag )
 	{
-		if ( tagEvent == PopupEditTag.TagEvent.UPDATED )
+		if ( tagEvent == PopupEditTag.TagEvent.ADDED )
 		{
 			AddView( tag );
 			_addTagButton.transform.SetAsLastSibling();

@@ -121,7 +121,8 @@ namespace Server.Endpoints
 					t.Merge(b, EventKeys);
 					t["start"] = Api.Iso(Start(t) + delta);
 					t["end"] = Api.Iso(Start(t) + length);
-					if (b.Has("annotation")) t["annotation"] = Norm(b.Obj("annotation"), t != ev);
+					// The annotation keys sent replace theirs; the others keep what is stored.
+					if (b.Has("annotation")) t["annotation"] = Norm((t.Obj("annotation")?.DeepClone().AsObject() ?? new JsonObject()).Merge(b.Obj("annotation") ?? new JsonObject()), t != ev);
 					t["updated_at"] = Api.Now();
 				}
 				if (ruleChanged) Expand(uid, ev, rule);

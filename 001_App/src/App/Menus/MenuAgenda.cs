@@ -643,7 +643,7 @@ namespace App.Menus
 
 		void OnParamClicked()
 		{
-			AppManager.instance.popupManager.OpenPopup<PopupAgendaParam>(PopupManager.PopupId.AgendaParam);
+			AppManager.instance.popupManager.OpenPopup<PopupAgendaParam>(PopupManager.PopupId.AgendaParam).onSourceChanged.AddListener(OnAgendaSourceChanged);
 		}
 		private void OnEnergyClicked()
 		{

@@ -1324,8 +1324,10 @@ namespace App.Popups
 			// Persist reminder choices for this event (after potential create/patch success)
 			if (_itemInEdition != null && !string.IsNullOrEmpty(_itemInEdition.id) && _reminderSection != null)
 			{
-				// Reminders are saved only after the patch succeeded, using the existing id.
+				// Reminders are saved only after the patch succeeded, using the existing id; the views
+				// refresh after, so the item holds the saved ones.
 				yield return _reminderSection.SaveEnum(_itemInEdition.id);
+				AppManager.instance.calendarManager.NeedUpdateViews();
 			}
 			ClosePopup();
 		}
@@ -1391,10 +1393,10 @@ namespace App.Popups
 				{
 					CalendarItem item = new CalendarItem(dicCalendarItem);
 					AppManager.instance.calendarManager.AddItem(item);
-					AppManager.instance.calendarManager.NeedUpdateViews();
 					// Persist reminder choices for the newly created event
 					if (_reminderSection != null)
 						yield return _reminderSection.SaveEnum(item.id);
+					AppManager.instance.calendarManager.NeedUpdateViews();
 					// Reminders and list re-parenting need the server id, so they run only after
 					// the create call returns an event.
 					yield return MigrateNewEventTodoListsEnum(item.id);
