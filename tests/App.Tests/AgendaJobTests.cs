@@ -312,5 +312,241 @@ namespace App.Tests
 			Refreshed("Dentiste");
 			Assert.False(Field<GameObject>(Open(agenda, "Dentiste"), "_remindersSection").activeSelf);
 		}
+
+		/// <summary>An ICS calendar of one-hour events (title, local start; weekly when a count is given).</summary>
+		static string Ics(params (string title, DateTime start, int weekly)[] events) => "BEGIN:VCALENDAR\r\nVERSION:2.0\r\n" + string.Concat(events.Select(e =>
+			$"BEGIN:VEVENT\r\nUID:{e.title}@campus\r\nDTSTART:{e.start.ToUniversalTime():yyyyMMdd'T'HHmmss'Z'}\r\nDTEND:{e.start.AddHours(1).ToUniversalTime():yyyyMMdd'T'HHmmss'Z'}\r\n"
+			+ (e.weekly > 0 ? $"RRULE:FREQ=WEEKLY;COUNT={e.weekly}\r\n" : "") + $"SUMMARY:{e.title}\r\nEND:VEVENT\r\n")) + "END:VCALENDAR\r\n";
+
+		static JsonObject Source(string name) { lock (Db.Lock) return (JsonObject)Db.T("calendar_sources").Of(Lea).FirstOrDefault(s => s.Str("display_name") == name)?.DeepClone(); }
+
+		/// <summary>Agenda → parameters → sources: the sources popup.</summary>
+		static PopupAgendaSources Sources(MenuAgenda agenda)
+		{
+			Click(agenda, "_param");
+			Click(Popup<PopupAgendaParam>(), "_sourcesButton");
+			return Popup<PopupAgendaSources>();
+		}
+
+		[Fact]
+		public void J31_AddCalendar_ByWebcalUrlAndByStudentNumber_NotHttpNorALetter()
+		{
+			using var https = new HttpsFile("text/calendar", ("/univ.ics", Ics(("Amphi", DateTime.Today.AddHours(12), 0), ("TD", DateTime.Today.AddDays(1).AddHours(9), 3))),
+				("/ade.ics", Ics(("Partiel", DateTime.Today.AddHours(15), 0))));
+			lock (Db.Lock) Db.Seed.Obj("startup").Obj("mobile")["ade_project_id"] = https.Url + "/ade.ics?resources=<RESOURCE_ID>&firstDate=<YYYY-MM-DD>&lastDate=<YYYY-MM-DD>";
+			MenuAgenda agenda = Agenda();
+			Click(Sources(agenda), "_addButton");
+			PopupAddAgendaSource add = Popup<PopupAddAgendaSource>();
+			Type(add, "_inputName", "Université");
+			Type(add, "_inputUrl", "http" + https.Url.Substring(5) + "/univ.ics");
+			Assert.False(Field<Button>(add, "_addButton").interactable);
+			Click(add, "_addButton");
+			Assert.Null(Source("Université"));
+			Type(add, "_inputUrl", "webcal" + https.Url.Substring(5) + "/univ.ics");
+			Assert.True(Field<Button>(add, "_addButton").interactable);
+			Click(add, "_addButton");
+			Closed(add);
+			Assert.Equal(L.Get("PopupAddCalendarSource_Body"), Text(Popup<PopupInfo>(), "_body"));
+			Assert.Null(Source("Université").Str("last_error"));
+			Assert.Equal(3, Stored("TD").Count);
+			Bloc(agenda, "Amphi");
+
+			Popup<PopupInfo>().ClosePopup();
+			PopupAgendaSources sources = Popup<PopupAgendaSources>();
+			Click(sources, "_addButton");
+			add = Popup<PopupAddAgendaSource>();
+			Field<Toggle>(add, "_modeAde").isOn = true;
+			string name = Field<TMP_InputField>(add, "_inputName").text;
+			Type(add, "_inputStudentId", "12a45");
+			Click(add, "_addButton");
+			Assert.Equal(L.Get("PopupAddAgendaSource_AdeError_Format"), Text(add, "_adeErrorLabel"));
+			Type(add, "_inputStudentId", "12345");
+			Click(add, "_addButton");
+			Closed(add);
+			Popup<PopupInfo>();
+			int year = DateTime.Today.Month >= 8 ? DateTime.Today.Year : DateTime.Today.Year - 1;
+			Assert.Equal($"{https.Url}/ade.ics?resources=12345&firstDate={year}-08-01&lastDate={year + 1}-09-01", Source(name).Str("url"));
+			Bloc(agenda, "Partiel");
+			Assert.Equal(new[] { "Université (ics)", name + " (ics)" }, sources.GetComponentsInChildren<CalendarSourceView>().Select(v => Text(v, "_nameLabel")));
+		}
+
+		/// <summary>Stores an ICS source of lea's on the server (failing since yesterday when an error is given).</summary>
+		static void SeedSource(string name, string url, string error = null)
+		{
+			lock (Db.Lock) Db.T("calendar_sources").Add(Lea, new JsonObject
+			{
+				["provider"] = "ics", ["display_name"] = name, ["url"] = url, ["enabled"] = true, ["color"] = "#2E7D32", ["last_effective_url"] = url,
+				["disabled_reason"] = null, ["last_error"] = error, ["first_failed_at"] = error == null ? null : Api.Iso(DateTime.UtcNow.AddDays(-1)),
+			});
+		}
+
+		/// <summary>Runs the loop until the sources popup lists a row of that name, and returns it.</summary>
+		static CalendarSourceView Row(PopupAgendaSources sources, string name)
+		{
+			CalendarSourceView row = null;
+			Assert.True(EngineHost.RunUntil(() => (row = sources.GetComponentsInChildren<CalendarSourceView>().SingleOrDefault(v => v.source.displayName == name)) != null, 5), name + " not listed");
+			return row;
+		}
+
+		[Fact]
+		public void J32_Sources_SyncRenameDisable_ArchiveOnlyAFailingOne_AndDelete()
+		{
+			using var https = new HttpsFile("text/calendar", ("/club.ics", Ics(("Match", DateTime.Today.AddHours(16), 0))));
+			SeedSource("Club", https.Url + "/club.ics");
+			SeedSource("Ancien", https.Url + "/gone.ics", "404 Not Found");
+			MenuAgenda agenda = Agenda();
+			PopupAgendaSources sources = Sources(agenda);
+			Assert.False(Field<Button>(Row(sources, "Club"), "_archiveButton").gameObject.activeSelf);
+			Assert.Equal(string.Format(L.Get("CalendarSourceView_Failing"), 1), Text(Row(sources, "Ancien"), "_enabledLabel"));
+
+			Click(Row(sources, "Club"), "_syncButton");
+			Assert.Equal(L.Get("PopupSyncCalendarSource_Body"), Text(Popup<PopupInfo>(), "_body"));
+			Bloc(agenda, "Match");
+			Popup<PopupInfo>().ClosePopup();
+
+			Click(Row(Popup<PopupAgendaSources>(), "Club"), "_editButton");
+			PopupAddAgendaSource edit = Popup<PopupAddAgendaSource>();
+			Type(edit, "_inputName", "Club de foot");
+			Field<Toggle>(edit, "_enableToggle").isOn = false;
+			Click(edit, "_addButton");
+			Assert.Equal(L.Get("PopupUpdateCalendarSource_Body"), Text(Popup<PopupInfo>(), "_body"));
+			Assert.False(Source("Club de foot").Bool("enabled", true));
+			Assert.True(EngineHost.RunUntil(() => Blocs(agenda).Length == 0, 5));
+			Popup<PopupInfo>().ClosePopup();
+
+			Click(Row(Popup<PopupAgendaSources>(), "Ancien"), "_archiveButton");
+			Confirm();
+			Assert.True(EngineHost.RunUntil(() => !Field<Button>(Row(sources, "Ancien"), "_archiveButton").gameObject.activeSelf, 5));
+			Assert.Equal("user_archived", Source("Ancien").Str("disabled_reason"));
+
+			Click(Row(sources, "Club de foot"), "_deleteButton");
+			Confirm();
+			Assert.True(EngineHost.RunUntil(() => Source("Club de foot") == null, 5));
+			Assert.Empty(Stored("Match"));
+			EngineHost.RunFrames(2);
+			Assert.Equal(new[] { "Ancien" }, sources.GetComponentsInChildren<CalendarSourceView>().Select(v => v.source.displayName));
+		}
+
+		[Fact]
+		public void J33_Feed_ShowsTheAddress_CopiesIt_AndANewOneOnlyAfterConfirm()
+		{
+			MenuAgenda agenda = Agenda();
+			Click(agenda, "_param");
+			Click(Popup<PopupAgendaParam>(), "_subscriptionButton");
+			PopupAgendaSubscription feed = Popup<PopupAgendaSubscription>();
+			string first = Answer(feed, "_urlLabel");
+			Assert.Equal(Url + "/api/calendar/feed/" + Account("lea@campus.example").Str("_feed_token") + ".ics", first);
+			Click(feed, "_copyButton");
+			Assert.Equal(first, GUIUtility.systemCopyBuffer);
+
+			Click(feed, "_regenerateButton");
+			Click(Popup<PopupConfirm>(), "_cancelButton");
+			Assert.Equal(first, Text(feed, "_urlLabel"));
+			Click(feed, "_regenerateButton");
+			Confirm();
+			Assert.True(EngineHost.RunUntil(() => Text(feed, "_urlLabel") != first, 5));
+			Assert.EndsWith("/" + Account("lea@campus.example").Str("_feed_token") + ".ics", Text(feed, "_urlLabel"));
+		}
+
+		/// <summary>Stores a tag category of lea's with its tags (label, energy) on the server; returns the tag ids.</summary>
+		static string[] SeedTags(string category, params (string label, int energy)[] tags)
+		{
+			lock (Db.Lock)
+			{
+				int cat = Db.T("tag_categories").Add(Lea, new JsonObject { ["name"] = category, ["slug"] = category.ToLowerInvariant(), ["description"] = "" }).Int("id");
+				return tags.Select(t => Db.T("tags").Add(Lea, new JsonObject { ["category_id"] = cat, ["label"] = t.label, ["color"] = "#FFB300", ["energy_points"] = t.energy }).Str("id")).ToArray();
+			}
+		}
+
+		static JsonObject Tagged(params string[] tags) => new JsonObject { ["color"] = "#1E88E5", ["energy_planned_points"] = 0, ["energy_points"] = null, ["extra"] = null, ["tags"] = Api.List(tags) };
+
+		static string[] Tags(JsonObject e) => e.Obj("annotation").Arr("tags").Select(t => t.ToString()).ToArray();
+
+		/// <summary>Agenda → parameters → search: types the keyword and searches; the results popup.</summary>
+		static PopupAgendaEventGroup Search(PopupAgendaEventSearch search, string keyword)
+		{
+			Type(search, "_keyword", keyword);
+			Click(search, "_searchButton");
+			Closed(search);
+			return Popup<PopupAgendaEventGroup>();
+		}
+
+		[Fact]
+		public void J34_Search_FindsByKeyword_ThenTagsAndDeletesTheSelection()
+		{
+			string[] tags = SeedTags("Études", ("Exam", 0), ("Projet", 0));
+			Seed("Cours de maths", DateTime.Today.AddDays(1).AddHours(10), annotation: Tagged(tags[0]));
+			Seed("Cours d'anglais", DateTime.Today.AddDays(2).AddHours(10));
+			Seed("Sport", DateTime.Today.AddDays(3).AddHours(10));
+			MenuAgenda agenda = Agenda();
+			Click(agenda, "_param");
+			Click(Popup<PopupAgendaParam>(), "_searchButton");
+			PopupAgendaEventGroup group = Search(Popup<PopupAgendaEventSearch>(), "piscine");
+			Assert.True(Field<GameObject>(group, "_noEventFoundFeedback").activeSelf);
+			Assert.False(Field<Button>(group, "_removeActionButton").interactable);
+
+			Click(group, "_searchButton");
+			group = Search(Popup<PopupAgendaEventSearch>(), "cours");
+			AgendaEventSelectable[] found = group.GetComponentsInChildren<AgendaEventSelectable>();
+			Assert.Equal(new[] { "Cours d'anglais", "Cours de maths" }, found.Select(f => Text(f, "_labelSummary")).OrderBy(t => t));
+			Field<Toggle>(group, "_selectAllToggle").isOn = true;
+			Click(group, "_tagActionButton");
+			PopupGroupedTags grouped = Popup<PopupGroupedTags>();
+			Field<Toggle>(grouped.GetComponentsInChildren<TagViewTogglePartial>().Single(v => Text(v, "_label") == "Études / Projet"), "_toggle").isOn = true;
+			Click(grouped, "_validButton");
+			Assert.True(EngineHost.RunUntil(() => Tags(Stored("Cours d'anglais").Single()).SequenceEqual(new[] { tags[1] }), 5));
+			Assert.Equal(tags, Tags(Stored("Cours de maths").Single()));
+
+			Click(group, "_removeActionButton");
+			Confirm();
+			Assert.True(EngineHost.RunUntil(() => Field<GameObject>(group, "_noEventFoundFeedback").activeSelf, 5));
+			Assert.Empty(Stored("Cours de maths").Concat(Stored("Cours d'anglais")));
+			Assert.Single(Stored("Sport"));
+		}
+
+		[Fact]
+		public void J35_Tags_NewCategoryAndTagShowAtOnce_NoNamelessCategoryNorTwinTag_AndADeletedTagLeavesEvents()
+		{
+			string exam = SeedTags("Études", ("Exam", -2))[0];
+			Seed("Partiel", DateTime.Today.AddDays(1).AddHours(9), annotation: Tagged(exam));
+			MenuAgenda agenda = Agenda();
+			Click(agenda, "_param");
+			Click(Popup<PopupAgendaParam>(), "_tagsButton");
+			PopupTagCategories categories = Popup<PopupTagCategories>();
+			Click(categories, "_addCatButton");
+			PopupEditTagCategory newCategory = Popup<PopupEditTagCategory>();
+			Click(newCategory, "_okButton");
+			Assert.Equal(L.Get("PopupEditTagCategory_Error_Empty"), Text(newCategory, "_errorLabel"));
+			Type(newCategory, "_inputName", "Loisirs");
+			Click(newCategory, "_okButton");
+			Closed(newCategory);
+			lock (Db.Lock) Assert.Equal(new[] { "Études", "Loisirs" }, Db.T("tag_categories").Of(Lea).Select(c => c.Str("name")));
+			TagCategoryView[] views = Field<List<TagCategoryView>>(categories, "_views").ToArray();
+			Assert.Equal(2, views.Length);
+
+			Click(views[1], "_addTagButton");
+			PopupEditTag newTag = Popup<PopupEditTag>();
+			Type(newTag, "_label", "Sport");
+			Energy(newTag, "_energy", 2);
+			Click(newTag, "_okButton");
+			Closed(newTag);
+			Assert.True(EngineHost.RunUntil(() => views[1].GetComponentsInChildren<TagView>().Any(v => Text(v, "_label") == "Sport"), 5));
+			lock (Db.Lock) Assert.Equal(2, Db.T("tags").Of(Lea).Single(t => t.Str("label") == "Sport").Int("energy_points"));
+
+			Click(views[0], "_addTagButton");
+			newTag = Popup<PopupEditTag>();
+			Type(newTag, "_label", "Exam");
+			Click(newTag, "_okButton");
+			Assert.Equal(L.Get("PopupEditTag_Error_Already"), Text(newTag, "_errorLabel"));
+			newTag.ClosePopup();
+
+			Click(views[0].GetComponentsInChildren<TagView>().Single(v => Text(v, "_label") == "Exam"), "_editButton");
+			PopupEditTag edit = Popup<PopupEditTag>();
+			Click(edit, "_deleteButton");
+			Confirm();
+			Closed(edit);
+			Assert.Empty(Tags(Stored("Partiel").Single()));
+			Assert.Empty(views[0].GetComponentsInChildren<TagView>());
+		}
 	}
 }
