@@ -34,7 +34,7 @@ namespace App.Tests
 		static JsonObject Seed(string title, DateTime start, double hours = 1, JsonObject annotation = null)
 		{
 			DateTime end = hours == 0 ? start.AddDays(1) : start.AddHours(hours);
-			lock (Db.Lock) return CalendarEndpoints.AddInternal(Account("lea@campus.example").Int("id"), new JsonObject
+			lock (Db.Lock) return CalendarEndpoints.AddInternal(Lea, new JsonObject
 			{
 				["title"] = title, ["start"] = Api.Iso(start), ["end"] = Api.Iso(end), ["all_day"] = hours == 0,
 				["annotation"] = annotation ?? new JsonObject { ["color"] = null, ["energy_planned_points"] = 0, ["energy_points"] = null, ["extra"] = null, ["tags"] = new JsonArray() },
@@ -72,7 +72,7 @@ namespace App.Tests
 
 		static void Energy(Component popup, string field, int value) => Field<Slider>(Field<InputEnergy>(popup, field), "_slider").value = value;
 
-		/// <summary>Logs lea in, taps the Agenda tab and waits for its first fetch.</summary>
+		/// <summary>Logs lea in and taps the Agenda tab of the navigation bar.</summary>
 		static MenuAgenda Agenda()
 		{
 			Home();
@@ -172,6 +172,14 @@ namespace App.Tests
 		}
 
 		[Fact]
+		public void J26_MonthAndYearTabs_OnlyWithTheirFeatureFlags()
+		{
+			lock (Db.Lock) Db.Seed.Obj("startup").Obj("features")["agenda_year_view"] = false;
+			MenuAgenda agenda = Agenda();
+			Assert.Equal(new[] { "Day", "Week", "Month" }, Field<ScrollBase>(agenda, "_periodTab").GetComponentsInChildren<ScrollBaseElem>().Select(e => e.id));
+		}
+
+		[Fact]
 		public void J27_Create_AsksForATitle_ThenSavesTimedAndAllDayEvents()
 		{
 			MenuAgenda agenda = Agenda();
@@ -202,10 +210,16 @@ namespace App.Tests
 		}
 
 		[Fact]
-		public void J28_Edit_RenamesAndMovesAnEvent_AndASeriesForAll_ButNotWithoutATitle()
+		public void J28_Edit_RenamesAndMovesAnEvent_ASeriesForAll_AndAnnotatesAnOutsideEvent_ButNotWithoutATitle()
 		{
 			Seed("Cours", DateTime.Today.AddHours(10));
 			SeedWeekly("Yoga", DateTime.Today.AddHours(18), 3);
+			int ics = SeedSource("Université", "https://127.0.0.1/univ.ics");
+			lock (Db.Lock) Db.T("calendar_events").Add(Lea, new JsonObject
+			{
+				["source_id"] = ics, ["external_id"] = "amphi@campus", ["recurrence_id"] = null, ["series_id"] = null, ["recurrence"] = null, ["title"] = "Amphi", ["description"] = "",
+				["location"] = "", ["all_day"] = false, ["start"] = Api.Iso(DateTime.Today.AddHours(14)), ["end"] = Api.Iso(DateTime.Today.AddHours(16)), ["reminders"] = new JsonArray(),
+			});
 			MenuAgenda agenda = Agenda();
 			PopupAgendaShowEvent show = Open(agenda, "Cours");
 			Assert.Equal("10:00 - 11:00", Text(show, "_timesLabel"));
@@ -228,6 +242,21 @@ namespace App.Tests
 			Closed(popup);
 			Assert.Equal(3, Stored("Yoga doux").Count);
 			Bloc(agenda, "Yoga doux");
+
+			// An event of an outside calendar keeps its own data: the change is an annotation, which Reset drops.
+			popup = Edit(agenda, "Amphi");
+			Type(popup, "_title", "Amphi B");
+			Click(popup, "_okButton");
+			Closed(popup);
+			Bloc(agenda, "Amphi B");
+			lock (Db.Lock) Assert.Equal("Amphi B", Db.T("calendar_annotations").Of(Lea).Single().Obj("annotation").Obj("extra").Obj("override").Str("title"));
+			Assert.Equal("Amphi", Stored("Amphi").Single().Str("title"));
+			Assert.True(EngineHost.RunUntil(() => App.calendarManager.allItems.Any(i => i.annotationSource?.hasOccurrenceOverride == true), 5));
+			popup = Edit(agenda, "Amphi B");
+			Click(popup, "_resetButton");
+			Closed(popup);
+			Bloc(agenda, "Amphi");
+			lock (Db.Lock) Assert.Empty(Db.T("calendar_annotations").Of(Lea));
 			Click(agenda, "_next");
 			Click(agenda, "_next");
 			Bloc(agenda, "Cours de maths");
@@ -371,13 +400,13 @@ namespace App.Tests
 		}
 
 		/// <summary>Stores an ICS source of lea's on the server (failing since yesterday when an error is given).</summary>
-		static void SeedSource(string name, string url, string error = null)
+		static int SeedSource(string name, string url, string error = null)
 		{
-			lock (Db.Lock) Db.T("calendar_sources").Add(Lea, new JsonObject
+			lock (Db.Lock) return Db.T("calendar_sources").Add(Lea, new JsonObject
 			{
 				["provider"] = "ics", ["display_name"] = name, ["url"] = url, ["enabled"] = true, ["color"] = "#2E7D32", ["last_effective_url"] = url,
 				["disabled_reason"] = null, ["last_error"] = error, ["first_failed_at"] = error == null ? null : Api.Iso(DateTime.UtcNow.AddDays(-1)),
-			});
+			}).Int("id");
 		}
 
 		/// <summary>Runs the loop until the sources popup lists a row of that name, and returns it.</summary>
@@ -547,6 +576,64 @@ namespace App.Tests
 			Closed(edit);
 			Assert.Empty(Tags(Stored("Partiel").Single()));
 			Assert.Empty(views[0].GetComponentsInChildren<TagView>());
+		}
+
+		static JsonObject Planned(int energy, string thumb = null) => new JsonObject { ["color"] = "#1E88E5", ["energy_planned_points"] = energy, ["energy_points"] = null,
+			["extra"] = thumb == null ? null : new JsonObject { ["thumb"] = thumb }, ["tags"] = new JsonArray() };
+
+		[Fact]
+		public void J36_EveningMoodCheck_FromItsCode_ThumbsTheDaysFinishedEvents_KeepingTheirAnnotation()
+		{
+			string exam = SeedTags("Études", ("Exam", -1))[0];
+			JsonObject annotation = Planned(-2);
+			annotation["tags"] = new JsonArray(exam);
+			Seed("Cours", DateTime.Today.AddDays(-1).AddHours(10), annotation: annotation);
+			Seed("TD", DateTime.Today.AddDays(-1).AddHours(14));
+			Seed("Déjeuner", DateTime.Today.AddDays(-1).AddHours(12), annotation: Planned(0, "up"));
+			MenuAgenda agenda = Agenda();
+			Click(agenda, "_prev");
+			EngineHost.Type("daymoodcheck\n");
+			PopupDayMoodCheck check = Popup<PopupDayMoodCheck>();
+			var rows = check.GetComponentsInChildren<App.Views.AgendaEventThumbRow>();
+			Assert.Equal(new[] { "Cours", "TD" }, rows.Select(r => Text(r, "_titleLabel")));
+			Click(rows[0].thumbsDisplay, "_thumbUpButton");
+			Click(rows[1].thumbsDisplay, "_thumbDownButton");
+			Assert.True(EngineHost.RunUntil(() => Stored("TD").Single().Obj("annotation").Obj("extra")?.Str("thumb") == "down", 5));
+			Assert.True(EngineHost.RunUntil(() => Stored("Cours").Single().Obj("annotation").Obj("extra")?.Str("thumb") == "up", 5));
+			JsonObject course = Stored("Cours").Single().Obj("annotation");
+			Assert.Equal(("#1E88E5", -2), (course.Str("color"), course.Int("energy_planned_points")));
+			Assert.Equal(new[] { exam }, Tags(Stored("Cours").Single()));
+			Assert.Equal(L.Get("PopupDayMoodCheck_Subtitle").Replace("%COUNT%", "0"), Text(check, "_subtitle"));
+		}
+
+		[Fact]
+		public void J37_EnergyGraph_DayAndWeek_StepAtEachEventEnd_SkippingEventsWithoutEnergy()
+		{
+			Seed("Cours", DateTime.Today.AddHours(9), annotation: Planned(-3));
+			Seed("Pause", DateTime.Today.AddHours(12), annotation: Planned(0));
+			Seed("Sport", DateTime.Today.AddHours(17), annotation: Planned(2));
+			MenuAgenda agenda = Agenda();
+			Bloc(agenda, "Sport");
+			Click(agenda, "_energyBtn");
+			PopupGraphEnergy graph = Popup<PopupGraphEnergy>();
+			List<Vector2> day = Field<List<Vector2>>(Field<EnergyGraphView>(graph, "_graph"), "_values");
+			Assert.Equal(new[] { 20f, 17f, 17f, 19f, 19f }, new[] { 9, 10, 17, 18, 24 }.Select(h => day.Single(p => p.x == h).y));
+			Assert.Equal(25, day.Count);
+			Click(Field<EnergyGraphView>(graph, "_graph"), "_button");
+			Closed(graph);
+
+			Tab(agenda, Period.Week);
+			Click(agenda, "_energyBtn");
+			graph = Popup<PopupGraphEnergy>();
+			List<Vector2> week = Field<List<Vector2>>(Field<EnergyGraphView>(graph, "_graph"), "_values");
+			Assert.Equal((0f, 140f), (week[0].x, week[0].y));
+			Assert.Equal(137f, week.Min(p => p.y));
+			Assert.Equal(139f, week.Last().y);
+			Assert.Equal(168f, week.Last().x);
+			graph.ClosePopup();
+			Tab(agenda, Period.Month);
+			Click(agenda, "_energyBtn");
+			Popup<PopupGraphEnergy>();
 		}
 	}
 }
