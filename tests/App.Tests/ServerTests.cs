@@ -430,8 +430,9 @@ namespace App.Tests
 		}
 
 		/// <summary>
-		/// Wellness from the user's own data (an annotated event with a done task, an emotion event as PopupEmotion sends it):
-		/// consent (a refused indicator is left out of the summary), summary bars, garden settings and the garden state they give.
+		/// Wellness from the user's own data (an annotated event with a done task, emotion events as PopupEmotion sends them):
+		/// consent (a refused indicator is left out of the summary), summary bars, garden settings and the garden state they give,
+		/// its emotions score following the moods declared.
 		/// </summary>
 		[Fact]
 		public void Wellness_ConsentSummaryGarden()
@@ -460,7 +461,10 @@ namespace App.Tests
 			Assert.Equal(new Dictionary<string, int> { ["tasks.completion_ratio"] = 100 }, settings.CriteriaWeights);
 			var state = new GardenState(Ok(new WebServiceApiGardenState(_token)).GetResultAsDic());
 			Assert.Equal(("lush", 100), (state.VisualState, state.ScorePercent));
-			Assert.Equal((1f, 0.5f), (state.GetCriterionScoreRatio("tasks.completion_ratio"), state.GetCriterionScoreRatio("emotions.average")));
+			Assert.Equal((1f, 0.9f), (state.GetCriterionScoreRatio("tasks.completion_ratio"), state.GetCriterionScoreRatio("emotions.average")));
+			Ok(new WebServiceApiEventsCreate(_token, "EMOTION", new Dictionary<string, object> { ["value"] = "Sad" }));
+			state = new GardenState(Ok(new WebServiceApiGardenState(_token)).GetResultAsDic());
+			Assert.Equal(0.6f, state.GetCriterionScoreRatio("emotions.average").Value, 3);
 		}
 
 		/// <summary>

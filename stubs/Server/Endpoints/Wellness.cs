@@ -43,7 +43,7 @@ namespace Server.Endpoints
 				var scores = new Dictionary<string, float?>
 				{
 					["energy.time_above_threshold"] = days.Count == 0 ? null : 100f * days.Count(e => e <= Energy(u).Int("threshold_per_day", 15)) / days.Count,
-					["emotions.average"] = Usage(u, "EMOTION", from, to).Any() ? 50f : null,
+					["emotions.average"] = EmotionsAverage(u, from, to),
 					["tasks.completion_ratio"] = items.Count == 0 ? null : 100f * items.Count(i => i.Bool("is_done")) / items.Count,
 				};
 				var weights = g.Obj("criteria_weights") ?? new JsonObject();
@@ -67,6 +67,15 @@ namespace Server.Endpoints
 		});
 
 		static JsonObject Energy(JsonObject u) => u.Obj("energy_settings");
+
+		/// <summary>The mean score (0–100, the seed's emotion_scores, any case) of the emotions declared in the window; null when none has one.</summary>
+		static float? EmotionsAverage(JsonObject u, DateTime from, DateTime to)
+		{
+			var scores = Db.Seed.Obj("emotion_scores");
+			var declared = Usage(u, "EMOTION", from, to).SelectMany(e => (e.Item2.Str("value") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+				.Select(emotion => emotion.ToLowerInvariant()).Where(scores.Has).Select(emotion => (float)scores.Int(emotion)).ToList();
+			return declared.Count == 0 ? null : declared.Average();
+		}
 
 		/// <summary>One indicator: a bar per bucket of the period.</summary>
 		static JsonObject Indicator(JsonObject u, string name, string period, DateTime anchor, string grouping)
