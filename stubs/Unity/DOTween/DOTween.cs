@@ -24,8 +24,7 @@ namespace DG.Tweening.Core
 
 	public class TweenerCore<T1, T2, TPlugOptions> : Tweener where TPlugOptions : struct, IPlugOptions
 	{
-		public T2 startValue, endValue, changeValue;
-		public TPlugOptions plugOptions;
+		public T2 startValue, endValue;
 		public DOGetter<T1> getter;
 		public DOSetter<T1> setter;
 		internal Func<T2, T2, float, T1> lerp;
@@ -130,7 +129,6 @@ namespace DG.Tweening
 		internal Sequence Append(Tween t) { _lastStart = duration; return Add(duration, t); }
 		internal Sequence Join(Tween t) => Add(_lastStart, t);
 		internal Sequence Insert(float atPosition, Tween t) => Add(atPosition, t);
-		internal Sequence Interval(float interval) { duration += interval; return this; }
 
 		internal override void Apply(float eased)
 		{
@@ -209,8 +207,6 @@ namespace DG.Tweening
 				if (t.active && (Equals(t.target, targetOrId) || Equals(t.id, targetOrId))) { t.Kill(complete); n++; }
 			return n;
 		}
-		public static int KillAll(bool complete = false) { int n = TweenManager.s_Tweens.Count; foreach (var t in TweenManager.s_Tweens.ToArray()) t.Kill(complete); return n; }
-		public static bool IsTweening(object targetOrId) => TweenManager.s_Tweens.Exists(t => t.active && (Equals(t.target, targetOrId) || Equals(t.id, targetOrId)));
 	}
 
 	/// Hidden object that runs the WaitForCompletion coroutines.
@@ -244,7 +240,6 @@ namespace DG.Tweening
 		public static Sequence Append(this Sequence s, Tween t) => s == null || t == null ? s : s.Append(t);
 		public static Sequence Join(this Sequence s, Tween t) => s == null || t == null ? s : s.Join(t);
 		public static Sequence Insert(this Sequence s, float atPosition, Tween t) => s == null || t == null ? s : s.Insert(atPosition, t);
-		public static Sequence AppendInterval(this Sequence s, float interval) => s?.Interval(interval);
 	}
 
 	public static class TweenExtensions
@@ -252,7 +247,6 @@ namespace DG.Tweening
 		public static void Kill(this Tween t, bool complete = false) => t?.Kill(complete);
 		public static void Complete(this Tween t) => t?.Kill(true);
 		public static bool IsActive(this Tween t) => t != null && t.active;
-		public static bool IsComplete(this Tween t) => t != null && t.completed;
 		/// A coroutine (on DOTween's hidden object) that ends when the tween completes or is killed.
 		public static YieldInstruction WaitForCompletion(this Tween t) => DOTweenComponent.Instance.StartCoroutine(DOTweenComponent.Instance.WaitForCompletion(t));
 	}
@@ -278,7 +272,5 @@ namespace DG.Tweening
 			=> DOTween.Create<float, FloatOptions>(() => target.alpha, x => target.alpha = x, endValue, duration, DOTween.Lerp, target);
 		public static Tweener DOHorizontalNormalizedPos(this ScrollRect target, float endValue, float duration, bool snapping = false)
 			=> DOTween.Create<float, FloatOptions>(() => target.horizontalNormalizedPosition, x => target.horizontalNormalizedPosition = snapping ? Mathf.Round(x) : x, endValue, duration, DOTween.Lerp, target);
-		public static Tweener DOVerticalNormalizedPos(this ScrollRect target, float endValue, float duration, bool snapping = false)
-			=> DOTween.Create<float, FloatOptions>(() => target.verticalNormalizedPosition, x => target.verticalNormalizedPosition = snapping ? Mathf.Round(x) : x, endValue, duration, DOTween.Lerp, target);
 	}
 }

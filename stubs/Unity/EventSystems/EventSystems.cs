@@ -50,11 +50,6 @@ namespace UnityEngine.EventSystems
 	{
 		private readonly EventSystem _eventSystem;
 		public BaseEventData(EventSystem eventSystem) { _eventSystem = eventSystem; }
-		public GameObject selectedObject
-		{
-			get => _eventSystem != null ? _eventSystem.currentSelectedGameObject : null;
-			set { if (_eventSystem != null) _eventSystem.SetSelectedGameObject(value); }
-		}
 	}
 
 	public struct RaycastResult
@@ -73,13 +68,7 @@ namespace UnityEngine.EventSystems
 	{
 		public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-		public GameObject pointerEnter { get; set; }
-		public GameObject pointerPress { get; set; }
-		public GameObject rawPointerPress { get; set; }
 		public GameObject pointerDrag { get; set; }
-		public GameObject lastPress { get; set; }
-		public RaycastResult pointerCurrentRaycast { get; set; }
-		public RaycastResult pointerPressRaycast { get; set; }
 		public bool eligibleForClick { get; set; }
 		public int pointerId { get; set; }
 		public Vector2 position { get; set; }
@@ -87,14 +76,9 @@ namespace UnityEngine.EventSystems
 		public Vector2 pressPosition { get; set; }
 		public Vector2 scrollDelta { get; set; }
 		public float clickTime { get; set; }
-		public int clickCount { get; set; }
-		public bool useDragThreshold { get; set; } = true;
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
-		public Camera enterEventCamera => null;
 		public Camera pressEventCamera => null;
-		public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-		public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 	}
 
 	public class EventSystem : UIBehaviour
@@ -151,11 +135,8 @@ namespace UnityEngine.EventSystems
 	{
 		public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-		public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
-		public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
 		public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
 		public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
-		public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
 		public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, e) => h.OnInitializePotentialDrag((PointerEventData)e);
 		public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, e) => h.OnBeginDrag((PointerEventData)e);
 		public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
@@ -163,7 +144,6 @@ namespace UnityEngine.EventSystems
 		public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
 		public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
 		public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
-		public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
 
 		private static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
 		{

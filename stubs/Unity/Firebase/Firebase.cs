@@ -12,8 +12,6 @@ namespace Firebase
 	public sealed class AppOptions
 	{
 		public string ProjectId { get; set; } = "";
-		public string AppId { get; set; } = "";
-		public string ApiKey { get; set; } = "";
 	}
 
 	public sealed class FirebaseApp
@@ -23,7 +21,6 @@ namespace Firebase
 		public AppOptions Options { get; } = new AppOptions();
 		public string Name => "__FIRAPP_DEFAULT";
 		public static Task<DependencyStatus> CheckAndFixDependenciesAsync() => Task.FromResult(DependencyStatus.Available);
-		public static Task<DependencyStatus> CheckDependenciesAsync() => Task.FromResult(DependencyStatus.Available);
 	}
 }
 
@@ -54,8 +51,5 @@ namespace Firebase.Messaging
 		public static event EventHandler<TokenReceivedEventArgs> TokenReceived;
 		public static event EventHandler<MessageReceivedEventArgs> MessageReceived;
 		public static Task RequestPermissionAsync() => Task.CompletedTask;
-		public static Task<string> GetTokenAsync() => Task.FromResult<string>(null);
-		public static Task SubscribeAsync(string topic) => Task.CompletedTask;
-		public static Task UnsubscribeAsync(string topic) => Task.CompletedTask;
 	}
 }

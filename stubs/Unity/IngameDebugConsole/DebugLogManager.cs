@@ -16,8 +16,6 @@ namespace IngameDebugConsole
 		[SerializeField] private DebugLogPopup popupManager;
 		public DebugLogPopup PopupManager => popupManager;
 		public bool IsLogWindowVisible { get; private set; }
-		public void ShowLogWindow() { IsLogWindowVisible = true; if (popupManager != null) popupManager.Hide(); }
-		public void HideLogWindow() { IsLogWindowVisible = false; }
 		public void ShowPopup() { IsLogWindowVisible = false; if (popupManager != null) popupManager.Show(); }
 	}
 }

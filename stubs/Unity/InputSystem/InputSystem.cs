@@ -99,7 +99,6 @@ namespace UnityEngine.InputSystem.LowLevel
 {
 	public struct TouchState
 	{
-		public int touchId;
 		public Vector2 position;
 		public Vector2 delta;
 	}

@@ -25,10 +25,8 @@ namespace UnityEngine.Networking
 		public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
 		public const string kHttpVerbGET = "GET";
-		public const string kHttpVerbHEAD = "HEAD";
 		public const string kHttpVerbPOST = "POST";
 		public const string kHttpVerbPUT = "PUT";
-		public const string kHttpVerbCREATE = "CREATE";
 		public const string kHttpVerbDELETE = "DELETE";
 
 		internal readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -24,8 +24,6 @@ namespace UnityEngine.UI.ProceduralImage
 	{
 		[SerializeField] private float borderWidth;
 		[SerializeField] private float falloffDistance = 1;
-		public float BorderWidth { get => borderWidth; set { borderWidth = value; SetVerticesDirty(); } }
-		public float FalloffDistance { get => falloffDistance; set { falloffDistance = value; SetVerticesDirty(); } }
 		public ProceduralImageModifier Modifier => GetComponent<ProceduralImageModifier>();
 		public Vector4 Radius => Modifier != null ? Modifier.CalculateRadius(rectTransform.rect) : Vector4.zero;
 	}

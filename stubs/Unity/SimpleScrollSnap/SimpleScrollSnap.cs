@@ -16,10 +16,7 @@ namespace DanielLochner.Assets.SimpleScrollSnap
 		[SerializeField] private UnityEvent<int, int> onPanelCentering = new UnityEvent<int, int>();
 		[SerializeField] private UnityEvent<int> onPanelCentered = new UnityEvent<int>();
 
-		public UnityEvent<int> OnPanelSelecting => onPanelSelecting;
 		public UnityEvent<int> OnPanelSelected => onPanelSelected;
-		public UnityEvent<int, int> OnPanelCentering => onPanelCentering;
-		public UnityEvent<int> OnPanelCentered => onPanelCentered;
 		public Selectable PreviousButton => previousButton;
 		public Selectable NextButton => nextButton;
 		public ScrollRect ScrollRect => GetComponent<ScrollRect>();

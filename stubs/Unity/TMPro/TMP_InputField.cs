@@ -41,13 +41,8 @@ namespace TMPro
 		public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
 		public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
 		public ContentType contentType { get => m_ContentType; set { m_ContentType = value; EnforceContentType(); } }
-		public InputType inputType { get => m_InputType; set { m_InputType = value; UpdateLabel(); } }
-		public LineType lineType { get => m_LineType; set => m_LineType = value; }
-		public CharacterValidation characterValidation { get => m_CharacterValidation; set => m_CharacterValidation = value; }
 		public bool multiLine => m_LineType != LineType.SingleLine;
-		public char asteriskChar { get => m_AsteriskChar; set { m_AsteriskChar = value; UpdateLabel(); } }
 		public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
-		public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
 		public bool isFocused => m_AllowInput;
 		public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
 		public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
@@ -183,9 +178,6 @@ namespace TMPro
 
 		public RectTransform template { get => m_Template; set => m_Template = value; }
 		public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-		public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-		public TMP_Text itemText { get => m_ItemText; set => m_ItemText = value; }
-		public Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
 		public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
 		public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 		public int value { get => m_Value; set => SetValue(value); }

@@ -82,7 +82,6 @@ namespace TMPro
 		/// Every character is taken as present (no glyph tables here).
 		public bool HasCharacters(string text, out List<char> missingCharacters) { missingCharacters = new List<char>(); return true; }
 		public bool HasCharacters(string text) => true;
-		public bool HasCharacter(char character) => true;
 	}
 
 	public class TMP_Settings : ScriptableObject
@@ -127,20 +126,13 @@ namespace TMPro
 			get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
 			set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
 		}
-		public VerticalAlignmentOptions verticalAlignment
-		{
-			get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-			set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
-		}
 		public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; Changed(); } }
 		public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set { m_TextWrappingMode = value; Changed(); } }
 		public bool enableAutoSizing { get => m_enableAutoSizing; set { m_enableAutoSizing = value; Changed(); } }
 		public bool extraPadding { get => m_enableExtraPadding; set => m_enableExtraPadding = value; }
-		public bool richText { get => m_isRichText; set { m_isRichText = value; Changed(); } }
 		public int maxVisibleCharacters { get => m_maxVisibleCharacters; set { if (m_maxVisibleCharacters == value) return; m_maxVisibleCharacters = value; Changed(); } }
 		public virtual Vector4 margin { get => m_margin; set { m_margin = value; Changed(); } }
 		public float lineSpacing { get => m_lineSpacing; set { m_lineSpacing = value; Changed(); } }
-		public float characterSpacing { get => m_characterSpacing; set { m_characterSpacing = value; Changed(); } }
 		public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
 		public TMP_TextInfo textInfo { get { if (m_textInfo == null || _dirty) ForceMeshUpdate(); return m_textInfo; } }
 		public virtual Mesh mesh => textInfo.meshInfo.Length > 0 ? textInfo.meshInfo[0].mesh : null;
@@ -239,7 +231,6 @@ namespace TMPro
 		/// Sets the text and lays it out.
 		public TMP_TextInfo GetTextInfo(string text) { this.text = text; ForceMeshUpdate(); return m_textInfo; }
 		public virtual void UpdateGeometry(Mesh mesh, int index) { }
-		public virtual void UpdateVertexData() { }
 		protected override void UpdateGeometry() { ForceMeshUpdate(); }
 		protected override void OnRectTransformDimensionsChange() { _dirty = true; base.OnRectTransformDimensionsChange(); }
 	}

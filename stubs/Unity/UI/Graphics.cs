@@ -76,8 +76,6 @@ namespace UnityEngine.UI
 
 		public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : new Rect();
 		public virtual void SetNativeSize() { }
-		public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
-		public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
 		protected override void OnEnable() { base.OnEnable(); if (!s_Active.Contains(this)) s_Active.Add(this); SetAllDirty(); }
 		protected override void OnDisable() { s_Active.Remove(this); CanvasUpdateRegistry.UnRegisterCanvasElementForRebuild(this); base.OnDisable(); }
@@ -88,7 +86,6 @@ namespace UnityEngine.UI
 	public abstract class MaskableGraphic : Graphic
 	{
 		[SerializeField] private bool m_Maskable = true;
-		public bool maskable { get => m_Maskable; set => m_Maskable = value; }
 		protected override void OnEnable() { base.OnEnable(); }
 		protected override void OnDisable() { base.OnDisable(); }
 	}
@@ -107,15 +104,12 @@ namespace UnityEngine.UI
 		[SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
 
 		public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
-		public Sprite overrideSprite { get => sprite; set => sprite = value; }
 		public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
 		public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
-		public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
 		public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
 		public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
 		public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
 		public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
-		public bool hasBorder => m_Sprite != null && m_Sprite.border.sqrMagnitude > 0f;
 		public override void SetNativeSize()
 		{
 			if (m_Sprite == null || rectTransform == null) return;
@@ -158,30 +152,10 @@ namespace UnityEngine.UI
 		public VertexHelper() { }
 		public VertexHelper(Mesh m) { }
 		public int currentVertCount => _verts.Count;
-		public int currentIndexCount => _indices.Count;
 		public void Clear() { _verts.Clear(); _indices.Clear(); }
 		public void AddVert(UIVertex v) => _verts.Add(v);
 		public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
 		public void AddTriangle(int idx0, int idx1, int idx2) { _indices.Add(idx0); _indices.Add(idx1); _indices.Add(idx2); }
-		public void AddUIVertexQuad(UIVertex[] verts)
-		{
-			int start = _verts.Count;
-			for (int i = 0; i < 4; i++) _verts.Add(verts[i]);
-			AddTriangle(start, start + 1, start + 2);
-			AddTriangle(start + 2, start + 3, start);
-		}
-		public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
-		public void SetUIVertex(UIVertex vertex, int i) => _verts[i] = vertex;
-		public void FillMesh(Mesh mesh)
-		{
-			var pos = new List<Vector3>();
-			var cols = new List<Color32>();
-			foreach (var v in _verts) { pos.Add(v.position); cols.Add(v.color); }
-			mesh.Clear();
-			mesh.SetVertices(pos);
-			mesh.SetColors(cols);
-			mesh.SetTriangles(_indices, 0);
-		}
 		public void Dispose() { Clear(); }
 	}
 
@@ -206,7 +180,6 @@ namespace UnityEngine.UI
 		public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
 		[SerializeField] private AspectMode m_AspectMode = AspectMode.None;
 		[SerializeField] private float m_AspectRatio = 1;
-		public AspectMode aspectMode { get => m_AspectMode; set { m_AspectMode = value; SetDirty(); } }
 		public float aspectRatio { get => m_AspectRatio; set { m_AspectRatio = value; SetDirty(); } }
 		protected override void OnEnable() { base.OnEnable(); SetDirty(); }
 		protected override void OnRectTransformDimensionsChange() { UpdateRect(); }

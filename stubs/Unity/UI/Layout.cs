@@ -111,11 +111,6 @@ namespace UnityEngine.UI
 		[SerializeField] protected bool m_ReverseArrangement;
 
 		public float spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
-		public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set { m_ChildForceExpandWidth = value; SetDirty(); } }
-		public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set { m_ChildForceExpandHeight = value; SetDirty(); } }
-		public bool childControlWidth { get => m_ChildControlWidth; set { m_ChildControlWidth = value; SetDirty(); } }
-		public bool childControlHeight { get => m_ChildControlHeight; set { m_ChildControlHeight = value; SetDirty(); } }
-		public bool reverseArrangement { get => m_ReverseArrangement; set { m_ReverseArrangement = value; SetDirty(); } }
 
 		private void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
 		{
@@ -197,7 +192,6 @@ namespace UnityEngine.UI
 		[SerializeField] protected int m_ConstraintCount = 2;
 		public Vector2 cellSize { get => m_CellSize; set { m_CellSize = value; SetDirty(); } }
 		public Vector2 spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
-		public Constraint constraint { get => m_Constraint; set { m_Constraint = value; SetDirty(); } }
 		public int constraintCount { get => m_ConstraintCount; set { m_ConstraintCount = Mathf.Max(1, value); SetDirty(); } }
 
 		private int Columns()

@@ -63,7 +63,6 @@ namespace UnityEngine.UI
 	{
 		public enum ToggleTransition { None = 0, Fade = 1 }
 		[Serializable] public class ToggleEvent : UnityEvent<bool> { }
-		public ToggleTransition toggleTransition = ToggleTransition.Fade;
 		public Graphic graphic;
 		public ToggleEvent onValueChanged = new ToggleEvent();
 		// Not serialized here (Unity serializes it): a blank group filled in by a scene loader would stop every
@@ -138,13 +137,6 @@ namespace UnityEngine.UI
 		public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
 		public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
 		public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-		public void SetAllTogglesOff(bool sendCallback = true)
-		{
-			bool old = m_AllowSwitchOff;
-			m_AllowSwitchOff = true;
-			foreach (var t in m_Toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-			m_AllowSwitchOff = old;
-		}
 	}
 
 	public class Slider : Selectable
@@ -162,11 +154,6 @@ namespace UnityEngine.UI
 		public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); } }
 		public bool wholeNumbers { get => m_WholeNumbers; set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value); } }
 		public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
-		public float normalizedValue
-		{
-			get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0 : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-			set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-		}
 		public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 		public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -207,11 +194,7 @@ namespace UnityEngine.UI
 		public RectTransform content { get => m_Content; set => m_Content = value; }
 		public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
 		public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-		public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-		public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
 		public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-		public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-		public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
 		public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
 		public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 		public Vector2 velocity { get => _velocity; set => _velocity = value; }

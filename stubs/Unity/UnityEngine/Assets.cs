@@ -189,7 +189,6 @@ namespace UnityEngine
 		public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
 		public void SetColors(List<Color32> inColors) => m_Colors = inColors.Select(c => (Color)c).ToArray();
 		public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_Uv = uvs.ToArray(); else if (channel == 1) m_Uv2 = uvs.ToArray(); }
-		public void SetTriangles(List<int> triangles, int submesh) => m_Triangles = triangles.ToArray();
 	}
 
 	public class TextAsset : Object

@@ -154,8 +154,6 @@ namespace UnityEngine
 
 	public static class Physics
 	{
-		public const int DefaultRaycastLayers = -5;
-		public const int AllLayers = -1;
 		/// Ray against the world bounds of every active, enabled collider on the layers of the mask.
 		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask)
 		{
@@ -215,9 +213,7 @@ namespace UnityEngine
 		public Vector4 tangent;
 		public Color32 color;
 		public Vector4 uv0;
-		public Vector4 uv1;
 		public Vector4 uv2;
-		public Vector4 uv3;
 		public static UIVertex simpleVert = new UIVertex { position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1), color = new Color32(255, 255, 255, 255) };
 	}
 

@@ -95,7 +95,6 @@ namespace UnityEngine
 
 		/// OnApplicationFocus / OnApplicationPause, as the device sends them when the app leaves or comes back.
 		public static void SendApplicationFocus(bool hasFocus) => EngineLoop.SendToAll("OnApplicationFocus", hasFocus);
-		public static void SendApplicationPause(bool paused) => EngineLoop.SendToAll("OnApplicationPause", paused);
 
 		/// Destroys every object (OnDisable, OnDestroy) and forgets the loop's state, for a new scene in the same process.
 		public static void Reset()

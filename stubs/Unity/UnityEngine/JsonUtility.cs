@@ -44,12 +44,6 @@ namespace UnityEngine
 			ReadFields(root, obj, 0);
 			return obj;
 		}
-		public static void FromJsonOverwrite(string json, object objectToOverwrite)
-		{
-			if (string.IsNullOrEmpty(json)) return;
-			if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-			ReadFields(Parse(json), objectToOverwrite, 0);
-		}
 
 		static JsonElement Parse(string json)
 		{
