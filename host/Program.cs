@@ -176,8 +176,7 @@ namespace Host
 			}
 			// The guide overlay's four dims, around the hole.
 			var overlay = Resources.Load<GuideOverlay>("Guides/GuideOverlay");
-			Set(overlay, "_dims", Enumerable.Range(0, 4).Select(i => (RectTransform)new GameObject("Dim", typeof(RectTransform), typeof(SkinnedImage)).transform).ToArray());
-			foreach (RectTransform dim in Field<RectTransform[]>(overlay, "_dims")) dim.SetParent(overlay.transform, false);
+			Set(overlay, "_dims", Enumerable.Range(0, 4).Select(i => Child<SkinnedImage>(overlay, "Dim").rectTransform).ToArray());
 			SettingsRows(popups);
 			QuestionnairePages((MenuQuestions)menus[MenuId.MenuQuestions]);
 			return new[] { root, EngineHost.LoadSceneObject("CheatCodeManager", typeof(CheatCodeManager)) };
@@ -307,8 +306,7 @@ namespace Host
 		{
 			Field<VisualTimer>(timer, "_visualTimer").autoStart = false;
 			int kept = (int)typeof(MenuWidgetTimeTimer).GetField("LAST_DURATIONS_MAX", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			Button[] picks = Enumerable.Range(0, kept).Select(i => EngineHost.LoadPrefab<Button>(name: "QuickPick")).ToArray();
-			foreach (Button pick in picks) pick.transform.SetParent(Field<GameObject>(timer, "_quickPicksRoot").transform, false);
+			Button[] picks = Enumerable.Range(0, kept).Select(i => Child<Button>(Field<GameObject>(timer, "_quickPicksRoot").transform, "QuickPick")).ToArray();
 			Set(timer, "_quickPickButtons", picks);
 			Set(timer, "_quickPickLabels", picks.Select(b => b.GetComponentInChildren<TextMeshProUGUI>()).ToArray());
 		}

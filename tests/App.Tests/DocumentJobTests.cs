@@ -31,20 +31,11 @@ namespace App.Tests
 		}
 
 		/// <summary>Logs the user in (tours already seen), then opens the widget from the Widgets tab.</summary>
-		internal static T Widget<T>(EViewType type, string email = "lea@campus.example") where T : Menu
+		internal static T FromHome<T>(EViewType type, string email = "lea@campus.example") where T : Menu
 		{
 			foreach (string guide in new[] { "todo-intro", "infos-intro" }) AppGuideService.SetSeen(guide, true);
 			Home(email);
-			return Open<T>(type);
-		}
-
-		/// <summary>Taps the Widgets tab, then the widget's tile there.</summary>
-		internal static T Open<T>(EViewType type) where T : Menu
-		{
-			App.menuManager.visibleNavBar.SelectNavBarElem(NavBar.NavBarElemType.Widgets);
-			MenuWidgets widgets = Shown<MenuWidgets>();
-			SceneSetupTests.Tap(widgets.GetComponentsInChildren<MenuHomeView>().First(t => t.viewType == type && t.GetComponent<SlideableButton>() != null));
-			return Shown<T>(widgets);
+			return Widget<T>(type);
 		}
 
 		/// <summary>lea's documents as the server holds them.</summary>
@@ -76,7 +67,7 @@ namespace App.Tests
 			File.WriteAllBytes(picture, new Texture2D(8, 8).EncodeToPNG());
 			Environment.SetEnvironmentVariable("APP_PICK_IMAGE", picture);
 
-			MenuWidgetMyInfos infos = Widget<MenuWidgetMyInfos>(EViewType.MyInfos);
+			MenuWidgetMyInfos infos = FromHome<MenuWidgetMyInfos>(EViewType.MyInfos);
 			Click(infos, "_addDocButton");
 			PopupDocument popup = Popup<PopupDocument>();
 			Click(popup, "_okButton");
@@ -113,7 +104,7 @@ namespace App.Tests
 		{
 			Note("Code casier", "4521");
 			Note("Horaires sport", "Mardi 18h");
-			MenuWidgetMyInfos infos = Widget<MenuWidgetMyInfos>(EViewType.MyInfos);
+			MenuWidgetMyInfos infos = FromHome<MenuWidgetMyInfos>(EViewType.MyInfos);
 			Assert.Equal(new[] { "Code casier", "Horaires sport" }, Cards(infos, "_docsParent", 2));
 			DocumentView[] cards = infos.GetComponentsInChildren<DocumentView>();
 
@@ -142,7 +133,7 @@ namespace App.Tests
 		public void CampusInfos_ShowsTheCampusAndShippedDocuments_HidesAndRestoresThem_AndAddsMine()
 		{
 			lock (Db.Lock) Account("lea@campus.example")["establishment"] = Db.Seed.Arr("establishments")[0].DeepClone();
-			MenuWidgetCampusInfos campus = Widget<MenuWidgetCampusInfos>(EViewType.CampusInfos);
+			MenuWidgetCampusInfos campus = FromHome<MenuWidgetCampusInfos>(EViewType.CampusInfos);
 			Assert.Equal(new[] { "Service handicap", "Bibliothèque" }, Cards(campus, "_webAdminDocsParent", 2));
 			Assert.Equal(new[] { "Numéros d'urgence", "Écoute étudiante" }, Cards(campus, "_mineDocsParent", 2));
 
@@ -177,11 +168,11 @@ namespace App.Tests
 			static string[] Apps(Menu screen) => Field<Transform>(screen, "_viewsParent").GetComponentsInChildren<UsefulAppView>()
 				.Select(v => Text(v, "_title") + " | " + Text(v, "_url") + " | " + Text(v, "_description")).ToArray();
 
-			MenuWidgetUsefullAppsOrga orga = Widget<MenuWidgetUsefullAppsOrga>(EViewType.UsefullAppsOrga);
+			MenuWidgetUsefullAppsOrga orga = FromHome<MenuWidgetUsefullAppsOrga>(EViewType.UsefullAppsOrga);
 			Assert.True(EngineHost.RunUntil(() => Apps(orga).Length == 1, 10));
 			Assert.Equal("Minuteur | https://apps.example/timer | Découpe ton travail en sessions.", Apps(orga)[0]);
 
-			MenuWidgetUsefullAppsCare care = Open<MenuWidgetUsefullAppsCare>(EViewType.UsefullAppsCare);
+			MenuWidgetUsefullAppsCare care = Widget<MenuWidgetUsefullAppsCare>(EViewType.UsefullAppsCare);
 			Assert.True(EngineHost.RunUntil(() => Apps(care).Length > 0, 10));
 			Assert.Equal(new[] { "Respiration | https://apps.example/breathe | Exercices de respiration guidée." }, Apps(care));
 		}

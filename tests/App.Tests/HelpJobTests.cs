@@ -31,7 +31,7 @@ namespace App.Tests
 		[Fact]
 		public void DetectionSettings_SaveAndApplyTheWindowAndDuration_CapTheDurationToTheWindow_AndReset()
 		{
-			MenuWidgetNoiseLevel noise = Widget<MenuWidgetNoiseLevel>(EViewType.NoiseLevel);
+			MenuWidgetNoiseLevel noise = FromHome<MenuWidgetNoiseLevel>(EViewType.NoiseLevel);
 			Click(noise, "_settingsButton");
 			MenuDetectionSettings settings = Shown<MenuDetectionSettings>(noise);
 			Slide(settings, "_periodSlider", 3);
@@ -45,7 +45,7 @@ namespace App.Tests
 			Click(Field<MenuWidget_Top>(settings, "_top"), "_backButton");
 			Shown<MenuWidgetNoiseLevel>(settings);
 
-			MenuWidgetLightLevel light = Open<MenuWidgetLightLevel>(EViewType.LightLevel);
+			MenuWidgetLightLevel light = Widget<MenuWidgetLightLevel>(EViewType.LightLevel);
 			Click(light, "_settingsButton");
 			settings = Shown<MenuDetectionSettings>(light);
 			Slide(settings, "_periodSlider", 5);
@@ -91,7 +91,7 @@ namespace App.Tests
 		[Fact]
 		public void GardenDebugSliders_ForADeveloper_PreviewTheStages_Animals_Fish_Birds_AndFountain()
 		{
-			MenuWidgetMyGarden garden = Widget<MenuWidgetMyGarden>(EViewType.MyGarden, "dev@campus.example");
+			MenuWidgetMyGarden garden = FromHome<MenuWidgetMyGarden>(EViewType.MyGarden, "dev@campus.example");
 			GameObject[] stages = Enumerable.Range(1, 4).Select(i => Field<GameObject>(garden, "_stage" + i + "Root")).ToArray();
 			Assert.True(Field<Button>(garden, "_debugToggleButton").gameObject.activeSelf);
 			Click(garden, "_debugToggleButton");
@@ -135,18 +135,18 @@ namespace App.Tests
 		{
 			MenuHome home = Home();
 			GuideRunner guides = App.guideRunner;
-			MenuWidgetMyInfos infos = Open<MenuWidgetMyInfos>(EViewType.MyInfos);
+			MenuWidgetMyInfos infos = Widget<MenuWidgetMyInfos>(EViewType.MyInfos);
 			var overlay = (GuideOverlay)Object.FindObjectOfType(typeof(GuideOverlay));
 			Assert.True(EngineHost.RunUntil(() => guides.isRunning && (overlay ??= (GuideOverlay)Object.FindObjectOfType(typeof(GuideOverlay))) != null && Body(overlay) == "Ajoute un document, une note ou un lien.", 10));
 			Click(infos, "_addDocButton");
 			Popup<PopupDocument>().ClosePopup();
 			Assert.True(EngineHost.RunUntil(() => !guides.isRunning && AppGuideService.IsSeen("infos-intro"), 5));
 
-			MenuWidgetToDoLists todo = Open<MenuWidgetToDoLists>(EViewType.ToDoLists);
+			MenuWidgetToDoLists todo = Widget<MenuWidgetToDoLists>(EViewType.ToDoLists);
 			Assert.True(EngineHost.RunUntil(() => guides.isRunning && Body(overlay) == "Crée une nouvelle liste ici.", 10));
 			Click(overlay, "_skipButton");
 			Assert.True(EngineHost.RunUntil(() => !guides.isRunning && AppGuideService.IsSeen("todo-intro"), 5));
-			todo = Open<MenuWidgetToDoLists>(EViewType.ToDoLists);
+			todo = Widget<MenuWidgetToDoLists>(EViewType.ToDoLists);
 			Assert.False(EngineHost.RunUntil(() => guides.isRunning, 2));
 
 			Click(todo.GetComponentInChildren<MenuHelpButton>(), "_button");
@@ -170,7 +170,7 @@ namespace App.Tests
 			Assert.False(AppGuideService.IsSeen("todo-intro") || AppGuideService.IsSeen("infos-intro"));
 			list.ClosePopup();
 			App.popupManager.topPopup.ClosePopup();
-			Open<MenuWidgetMyInfos>(EViewType.MyInfos);
+			Widget<MenuWidgetMyInfos>(EViewType.MyInfos);
 			Assert.True(EngineHost.RunUntil(() => guides.isRunning && Body(overlay) == "Ajoute un document, une note ou un lien.", 10));
 		}
 

@@ -31,8 +31,6 @@ namespace App.Tests
 		static void Seed(string email, string key, JsonNode value) { lock (Db.Lock) Account(email)[key] = value; }
 		static JsonNode Held(string email, string key) { lock (Db.Lock) return Account(email)[key]?.DeepClone(); }
 
-		static MenuHomeView[] Tiles(Menu screen) => screen.GetComponentsInChildren<MenuHomeView>().Where(t => t.GetComponent<SlideableButton>() != null).ToArray();
-
 		/// <summary>A finger's press on the object, held for the given time, then its release.</summary>
 		static void Press(Component target, float seconds)
 		{

@@ -20,15 +20,6 @@ namespace App.Tests
 	/// </summary>
 	public class ReflectiveJobTests : JobTest
 	{
-		/// <summary>Taps the widget's tile in the Widgets tab and waits for its screen.</summary>
-		internal static T Widget<T>(MenuHomeViewAssets.EViewType type) where T : Menu
-		{
-			App.menuManager.visibleNavBar.SelectNavBarElem(NavBar.NavBarElemType.Widgets);
-			MenuWidgets widgets = Shown<MenuWidgets>();
-			SceneSetupTests.Tap(widgets.GetComponentsInChildren<MenuHomeView>().First(t => t.viewType == type && t.GetComponent<SlideableButton>() != null));
-			return Shown<T>(widgets);
-		}
-
 		/// <summary>Clicks the tab of a strip whose id is given.</summary>
 		internal static void Tab(Component screen, string strip, string id)
 			=> Click(Field<ScrollBase>(screen, strip).GetComponentsInChildren<ScrollBaseElem>().First(t => t.id == id), "_button");

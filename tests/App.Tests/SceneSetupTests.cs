@@ -9,7 +9,6 @@ using App.Views;
 using ExternalTools.App.Menus;
 using ExternalTools.Common.Version;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static Host.Program;
@@ -24,16 +23,6 @@ namespace App.Tests
 	public class SceneSetupTests : JobTest
 	{
 		static int Tabs(Component screen, string strip) => Field<ScrollBase>(screen, strip).GetComponentsInChildren<ScrollBaseElem>(true).Length;
-
-		/// <summary>Taps a Home or Widgets tile, as a finger's press and release on it.</summary>
-		internal static void Tap(MenuHomeView tile)
-		{
-			var press = new PointerEventData(EventSystem.current);
-			ExecuteEvents.Execute<IPointerDownHandler>(tile.gameObject, press, ExecuteEvents.pointerDownHandler);
-			ExecuteEvents.Execute<IPointerUpHandler>(tile.gameObject, press, ExecuteEvents.pointerUpHandler);
-		}
-
-		static MenuHomeView[] Tiles(Menu screen) => screen.GetComponentsInChildren<MenuHomeView>().Where(t => t.GetComponent<SlideableButton>() != null).ToArray();
 
 		[Fact]
 		public void TabStrips_BuildTheirTabs_AndTheProfileShowsTheSavedNames()

@@ -23,15 +23,6 @@ namespace App.Tests
 	/// </summary>
 	public class TodoJobTests : JobTest
 	{
-		/// <summary>From Home, the Widgets tab, then the widget's tile.</summary>
-		internal static T Widget<T>(MenuHomeViewAssets.EViewType type) where T : Menu
-		{
-			App.menuManager.visibleNavBar.SelectNavBarElem(NavBar.NavBarElemType.Widgets);
-			MenuWidgets widgets = Shown<MenuWidgets>();
-			SceneSetupTests.Tap(widgets.GetComponentsInChildren<MenuHomeView>().First(t => t.viewType == type && t.GetComponent<SlideableButton>() != null));
-			return Shown<T>(widgets);
-		}
-
 		static int Lea => Account("lea@campus.example").Int("id");
 
 		/// <summary>An event of lea's agenda (internal source) starting in an hour.</summary>

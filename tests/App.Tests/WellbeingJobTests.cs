@@ -23,7 +23,7 @@ namespace App.Tests
 	/// </summary>
 	public class WellbeingJobTests : JobTest
 	{
-		static T Widget<T>(MenuHomeViewAssets.EViewType type) where T : Menu { Home(); return TodoJobTests.Widget<T>(type); }
+		static T FromHome<T>(MenuHomeViewAssets.EViewType type) where T : Menu { Home(); return Widget<T>(type); }
 
 		static JsonObject Lea() { lock (Db.Lock) return Accounts.Find("lea@campus.example"); }
 		static JsonObject Energy() { lock (Db.Lock) return (JsonObject)Lea().Obj("energy_settings").DeepClone(); }
@@ -74,7 +74,7 @@ namespace App.Tests
 		[Fact]
 		public void Timer_RunsTheDurationPicked_PausesEnds_AndOffersItAgain()
 		{
-			var timer = Widget<MenuWidgetTimeTimer>(MenuHomeViewAssets.EViewType.TimeTimer);
+			var timer = FromHome<MenuWidgetTimeTimer>(MenuHomeViewAssets.EViewType.TimeTimer);
 			VisualTimer dial = Field<VisualTimer>(timer, "_visualTimer");
 			Assert.False(dial.isRunning);
 			Duration(timer, 0, 3);
@@ -111,7 +111,7 @@ namespace App.Tests
 		public void TimerSettings_SoundsColourAndDirection_ShowOnTheTimerOnReturn()
 		{
 			PlayerPrefs.SetInt("timer_end_sound_idx", 7); // out of the bank: read as its last sound
-			var timer = Widget<MenuWidgetTimeTimer>(MenuHomeViewAssets.EViewType.TimeTimer);
+			var timer = FromHome<MenuWidgetTimeTimer>(MenuHomeViewAssets.EViewType.TimeTimer);
 			Click(timer, "_settingsButton");
 			var settings = Shown<MenuTimeTimerSettings>(timer);
 			SkinnedToggleRadio[] end = Field<Transform>(settings, "_soundRadiosParent").GetComponentsInChildren<SkinnedToggleRadio>();
@@ -146,7 +146,7 @@ namespace App.Tests
 		{
 			CostlyEvent(12);
 			lock (Db.Lock) Lea().Obj("energy_settings")["pause_reminders_per_day"] = 0;
-			var energy = Widget<MenuWidgetMyEnergy>(MenuHomeViewAssets.EViewType.MyEnergy);
+			var energy = FromHome<MenuWidgetMyEnergy>(MenuHomeViewAssets.EViewType.MyEnergy);
 			Image gauge = Field<Image>(energy, "_energyGauge");
 			Assert.Equal(8 / 20f, gauge.fillAmount, 3);
 			Assert.False(Shows(energy, "_saveContainer"));
@@ -196,7 +196,7 @@ namespace App.Tests
 		public void Garden_GrowsWithTheScoreOfTheDays_AndExplainsHow()
 		{
 			GardenDays();
-			var garden = Widget<MenuWidgetMyGarden>(MenuHomeViewAssets.EViewType.MyGarden);
+			var garden = FromHome<MenuWidgetMyGarden>(MenuHomeViewAssets.EViewType.MyGarden);
 			Assert.True(EngineHost.RunUntil(() => PlayerPrefs.GetInt("garden_last_score_percent", 0) == 75, 5)); // (100 + 50) / 2
 			Assert.Equal(4, GardenStage(garden));
 			Assert.Equal(L.Get("MenuGarden_State_Lush"), Text(garden, "_stateLabel"));
@@ -208,7 +208,7 @@ namespace App.Tests
 		public void GardenSettings_CriteriaAndWindowSaved_AsksBeforeLosingThem_AndTheGardenFollows()
 		{
 			GardenDays();
-			var garden = Widget<MenuWidgetMyGarden>(MenuHomeViewAssets.EViewType.MyGarden);
+			var garden = FromHome<MenuWidgetMyGarden>(MenuHomeViewAssets.EViewType.MyGarden);
 			Click(garden, "_settingsButton");
 			var settings = Shown<MenuGardenSettings>(garden);
 			Assert.True(EngineHost.RunUntil(() => settings.GetComponentsInChildren<CriterionWeightRow>().Length == 3, 5));
@@ -241,7 +241,7 @@ namespace App.Tests
 		public void Report_ShowsTheDaysEnergy_ByPeriodAndDay_NeverPastToday()
 		{
 			CostlyEvent(12);
-			var report = Widget<MenuWidgetActivityReport>(MenuHomeViewAssets.EViewType.ActivityReport);
+			var report = FromHome<MenuWidgetActivityReport>(MenuHomeViewAssets.EViewType.ActivityReport);
 			var indicators = Field<ScrollBase>(report, "_indicatorScrollBase");
 			Assert.True(EngineHost.RunUntil(() => report.GetComponentInChildren<BilanIndicatorCard>() != null, 5));
 			Click(indicators.GetElem("energy"), "_button");
@@ -262,7 +262,7 @@ namespace App.Tests
 		[Fact]
 		public void Consent_FromTheReport_RefusesTwoIndicators_AsksBeforeLosingThem_AndTheReportDropsThem()
 		{
-			var report = Widget<MenuWidgetActivityReport>(MenuHomeViewAssets.EViewType.ActivityReport);
+			var report = FromHome<MenuWidgetActivityReport>(MenuHomeViewAssets.EViewType.ActivityReport);
 			var indicators = Field<ScrollBase>(report, "_indicatorScrollBase");
 			report.GetComponentInChildren<OpenWellnessConsentButton>().GetComponent<Button>().onClick.Invoke();
 			var consent = Shown<MenuWellnessConsent>(report);

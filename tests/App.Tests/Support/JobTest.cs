@@ -1,10 +1,13 @@
+using System.Linq;
 using System.Text.Json.Nodes;
 using App.Managers;
 using App.Menus;
 using App.Popups;
+using App.UI;
 using Server;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static Host.Program;
@@ -40,6 +43,26 @@ namespace App.Tests
 		{
 			Assert.True(EngineHost.RunUntil(() => App.popupManager.topPopup is T, 10), typeof(T).Name + " not shown");
 			return (T)App.popupManager.topPopup;
+		}
+
+		/// <summary>The Home or Widgets tiles a screen shows.</summary>
+		protected static MenuHomeView[] Tiles(Menu screen) => screen.GetComponentsInChildren<MenuHomeView>().Where(t => t.GetComponent<SlideableButton>() != null).ToArray();
+
+		/// <summary>Taps a Home or Widgets tile, as a finger's press and release on it.</summary>
+		protected static void Tap(MenuHomeView tile)
+		{
+			var press = new PointerEventData(EventSystem.current);
+			ExecuteEvents.Execute<IPointerDownHandler>(tile.gameObject, press, ExecuteEvents.pointerDownHandler);
+			ExecuteEvents.Execute<IPointerUpHandler>(tile.gameObject, press, ExecuteEvents.pointerUpHandler);
+		}
+
+		/// <summary>Taps the Widgets tab, then the widget's tile there, and waits for its screen.</summary>
+		protected static T Widget<T>(MenuHomeViewAssets.EViewType type) where T : Menu
+		{
+			App.menuManager.visibleNavBar.SelectNavBarElem(NavBar.NavBarElemType.Widgets);
+			MenuWidgets widgets = Shown<MenuWidgets>();
+			Tap(Tiles(widgets).First(t => t.viewType == type));
+			return Shown<T>(widgets);
 		}
 
 		protected static void Type(Component screen, string field, string text) => Field<TMP_InputField>(screen, field).text = text;
