@@ -618,7 +618,7 @@ public class CalendarManager : MonoBehaviour
             case Period.Day:
                 return date.Date;
             case Period.Week:
-                return GetFirstDayOfWeek(date);
+                return GetFirstDayOfWeek(date).Date;
         }
         return date;
     }

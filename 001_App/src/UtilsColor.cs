@@ -10,19 +10,19 @@ public static class UtilsColor
    private const float CHART_MAX_WHITENESS = 0.9f;
 
    /// <summary>
-   /// Each channel is floored after scaling by 255, so 0.5 gives 127 (7F). Alpha is dropped, giving
+   /// Each channel is rounded to the nearest integer after scaling by 255, so 0.5 gives 128 (80). Alpha is dropped, giving
    /// "#RRGGBB".
    /// </summary>
    public static string ToHTML(this Color c)
    {
       return "#"
-             + Mathf.FloorToInt(c.r * 255f).ToString("X2")
-             + Mathf.FloorToInt(c.g * 255f).ToString("X2")
-             + Mathf.FloorToInt(c.b * 255f).ToString("X2");
+             + Mathf.RoundToInt(c.r * 255f).ToString("X2")
+             + Mathf.RoundToInt(c.g * 255f).ToString("X2")
+             + Mathf.RoundToInt(c.b * 255f).ToString("X2");
    }
 
    /// <summary>
-   /// Writes h, s and v as hex pairs the same way as the RGB overload. The text is not an RGB
+   /// Writes h, s and v as hex pairs, each floored after scaling by 255. The text is not an RGB
    /// colour, and HexaToColor will read it as r, g and b.
    /// </summary>
    public static string ToHTML(this HSVColor c)

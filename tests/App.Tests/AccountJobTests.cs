@@ -65,6 +65,17 @@ namespace App.Tests
 		}
 
 		[Fact]
+		public void Start_WithARecommendedUpdate_ClosingTheVersionPopupByItsXGoesOnToLogin()
+		{
+			lock (Db.Lock) Db.Seed.Obj("startup").Obj("mobile")["recommended_version"] = "99.0";
+			EngineHost.Activate(LoadScene());
+			PopupVersion popup = Popup<PopupVersion>();
+			Assert.Equal(L.Get("PopupVersion_Reco_Body"), Text(popup, "_body"));
+			Click(popup, "_closeButton");
+			Shown<MenuLogin>();
+		}
+
+		[Fact]
 		public void Register_ChecksItsFields_AnswersATakenEmail_AndReturnsToLogin()
 		{
 			Click(Start<MenuLogin>(), "_registerButton");

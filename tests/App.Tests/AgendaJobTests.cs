@@ -611,7 +611,7 @@ namespace App.Tests
 		{
 			Seed("Cours", DateTime.Today.AddHours(9), annotation: Planned(-3));
 			Seed("Pause", DateTime.Today.AddHours(12), annotation: Planned(0));
-			Seed("Sport", DateTime.Today.AddHours(17), annotation: Planned(2));
+			Seed("Sport", DateTime.Today.AddHours(16).AddMinutes(1), annotation: Planned(2));
 			MenuAgenda agenda = Agenda();
 			Bloc(agenda, "Sport");
 			Click(agenda, "_energyBtn");
@@ -628,6 +628,8 @@ namespace App.Tests
 			List<Vector2> week = Field<List<Vector2>>(Field<EnergyGraphView>(graph, "_graph"), "_values");
 			Assert.Equal((0f, 140f), (week[0].x, week[0].y));
 			Assert.Equal(137f, week.Min(p => p.y));
+			double sportStep = (DateTime.Today.AddHours(18) - DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7))).TotalHours;
+			Assert.Equal((137f, 139f), (week.Single(p => p.x == sportStep - 6).y, week.Single(p => p.x == sportStep).y));
 			Assert.Equal(139f, week.Last().y);
 			Assert.Equal(168f, week.Last().x);
 			graph.ClosePopup();

@@ -268,7 +268,7 @@ namespace App.Tests
 		}
 
 		[Fact]
-		public void J73_CreateAContactAndAGroupCategory_RenameOne_AndAnEmptyNameIsRefused()
+		public void J73_CreateAContactAndAGroupCategory_InAPickedColour_RenameOne_AndAnEmptyNameIsRefused()
 		{
 			Home();
 			Click(SocialSettings(), "_categoriesButton");
@@ -279,8 +279,14 @@ namespace App.Tests
 			Click(edit, "_okButton");
 			Assert.Equal(L.Get("PopupEditContactCategory_Error_Empty"), Text(edit, "_errorLabel"));
 			Type(edit, "_inputName", "Sport");
+			Click(Field<App.UI.FieldLabeledColor>(edit, "_fieldColor"), "_button");
+			PopupColorPicker picker = Popup<PopupColorPicker>();
+			Field<UnityEngine.UI.Slider>(picker, "_colorBrightness").value = 0;
+			string picked = "#" + ColorUtility.ToHtmlStringRGB(Field<Color>(picker, "_selectedColor"));
+			Click(picker, "_okButton");
 			Click(edit, "_okButton");
 			Assert.Equal("Sport", Label(Rows<CategoryRow>(categories, system + 1)[system - 1]));
+			Assert.Equal(picked, Rows("contact_categories", Lea).Single(k => k.Str("name") == "Sport").Str("color"));
 
 			Click(categories.GetComponentsInChildren<CategoryRow>()[system - 1], "_renameButton");
 			edit = Popup<PopupEditContactCategory>();

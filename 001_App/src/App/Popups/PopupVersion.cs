@@ -87,5 +87,15 @@ namespace App.Popups
 
             ClosePopup();
         }
+
+        protected override void OnCloseClicked()
+        {
+            OnOkClicked();
+        }
+
+        protected override void OnBackgroundClicked()
+        {
+            OnOkClicked();
+        }
     }
 }
