@@ -100,6 +100,10 @@ namespace Host
 			{ typeof(MenuWidgetToDoLists), m => Set(Field<ReorderableList>(m, "_viewsReorder"), "_container", Field<Transform>(m, "_viewsRoot")) },
 			{ typeof(PopupAgendaEvent), p => Set(Field<ReorderableList>(p, "_todoListReorder"), "_container", Field<Transform>(p, "_todoListViewsRoot")) },
 			{ typeof(MenuWidgetTimeTimer), TimerScreen },
+			// The mood rows start with no mood picked (PopupEmotion.ClearSelection).
+			{ typeof(PopupEmotion), p => Field<ToggleGroup>(p, "_toggleGroupPrefab").allowSwitchOff = true },
+			// The typing indicator stays at the bottom of the conversation's content, each new bubble inserted above it.
+			{ typeof(App.Menus.Widgets.Reflective.MenuReflectiveChat), m => Field<GameObject>(m, "_typingIndicator").transform.SetParent(Field<Transform>(m, "_messagesContent"), false) },
 		};
 
 		static void Main()

@@ -121,19 +121,19 @@ namespace App.Tests
 		static string[] Events(string type) { lock (Db.Lock) return Db.T("usage_events").Rows.Where(r => r.Str("event_type") == type).Select(r => r["data"]?.ToJsonString()).ToArray(); }
 
 		[Fact]
-		public void Mood_TheDaysQuestionWantsAChoice_ThenSavesItAndHomeShowsIt()
+		public void Mood_TheDaysQuestionWantsAChoice_OnePerRow_ThenSavesItAndHomeShowsIt()
 		{
 			LogIn(Start<MenuLogin>(), Lea, "password123");
-			Shown<MenuHome>();
+			MenuHome home = Shown<MenuHome>();
 			PopupEmotion mood = Popup<PopupEmotion>();
 			Assert.False(Field<Button>(mood, "_validButton").interactable);
-			SkinnedToggleIcon none = mood.GetComponentsInChildren<SkinnedToggleIcon>().Single(t => t.id == PopupEmotion.EMOTION_NONE);
-			none.toggle.isOn = true;
+			SkinnedToggleIcon Mood(string id) => mood.GetComponentsInChildren<SkinnedToggleIcon>().Single(t => t.id == id);
+			foreach (string id in new[] { "Happy", PopupEmotion.EMOTION_NONE, "Happy", "Joy", "Tired" }) Mood(id).toggle.isOn = true;
 			Click(mood, "_validButton");
 			Assert.True(EngineHost.RunUntil(() => mood == null, 5));
-			Assert.Equal("None", (string)Saved("emotion"));
-			Assert.Equal(new[] { "{\"value\":\"None\"}" }, Events("EMOTION"));
-			Assert.Equal("None", App.userManager.profile.Emotions);
+			Assert.Equal("Joy;Tired", (string)Saved("emotion"));
+			Assert.Equal(new[] { "{\"value\":\"Joy;Tired\"}" }, Events("EMOTION"));
+			Assert.Equal(new[] { L.Get("Emotion_Joy"), L.Get("Emotion_Tired") }, home.GetComponentsInChildren<EmotionElem>().Select(e => Text(e, "_label")));
 		}
 
 		[Fact]

@@ -79,7 +79,7 @@ namespace App.Tests
 		}
 
 		[Fact]
-		public void Chat_IgnoresABlankMessage_AnswersTwo_AddsTheConfirmedEvent_AndCloses()
+		public void Chat_IgnoresABlankMessage_AnswersInOrder_AddsTheConfirmedEvent_AndCloses()
 		{
 			MenuReflectiveChat chat = StartSession(Sessions());
 			Type(chat, "_inputField", "   ");
@@ -96,6 +96,9 @@ namespace App.Tests
 			Assert.True(EngineHost.RunUntil(() => Bubbles(chat).Length == 6, 10));
 			Assert.Contains("réviser les maths", Bubbles(chat).Last());
 			Assert.Contains(Rows("calendar_events"), e => e.Str("title") == "réviser les maths");
+			Send(chat, "Je me sens mieux");
+			string[] ten = Send(chat, "Merci");
+			Assert.Equal(("Je me sens mieux", "Merci", true), (ten[6], ten[8], ten[9].Contains("« Merci »")));
 
 			Click(chat, "_closeSessionButton");
 			Click(Popup<PopupConfirm>(), "_validButton");

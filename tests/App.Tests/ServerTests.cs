@@ -449,12 +449,12 @@ namespace App.Tests
 			var list = new UserTodoLists.TodoList(Ok(new WebServiceApiTodoCreateList(_token, "Sac", "", eventId)).GetResultAsDic());
 			var item = new UserTodoLists.TodoItem(Ok(new WebServiceApiTodoCreateListItem(_token, list.id, "Gourde", "")).GetResultAsDic());
 			Ok(new WebServiceApiTodoUpdateListItem(_token, list.id, item.id, "Gourde", "", true));
-			Ok(new WebServiceApiEventsCreate(_token, "EMOTION", new Dictionary<string, object> { ["value"] = "joy;calm" }));
+			Ok(new WebServiceApiEventsCreate(_token, "EMOTION", new Dictionary<string, object> { ["value"] = "Joy;Calm" }));
 
 			var summary = new WellnessSummary(Ok(new WebServiceApiWellnessSummary(_token, DateTime.Now, "year")).GetResultAsDic());
 			float Sum(string name, string series) => summary.indicators[name].bars.Sum(b => b.values.TryGetValue(series, out float v) ? v : 0);
 			Assert.False(summary.indicators.ContainsKey("usage"));
-			Assert.Equal((1f, 1f, 1f, 1f), (Sum("feelings", "joy"), Sum("activity_type", "5"), Sum("tasks_completion", "due_total"), Sum("tasks_completion", "done_in_time")));
+			Assert.Equal((1f, 1f, 1f, 1f), (Sum("feelings", "Joy"), Sum("activity_type", "5"), Sum("tasks_completion", "due_total"), Sum("tasks_completion", "done_in_time")));
 
 			Ok(new WebServiceApiGardenSettingsPut(_token, new Dictionary<string, object> { ["enabled"] = true, ["scoring_window_days"] = 7, ["criteria_weights"] = new Dictionary<string, object> { ["tasks.completion_ratio"] = 100 } }));
 			var settings = new GardenSettings(Ok(new WebServiceApiGardenSettingsGet(_token)).GetResultAsDic());

@@ -214,7 +214,7 @@ namespace App.Tests
 		}
 
 		[Fact]
-		public void ListsInAnEventsEditor_AddedTickedAndDeleted_ShowAtOnce()
+		public void ListsInAnEventsEditor_AddedTickedTemplatedDraggedAndDeleted_ShowAtOnce()
 		{
 			Event("Partiel");
 			Home();
@@ -239,6 +239,23 @@ namespace App.Tests
 			App.popupManager.topPopup.ClosePopup();
 
 			Assert.True(EngineHost.RunUntil(() => Card(editor, "Révisions") != null, 5));
+			Click(Card(editor, "Révisions"), "_editButton");
+			var edit = Popup<PopupEditTodoList>();
+			Click(edit, "_toTemplateButton");
+			Click(Popup<PopupConfirm>(), "_validButton");
+			Popup<PopupInfo>().ClosePopup();
+			edit.ClosePopup();
+			Click(editor, "_useTemplateButton");
+			Click(Popup<PopupChooseTodoTemplate>().GetComponentInChildren<TodoTemplatePickerItemView>(), "_button");
+			Assert.True(EngineHost.RunUntil(() => Cards(editor).SequenceEqual(new[] { "Révisions", "Révisions (2)" }), 5));
+			Assert.False(ServerList("Révisions (2)").Arr("items")[0]["is_done"].GetValue<bool>());
+			TodoListView copy = Card(editor, "Révisions (2)");
+			DragToTop(copy.listModeTrigger, copy.listDragHandle);
+			Assert.True(EngineHost.RunUntil(() => ServerList("Révisions (2)").Int("position") < ServerList("Révisions").Int("position"), 5));
+			Field<UnityEngine.UI.Toggle>(copy.GetComponentInChildren<TodoItemView>(), "_toggle").isOn = true;
+			Popup<PopupInfo>().ClosePopup();
+			Assert.True(EngineHost.RunUntil(() => Cards(editor).SequenceEqual(new[] { "Révisions (2)", "Révisions" }), 5));
+
 			Click(Card(editor, "Révisions"), "_editButton");
 			Click(Popup<PopupEditTodoList>(), "_deleteButton");
 			Click(Popup<PopupConfirm>(), "_validButton");

@@ -11,7 +11,7 @@ namespace Server.Endpoints
 
 		/// <summary>The user's lists attached to a calendar event.</summary>
 		public static IEnumerable<JsonObject> ListsOf(int uid, int eventId, bool withItems) =>
-			Lists.Of(uid).Where(l => l.Int("calendar_event_id") == eventId).Select(l => Out(l, withItems));
+			Lists.Of(uid).Where(l => l.Int("calendar_event_id") == eventId).OrderBy(l => l.Int("position")).Select(l => Out(l, withItems));
 
 		static JsonObject Out(JsonObject row, bool withItems)
 		{
@@ -23,8 +23,8 @@ namespace Server.Endpoints
 
 		static IEnumerable<JsonObject> Items(JsonObject row) => row.Arr("items").OfType<JsonObject>();
 
-		/// <summary>Copies of items with new ids.</summary>
-		static JsonArray Copy(JsonObject row) => new JsonArray(Items(row).Select(i => { var c = i.DeepClone().AsObject(); c["id"] = Db.NextId(); return (JsonNode)c; }).ToArray());
+		/// <summary>Copies of items with new ids, not done.</summary>
+		static JsonArray Copy(JsonObject row) => new JsonArray(Items(row).Select(i => { var c = i.DeepClone().AsObject(); c["id"] = Db.NextId(); c["is_done"] = false; return (JsonNode)c; }).ToArray());
 
 		public static void MapTodo(this WebApplication app)
 		{

@@ -68,12 +68,12 @@ namespace Server.Endpoints
 
 		static JsonObject Energy(JsonObject u) => u.Obj("energy_settings");
 
-		/// <summary>The mean score (0–100, the seed's emotion_scores, any case) of the emotions declared in the window; null when none has one.</summary>
+		/// <summary>The mean score (0–100, the seed's emotion_scores) of the emotions declared in the window; null when none has one.</summary>
 		static float? EmotionsAverage(JsonObject u, DateTime from, DateTime to)
 		{
 			var scores = Db.Seed.Obj("emotion_scores");
 			var declared = Usage(u, "EMOTION", from, to).SelectMany(e => (e.Item2.Str("value") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
-				.Select(emotion => emotion.ToLowerInvariant()).Where(scores.Has).Select(emotion => (float)scores.Int(emotion)).ToList();
+				.Where(scores.Has).Select(emotion => (float)scores.Int(emotion)).ToList();
 			return declared.Count == 0 ? null : declared.Average();
 		}
 
