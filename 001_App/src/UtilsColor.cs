@@ -10,8 +10,8 @@ public static class UtilsColor
    private const float CHART_MAX_WHITENESS = 0.9f;
 
    /// <summary>
-   /// Each channel is rounded to the nearest integer after scaling by 255, so 0.5 gives 128 (80). Alpha is dropped, giving
-   /// "#RRGGBB".
+   /// Each channel is rounded to the nearest integer after scaling by 255, so 0.5 gives 128 (80).
+   /// Alpha is dropped, giving "#RRGGBB".
    /// </summary>
    public static string ToHTML(this Color c)
    {
