@@ -230,6 +230,7 @@ public class UserTodoLists
 
         public void RemoveTodoItem(TodoItem item)
         {
+            if (item != null) item = GetTodoItemFromId(item.id) ?? item;
             if (item != null && items != null && items.Contains(item)) items.Remove(item);
         }
 
@@ -360,6 +361,7 @@ public class UserTodoLists
 
     public void RemoveTodoList(TodoList todoList)
     {
+        if (!string.IsNullOrEmpty(todoList?.id)) todoList = GetTodoListFromId(todoList.id) ?? todoList;
         if (_todoLists.Contains(todoList)) _todoLists.Remove(todoList);
     }
 

@@ -255,12 +255,21 @@ namespace App.Tests
 			Field<UnityEngine.UI.Toggle>(copy.GetComponentInChildren<TodoItemView>(), "_toggle").isOn = true;
 			Popup<PopupInfo>().ClosePopup();
 			Assert.True(EngineHost.RunUntil(() => Cards(editor).SequenceEqual(new[] { "Révisions (2)", "Révisions" }), 5));
+			Click(Card(editor, "Révisions (2)").GetComponentInChildren<TodoItemView>(), "_editButton");
+			Click(Popup<PopupEditTodoItem>(), "_deleteButton");
+			Click(Popup<PopupConfirm>(), "_validButton");
+			Assert.True(EngineHost.RunUntil(() => ServerTasks("Révisions (2)").Length == 0, 5));
 
 			Click(Card(editor, "Révisions"), "_editButton");
 			Click(Popup<PopupEditTodoList>(), "_deleteButton");
 			Click(Popup<PopupConfirm>(), "_validButton");
 			Assert.True(EngineHost.RunUntil(() => Card(editor, "Révisions") == null, 5));
 			Assert.Null(ServerList("Révisions"));
+			Click(editor, "_okButton");
+			MenuWidgetToDoLists todo = Widget<MenuWidgetToDoLists>(MenuHomeViewAssets.EViewType.ToDoLists);
+			Tab(todo, MenuWidgetToDoLists.Tab.EventLinked);
+			Assert.Equal(new[] { "Révisions (2)" }, Cards(todo));
+			Assert.Empty(todo.GetComponentsInChildren<TodoItemView>());
 		}
 
 		[Fact]
