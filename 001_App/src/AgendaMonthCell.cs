@@ -60,7 +60,7 @@ public class AgendaMonthCell : MonoBehaviour
         // three lines show and "+2".
         List<CalendarItem> dayItems = items == null ? new List<CalendarItem>() :
             items.OrderByDescending(i => i.allDayWithOverride).ThenBy(i => i.startMinuteWithOverride).ToList();
-        int shown = Math.Min(maxLines, dayItems.Count);
+        int shown = Math.Max(0, Math.Min(maxLines, dayItems.Count));
         int overflow = dayItems.Count - shown;
 
         // Lines are reused across Init calls, and only the difference is acquired from or released
