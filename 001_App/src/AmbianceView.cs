@@ -59,6 +59,7 @@ public class AmbianceView : MonoBehaviour
     Texture2D _animatedFirstFrame;
     Texture2D _staticTexture;
     Sprite _staticSprite;
+    AudioClip _soundClip;
 
     public string id => _id;
     public string title => _titleText;
@@ -238,6 +239,10 @@ public class AmbianceView : MonoBehaviour
 
             AudioClip clip = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(req);
 
+            // Free any previous clip on this card before swapping in the new one.
+            if (_soundClip != null) Destroy(_soundClip);
+            _soundClip = clip;
+
             _audioPlayer.audioSource.clip = clip;
             // Ambiance sounds always loop; the play and stop events come from the AudioPlayer, not
             // from the clip ending.
@@ -295,5 +300,6 @@ public class AmbianceView : MonoBehaviour
         if (_staticSprite != null)         Destroy(_staticSprite);
         if (_staticTexture != null)        Destroy(_staticTexture);
         if (_animatedFirstFrame != null)   { Destroy(_animatedFirstFrame); _animatedFirstFrame = null; }
+        if (_soundClip != null)            { Destroy(_soundClip); _soundClip = null; }
     }
 }
