@@ -436,9 +436,10 @@ public class AmbientLightDetector : MonoBehaviour
                         break;
                     }
 
-                    // No new frame since the last poll: skip evaluation, so dt is not counted for
-                    // a stale frame.
-                    if (!_webCam.didUpdateThisFrame) continue;
+                    // Wait for the next camera frame, so evaluation never runs on a stale frame.
+                    while (_isAvailable && _webCam != null && _webCam.isPlaying && !_webCam.didUpdateThisFrame)
+                        yield return null;
+                    if (_webCam == null || !_webCam.didUpdateThisFrame) continue;
 
                     int cw = _webCam.width, ch = _webCam.height;
                     if (cw <= 0 || ch <= 0) continue;
