@@ -388,10 +388,10 @@ namespace App.Guides {
                     // that reach. With the bubble below, it is flipped when the room above is at
                     // least the reach.
                     handFlipped = top ? below < reach : above >= reach;
-                    // The gap grows by the reach only when handFlipped differs from top. For
+                    // The gap grows by the reach only when handFlipped matches top. For
                     // example, with a reach of 100 the bubble sits 32 + 100 = 132 from the hole,
                     // not 32.
-                    if (handFlipped == !top) {
+                    if (handFlipped == top) {
                         gap += reach;
                     }
                 }
