@@ -20,7 +20,7 @@ public static class NativeGallery
 	}
 
 	public static bool CheckPermission(PermissionType permissionType, MediaType mediaTypes) => true;
-	public static bool CanSelectMultipleFilesFromGallery() => true;
+	public static bool IsMediaPickerBusy() => false;
 
 	public static Permission GetImageFromGallery(MediaPickCallback callback, string title = "", string mime = "image/*")
 	{

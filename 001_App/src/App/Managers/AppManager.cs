@@ -584,7 +584,7 @@ namespace App.Managers
         {
             // When this check fails, the single-image picker below never opens and the callback is
             // never called.
-            if (NativeGallery.CanSelectMultipleFilesFromGallery())
+            if (!NativeGallery.IsMediaPickerBusy())
             {
                 NativeGallery.GetImageFromGallery((path) =>
                 {
