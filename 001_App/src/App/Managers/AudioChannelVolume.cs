@@ -11,7 +11,7 @@ namespace App.Managers
     public class AudioChannelVolume : MonoBehaviour
     {
         private AudioSource _source;
-        private AudioVolumes.Channel _channel = AudioVolumes.Channel.Ambiance;
+        [SerializeField] private AudioVolumes.Channel _channel = AudioVolumes.Channel.Ambiance;
         private float _baseVolume = 1f;
         private bool _bound;
 
@@ -45,6 +45,14 @@ namespace App.Managers
             AudioVolumes.onChanged += OnChannelChanged;
             // Reapplied on enable because channel changes made while disabled were not received.
             ApplyNow();
+        }
+
+        private void Start()
+        {
+            if (_bound) return;
+            AudioSource source = GetComponent<AudioSource>();
+            if (source != null)
+                Bind(source, _channel);
         }
 
         private void OnDisable()
