@@ -801,6 +801,8 @@ namespace App.Menus
 
 		#region NET ==========================================================================================
 
+		int _fetchSerial;		// incremented per fetch; only the latest response is applied
+
 		IEnumerator FetchEvents()
 		{
 			string token = AppManager.instance.userManager.token;
@@ -841,10 +843,11 @@ namespace App.Menus
 					break;
 			}
 
+			int fetchSerial = ++_fetchSerial;
 			WebServiceApiCalendarGetEvents wsEvents = new WebServiceApiCalendarGetEvents(token, startTime, endTime);
 			yield return wsEvents.Run();
 
-			if (!wsEvents.hasFailed)
+			if (!wsEvents.hasFailed && fetchSerial == _fetchSerial)
 			{
 				// Only a successful fetch replaces the items and redraws the three pages; on
 				// failure the current view is left unchanged.
