@@ -101,6 +101,8 @@ namespace App.Menus
             if (domain == _domain) { return; }
 
             _domain = domain;
+            _categories = new List<ISocialCategory>();
+            ClearRows();
             Refresh();
         }
 
@@ -144,8 +146,8 @@ namespace App.Menus
                 if (dicRes != null) { list = _domain.ParseList(dicRes); }
             }
 
-            // Any failure leaves the previous _categories and rows on screen and only shows the
-            // generic error.
+            // Any failure leaves the current _categories and rows on screen (none after a tab
+            // switch) and only shows the generic error.
             if (list == null)
             {
                 ShowError();
@@ -213,7 +215,7 @@ namespace App.Menus
             int newOrder = order + dir;
             // newOrder < 1 keeps the first entry pinned: with four entries, index 1 can't move up
             // and index 0 can't be moved at all.
-            if (order < 0 || newOrder < 1 || newOrder >= _categories.Count) { return; }
+            if (order < 1 || newOrder < 1 || newOrder >= _categories.Count) { return; }
             // Contacts always end with the badge entry appended after parsing, so moving the last
             // real contact down stops here instead of swapping past it.
             if (_categories[newOrder].Id <= 0) { return; }
