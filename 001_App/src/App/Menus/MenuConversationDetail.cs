@@ -60,6 +60,7 @@ namespace App.Menus
 		private Conversation _conversation;
 		private TextMeshProUGUI _olderLoader;
 		private int _lastSeenId, _oldestSeenId, _markedReadId;
+		private int _loadedConversationId;
 		private bool _hasMoreOlder, _loadingOlder;
 		private bool _loaded, _appendPending, _muteBusy;
 		private int _contentBasePaddingTop = -1;
@@ -174,8 +175,21 @@ namespace App.Menus
 		{
 			// Before the first load finishes, LoadEnum does the subscribe and presence sync
 			// itself.
-			if (!_loaded)
+			if (_loadedConversationId == 0)
 				return;
+			// Another conversation was selected, or a reload was cut short: load it from scratch.
+			if (!_loaded || _loadedConversationId != _conversationId)
+			{
+				_loaded = false;
+				_conversation = null;
+				ClearBubbles();
+				HideEmpty();
+				if (_titleLabel != null)
+					_titleLabel.text = _peerName ?? "";
+				ApplyHeaderAndInputHints();
+				StartCoroutine(LoadEnum());
+				return;
+			}
 			GetRealtime()?.Subscribe(_conversationId);
 			RefreshPresence();
 			// Catches messages that arrived while disabled and unsubscribed.
@@ -246,6 +260,7 @@ namespace App.Menus
 			// reset with them.
 			ClearBubbles();
 			_loaded = true;
+			_loadedConversationId = _conversationId;
 			GetRealtime()?.Subscribe(_conversationId);
 			RefreshPresence();
 			if (wsMsgs.hasFailed)
