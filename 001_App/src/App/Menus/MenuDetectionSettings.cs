@@ -157,6 +157,8 @@ namespace App.Menus
                 _durationSlider.maxValue = _period * 6;
                 _duration = Mathf.Min(_duration, _period * 6);
                 _durationSlider.SetValueWithoutNotify(_duration);
+                PlayerPrefs.SetInt(DurationKey, _duration);
+                ApplyDurationToDetector(_duration);
             }
             UpdatePeriodLabel();
             UpdateDurationLabel();
