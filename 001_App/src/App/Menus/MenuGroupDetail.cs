@@ -38,6 +38,7 @@ namespace App.Menus {
         private Group _group;
         private GroupMember _self;
         private bool _muted;
+        private bool _started;
         private Action<bool> _onMuteChanged;
         private readonly List<GroupMemberRow> _rows = new List<GroupMemberRow>();
         private readonly List<int> _memberIds = new List<int>();
@@ -52,6 +53,14 @@ namespace App.Menus {
             _onMuteChanged = null;
             _isDirect = false;
             _directTitle = null;
+            _group = null;
+            if (_started) {
+                // Reopened for another group: refetch everything for the new id.
+                if (_muteToggle != null) {
+                    _muteToggle.gameObject.SetActive(false);
+                }
+                AppManager.instance.menuManager.StartCoroutine(FetchEnum());
+            }
         }
 
         // Direct (1-to-1) conversation: just a title, membership actions hidden, and the same
@@ -132,6 +141,7 @@ namespace App.Menus {
 
         protected override void Start() {
             base.Start();
+            _started = true;
             StartCoroutine(FetchEnum());
         }
 
