@@ -729,9 +729,9 @@ namespace App.Menus
         private void OnEmotionClickedAuto()
         {
             var popup = AppManager.instance.popupManager.OpenPopup<PopupEmotion>(Popups.PopupManager.PopupId.Emotion, true);
-            // The question contains a placeholder that is replaced with the user's pseudo; this
-            // reads the profile without a null check.
-            popup.ShowQuestion( L.Get("PopupEmotion_Question").Replace("%PSEUDO%", AppManager.instance.userManager.profile.Pseudo) );
+            // The question contains a placeholder that is replaced with the user's pseudo, or
+            // with an empty string while the profile is not loaded yet.
+            popup.ShowQuestion( L.Get("PopupEmotion_Question").Replace("%PSEUDO%", AppManager.instance.userManager.profile?.Pseudo ?? string.Empty) );
             popup.ClearSelection();
 
             popup.onValidPopup.AddListener(OnEmotionSaved);
