@@ -842,9 +842,10 @@ namespace App.Menus
 
         void OnOrientationChanged(bool isLandscape)
         {
+            bool navBarShown = _navBar.gameObject.activeSelf || _navBarLeft.gameObject.activeSelf;
             _isInLandscape = isLandscape;
-            _navBar.gameObject.SetActive(!_isInLandscape);
-            _navBarLeft.gameObject.SetActive(_isInLandscape);
+            _navBar.gameObject.SetActive(navBarShown && !_isInLandscape);
+            _navBarLeft.gameObject.SetActive(navBarShown && _isInLandscape);
 
             if (isLandscape)
             {
