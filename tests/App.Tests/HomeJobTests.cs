@@ -67,6 +67,11 @@ namespace App.Tests
 			for (int page = 1; page < inputs.Length; page++) ((Button)scroll.NextButton).onClick.Invoke();
 			Assert.False(Field<Button>(questions, "_backButton").gameObject.activeSelf);
 			Assert.True(Field<Button>(questions, "_validateButton").gameObject.activeSelf);
+			var pages = Field<System.Collections.Generic.List<MenuPage>>(questions, "_pages");
+			Click(pages[pages.Count - 1], "_prevButton");
+			Assert.False(Field<Button>(questions, "_validateButton").gameObject.activeSelf);
+			Click(pages[pages.Count - 2], "_nextButton");
+			Assert.True(Field<Button>(questions, "_validateButton").gameObject.activeSelf);
 			Click(questions, "_validateButton");
 			Assert.Equal(L.Get("PopupQuestionsDone_Title"), Text(Popup<PopupInfo>(), "_title"));
 			MenuHome home = Shown<MenuHome>();

@@ -59,11 +59,11 @@ namespace App.Menus
         //================================================================================
         protected virtual void OnNavigationPage(int numPage, bool next)
         {
-            // numPage is 1-based: moving back from page 2 passes index 1 to ActivatePage.
+            // numPage is 1-based: moving back from page 2 passes index 0 to ActivatePage.
             if (numPage > 1 && next == false)
-                ActivatePage(numPage - 1);
+                ActivatePage(numPage - 2);
             else if (numPage < _pageCount)
-                ActivatePage(numPage + 1);
+                ActivatePage(numPage);
         }
 
         /// <summary>
