@@ -248,6 +248,7 @@ namespace App.Menus.Widgets.Reflective
                 // Pour les autres erreurs (502/503/429/409), on restaure l'input pour
                 // permettre à l'utilisateur de rejouer.
                 if (ws.errorCode != 504) RestoreUnsent(content);
+                else ShowInputFooter();
                 yield break;
             }
             ShowInputFooter();
