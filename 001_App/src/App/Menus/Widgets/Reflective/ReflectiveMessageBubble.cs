@@ -77,6 +77,7 @@ namespace App.Menus.Widgets.Reflective
             _msg = msg;
             _onConfirm = onConfirm;
             _onCancel = onCancel;
+            SetActionInteractable(true);
 
             // With a null message the labels keep their old text, but the callbacks are already
             // cleared, so the buttons do nothing.
@@ -110,7 +111,7 @@ namespace App.Menus.Widgets.Reflective
 
         /// <summary>
         /// The buttons are disabled before the callback runs so a double tap cannot send the action
-        /// twice; nothing here turns them back on.
+        /// twice; SetMessage turns them back on.
         /// </summary>
         private void OnConfirmClicked()
         {
