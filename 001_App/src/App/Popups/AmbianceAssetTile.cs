@@ -85,6 +85,12 @@ namespace App.Popups
             // Every Init starts unselected; the host re-applies selection afterwards.
             SetSelected(false);
 
+            if (_loadRoutine != null)
+            {
+                StopCoroutine(_loadRoutine);
+                _loadRoutine = null;
+            }
+
             if (isImage)
             {
                 // The handle is kept so OnDestroy can stop a load that is still running.
