@@ -817,9 +817,11 @@ namespace App.Popups
             }
         }
 
+        private Coroutine _updateTodoListViewsCoroutine;
         private void UpdateTodoListViews()
         {
-            StartCoroutine(UpdateTodoListViewsEnum());
+            if (_updateTodoListViewsCoroutine != null) { StopCoroutine(_updateTodoListViewsCoroutine); }
+            _updateTodoListViewsCoroutine = StartCoroutine(UpdateTodoListViewsEnum());
         }
 
         private IEnumerator UpdateTodoListViewsEnum()
