@@ -306,7 +306,7 @@ namespace App.Popups
                     _endDate.gameObject.SetActive(true);
                     _countInput.gameObject.SetActive(false);
                     var defaultEndDate = DefaultEndDate();
-                    _recurrence.SetUntil(defaultEndDate);
+                    OnEndDateChanged(_endDate, defaultEndDate.Day, defaultEndDate.Month, defaultEndDate.Year);
                     _endDate.SetValue(defaultEndDate.Day, defaultEndDate.Month, defaultEndDate.Year);
                     _recurrence.SetCount(0);
                     break;
