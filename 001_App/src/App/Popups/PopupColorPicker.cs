@@ -236,6 +236,7 @@ namespace App.Popups
         {
             _currentColorData = colorData;
             _selectedColor = colorData.color;
+            _rawImageColor = colorData.color;
             _saturation = colorData.s;
             _brightness = colorData.l;
             _colorSaturation.SetValueWithoutNotify(Mathf.InverseLerp(0f, 0.5f, _saturation));
