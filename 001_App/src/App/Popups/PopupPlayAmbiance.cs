@@ -28,6 +28,7 @@ namespace App.Popups
         private Coroutine _loadAudioRoutine;
         private Texture2D _staticTexture;
         private Sprite _staticSprite;
+        private AudioClip _audioClip;
         private AmbianceAsset _singleAsset;
 
         public void InitFromAsset(AmbianceAsset asset)
@@ -80,6 +81,7 @@ namespace App.Popups
             if (_loadImageRoutine != null) StopCoroutine(_loadImageRoutine);
             if (_loadAudioRoutine != null) StopCoroutine(_loadAudioRoutine);
             if (_audioPlayer != null) _audioPlayer.Stop();
+            if (_audioClip != null) Destroy(_audioClip);
             if (_staticSprite != null) Destroy(_staticSprite);
             if (_staticTexture != null) Destroy(_staticTexture);
             base.OnDestroy();
@@ -148,6 +150,11 @@ namespace App.Popups
                 yield return req.SendWebRequest();
                 if (req.result != UnityWebRequest.Result.Success) { Debug.LogWarning("[PopupPlayAmbiance] Audio load failed: " + req.error + " path=" + localPath); yield break; }
                 AudioClip clip = DownloadHandlerAudioClip.GetContent(req);
+                if (clip != null)
+                {
+                    if (_audioClip != null && _audioClip != clip) Destroy(_audioClip);
+                    _audioClip = clip;
+                }
                 // The popup may have lost its player while the request ran, so references are
                 // checked again after the yield.
                 if (clip == null || _audioPlayer == null || _audioPlayer.audioSource == null) yield break;
