@@ -266,6 +266,9 @@ namespace App.Realtime
 
             var socket = new ClientWebSocket();
             var cts = new CancellationTokenSource();
+            // Held in the fields during the handshake so Disconnect can cancel and free them.
+            _socket = socket;
+            _cts = cts;
             Uri uri = new Uri(SocketUrl(ticket));
             System.Threading.Tasks.Task connect = socket.ConnectAsync(uri, cts.Token);
             // Polls the task each frame so the coroutine never blocks the main thread.
@@ -275,8 +278,10 @@ namespace App.Realtime
             {
                 LogWarning("handshake failed (state=" + socket.State + ") — retry #" + _retryIndex + ": " +
                     (connect.Exception != null ? connect.Exception.GetBaseException().Message : "cancelled"));
-                // The failed socket and token source were never stored in the fields, so they are
-                // freed here rather than by CloseSocket.
+                // The failed socket and token source are taken out of the fields and freed here
+                // rather than by CloseSocket.
+                _socket = null;
+                _cts = null;
                 socket.Dispose();
                 cts.Dispose();
                 ScheduleRetry();
@@ -325,7 +330,7 @@ namespace App.Realtime
             }
             catch (OperationCanceledException) { _closeReason = null; }
             catch (Exception e) { _closeReason = e.Message; }
-            _socketClosed = true;
+            if (socket == _socket) { _socketClosed = true; }
         }
 
         async void SendFrame(string json)
@@ -450,8 +455,8 @@ namespace App.Realtime
                 StopCoroutine(_connectRoutine);
                 _connectRoutine = null;
             }
-            // Idle here also tells Update to ignore the _socketClosed the dying receive loop will
-            // set.
+            // Idle here also tells Update to ignore any _socketClosed already set by the old
+            // receive loop.
             _state = State.Idle;
             _retryAt = 0f;
             _retryIndex = 0;
