@@ -59,6 +59,10 @@ namespace App.UI
             {
                 _dragPointerId = NO_POINTER;
             }
+            else if (_dragPointerId != NO_POINTER)
+            {
+                return;
+            }
             base.OnEndDrag(eventData);
         }
     }
