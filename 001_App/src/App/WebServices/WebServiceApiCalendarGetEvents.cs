@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
@@ -19,7 +20,7 @@ namespace App.WebServices
         public WebServiceApiCalendarGetEvents(string token, DateTime from, DateTime to) : base(token)
         {
             _requestType = RequestType.GET;
-            URL = URL + "/calendar/events?from=" + from.ToString("yyyy-MM-dd") + "&to=" + to.ToString("yyyy-MM-dd");
+            URL = URL + "/calendar/events?from=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&to=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
     }
 }
