@@ -24,8 +24,7 @@ namespace App.WebServices
             _requestPostFormData = new WWWForm();
             // Unlike the JSON variants, name has no null fallback here.
             _requestPostFormData.AddField("name", name);
-            // Only this overload forwards context. The byte-array overload below never sends it,
-            // even when one is given.
+            // Both form overloads forward context when one is given.
             if (!string.IsNullOrEmpty(context))
                 _requestPostFormData.AddField("context", context);
             if (!string.IsNullOrEmpty(description))
@@ -64,6 +63,8 @@ namespace App.WebServices
 
             _requestPostFormData = new WWWForm();
             _requestPostFormData.AddField("name", name);
+            if (!string.IsNullOrEmpty(context))
+                _requestPostFormData.AddField("context", context);
             if (!string.IsNullOrEmpty(description))
                 _requestPostFormData.AddField("description", description);
             if (campusId.HasValue)
