@@ -22,6 +22,7 @@ public class AudioPlayer : MonoBehaviour
     public Action<bool> onPlayStateChanged;
 
     private bool _dragging;
+    private bool _held;
 
     void Start()
     {
@@ -53,13 +54,20 @@ public class AudioPlayer : MonoBehaviour
         if (!_dragging)
         {
             float normalized = Mathf.Clamp01(audioSource.time / audioSource.clip.length);
-            if (seekBar != null) seekBar.value = normalized;
+            if (seekBar != null) seekBar.SetValueWithoutNotify(normalized);
 
             // At the end of the clip, the icon reverts to play.
             if (normalized == 1)
             {
                 if (playImage != null) playImage.sprite = playIcon;
             }
+        }
+        // A clip that finished on its own no longer needs the noise-detector hold.
+        if (_held && !audioSource.isPlaying)
+        {
+            _held = false;
+            if (playImage != null) playImage.sprite = playIcon;
+            AppManager.instance?.noiseDetector?.ReleasePlaybackHold();
         }
     }
 
@@ -75,6 +83,7 @@ public class AudioPlayer : MonoBehaviour
         if (playImage != null) playImage.sprite = playIcon;
         if (wasPlaying)
         {
+            _held = false;
             AppManager.instance?.noiseDetector?.ReleasePlaybackHold();
         }
         onPlayStateChanged?.Invoke(false);
@@ -85,6 +94,7 @@ public class AudioPlayer : MonoBehaviour
         AppManager.instance?.noiseDetector?.HoldForPlayback();
         audioSource.Play();
         if (playImage != null) playImage.sprite = pauseIcon;
+        _held = true;
         onPlayStateChanged?.Invoke(true);
     }
     public void TogglePlayPause()
@@ -93,6 +103,7 @@ public class AudioPlayer : MonoBehaviour
         if (audioSource.isPlaying)
         {
             audioSource.Pause();
+            _held = false;
             if (playImage != null) playImage.sprite = playIcon;
             AppManager.instance?.noiseDetector?.ReleasePlaybackHold();
         }
@@ -101,6 +112,7 @@ public class AudioPlayer : MonoBehaviour
             AppManager.instance?.noiseDetector?.HoldForPlayback();
             audioSource.Play();
             if (playImage != null) playImage.sprite = pauseIcon;
+            _held = true;
         }
         onPlayStateChanged?.Invoke(audioSource.isPlaying);
     }
@@ -118,8 +130,7 @@ public class AudioPlayer : MonoBehaviour
 
     private void OnSeekBarChanged(float _)
     {
-        // Update also writes the value, which calls this handler and seeks to the current position
-        // again.
+        // Update writes the value without notifying, so only user changes reach this handler.
         if (_dragging) return;
         ApplySeek();
     }

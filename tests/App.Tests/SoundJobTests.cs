@@ -270,8 +270,13 @@ namespace App.Tests
 			string wav = Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "RecordedWaves"), "maman_*.wav"));
 			Assert.Equal(wav, message.id);
 			Assert.InRange(message.GetComponentInChildren<AudioSource>().clip.length, 0.4f, 1.5f);
-			Play(Field<AudioPlayer>(message, "_player"));
-			Assert.True(Field<AudioPlayer>(message, "_player").audioSource.isPlaying);
+			AudioPlayer player = Field<AudioPlayer>(message, "_player");
+			Play(player);
+			Assert.True(player.audioSource.isPlaying);
+			Assert.Equal(1, Field<int>(App.noiseDetector, "_playbackHoldCount"));
+			Assert.True(EngineHost.RunUntil(() => !player.audioSource.isPlaying, 5));
+			EngineHost.Step();
+			Assert.Equal(0, Field<int>(App.noiseDetector, "_playbackHoldCount"));
 		}
 
 		static VoiceRowView Row(PopupVoices popup, string id) => popup.GetComponentsInChildren<VoiceRowView>().FirstOrDefault(r => r.id == id);
