@@ -766,10 +766,15 @@ public class BrarezaTTSService : MonoBehaviour
 
         // Pick a non-remote voice. Prefer the user-chosen local id, then any local voice.
         string localId = null;
-        // The preference format is "local:<voiceId>". The id is not checked here; SpeakEnum
-        // resolves an unknown id to the first registered voice.
+        // The preference format is "local:<voiceId>". An id that is not a registered local voice
+        // with data is ignored, and the search below picks any local voice instead.
         if (!string.IsNullOrEmpty(userChoice) && userChoice.StartsWith("local:"))
+        {
             localId = userChoice.Substring("local:".Length);
+            var chosen = GetVoiceById(localId);
+            if (chosen == null || chosen.id != localId || chosen.isRemote || !HasVoiceData(chosen))
+                localId = null;
+        }
 
         if (string.IsNullOrEmpty(localId))
         {
@@ -781,8 +786,8 @@ public class BrarezaTTSService : MonoBehaviour
             }
         }
 
-        // Stops a fallback from looping back into the voice that just failed. If the resolved
-        // voice is itself remote, SpeakEnum may still route it back through the Edge path.
+        // Stops a fallback from looping back into the voice that just failed. The resolved
+        // voice is always a registered local voice, so SpeakEnum takes the local path.
         if (string.IsNullOrEmpty(localId) || localId == originalVoiceId)
         {
             Debug.LogWarning("[TTS Edge] no usable fallback voice available — giving up");
