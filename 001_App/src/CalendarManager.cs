@@ -716,9 +716,9 @@ public class CalendarManager : MonoBehaviour
     public DateTime GetFirstDayOfWeek(DateTime date)
     {
         // Makes Monday the first day: Sunday (0) counts as 7, so a Sunday goes back 6 days. The
-        // time of day is kept, not truncated.
+        // time of day is truncated, so the result is Monday at midnight.
         int ajustedDayOfWeek = ((int)date.DayOfWeek == 0 ? 7 : (int)date.DayOfWeek) - 1;
-        return date.AddDays(-ajustedDayOfWeek);
+        return date.Date.AddDays(-ajustedDayOfWeek);
     }
 
     public List<CalendarItem> GetItemsForDay(DateTime date)
