@@ -1,6 +1,7 @@
 using ExternalTools.Common.Tools;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using L = ExternalTools.LangManager.L;
 
@@ -257,7 +258,7 @@ public class CalendarRecurrence
         // DateTime.TryParse uses the current culture, and an unparseable until is silently left
         // out of the text.
         if (!string.IsNullOrEmpty(until) &&
-            DateTime.TryParse(until, out DateTime untilDate))
+            DateTime.TryParse(until, null, DateTimeStyles.RoundtripKind, out DateTime untilDate))
         {
             // The date is shown as "dd/MM/yyyy" whatever the device locale. For example,
             // 2021-04-14 shows as 14/04/2021.
