@@ -392,9 +392,9 @@ public class DocumentView : MonoBehaviour
 
     void DeleteDocument()
     {
-        // The coroutine runs on this view, so it stops if the card is destroyed before the request
-        // finishes.
-        StartCoroutine(DeleteDocumentEnum());
+        // The coroutine runs on the app manager, so it keeps going if the card is destroyed before
+        // the request finishes.
+        App.Managers.AppManager.instance.StartCoroutine(DeleteDocumentEnum());
     }
 
     /// <summary>
@@ -553,8 +553,8 @@ public class DocumentView : MonoBehaviour
         string docId = _userDoc != null ? _userDoc.id
                       : _establishmentDoc?.id;
         if (string.IsNullOrEmpty(docId)) yield break;
-        // Lock is paired with the Unlock below; if the view is destroyed mid-request, the
-        // coroutine stops and Unlock is never reached.
+        // Lock is paired with the Unlock below; the coroutine runs on the app manager, so Unlock
+        // is reached even if the view is destroyed mid-request.
         App.Managers.AppManager.instance.Lock(true);
         var ws = new App.WebServices.WebServiceApiDocumentRemove(
             App.Managers.AppManager.instance.userManager.token, docId);
