@@ -121,6 +121,14 @@ public class EnergyGraphView : MonoBehaviour
                 _lineNow.gameObject.SetActive(false);
             }
 
+            Trim(_vLabels, 0);
+            Trim(_hLabels, 0);
+            TrimGrid(0);
+            if (_accessible != null)
+            {
+                _accessible.runtimeLabel = AccessibilityLabels.Localize("Accessibility_EnergyCurve") ?? string.Empty;
+            }
+
             return;
         }
 
