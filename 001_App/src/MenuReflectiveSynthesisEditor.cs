@@ -118,6 +118,11 @@ public class MenuReflectiveSynthesisEditor : Menu
     /// regenerates the draft.
     /// </summary>
     private bool _retryIsSave;
+    /// <summary>
+    /// When set, the retry button reloads this version instead of replaying the save or the
+    /// generation.
+    /// </summary>
+    private ReflectiveSynthesis _retryVersion;
     private MenuWidget_Top _top;
     /// <summary>
     /// Tracks only the history-version load, so a second row tap can stop the first before its
@@ -288,6 +293,7 @@ public class MenuReflectiveSynthesisEditor : Menu
         if (ws.hasFailed)
         {
             _retryIsSave = false;
+            _retryVersion = null;
             ShowError(LangManager.L.Get("MenuReflectiveSynthesis_GenerateFailed"));
             yield break;
         }
@@ -356,10 +362,12 @@ public class MenuReflectiveSynthesisEditor : Menu
 
         AppManager.instance.Unlock(this);
 
-        // Unlike generation, a failed fetch of the existing version shows no banner and leaves the
-        // fields empty.
+        // A failed fetch of the existing version shows the generic banner, and retry reloads that
+        // version.
         if (getWs.hasFailed)
         {
+            _retryVersion = list.items[0];
+            ShowError(LangManager.L.Get("ReflectiveError_Generic"));
             yield break;
         }
 
@@ -370,6 +378,8 @@ public class MenuReflectiveSynthesisEditor : Menu
         ReflectiveSynthesis loaded = dic != null ? new ReflectiveSynthesis(dic) : null;
         if (loaded == null)
         {
+            _retryVersion = list.items[0];
+            ShowError(LangManager.L.Get("ReflectiveError_Generic"));
             yield break;
         }
 
@@ -391,6 +401,13 @@ public class MenuReflectiveSynthesisEditor : Menu
 
         // The retry goes through the coroutine directly, skipping the empty-body check that
         // OnSaveClicked applies.
+        if (_retryVersion != null)
+        {
+            HideError();
+            OnHistoryRowTapped(_retryVersion);
+            return;
+        }
+
         StartCoroutine(_retryIsSave ? SaveEnum() : GenerateDraftEnum());
     }
 
@@ -585,6 +602,7 @@ public class MenuReflectiveSynthesisEditor : Menu
         if (ws.hasFailed)
         {
             _retryIsSave = true;
+            _retryVersion = null;
             ShowError(LangManager.L.Get("MenuReflectiveSynthesis_SaveFailed"));
             yield break;
         }
@@ -662,6 +680,7 @@ public class MenuReflectiveSynthesisEditor : Menu
         {
             // Network failure and an unparsable result lead to the same generic message, and the
             // current draft is kept.
+            _retryVersion = syn;
             ShowError(LangManager.L.Get("ReflectiveError_Generic"));
             yield break;
         }
