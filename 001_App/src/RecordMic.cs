@@ -167,6 +167,8 @@ public class RecordMic : MonoBehaviour
         // The position is read before End because it is the count of frames actually written. The
         // rest of the fixed-length buffer is silence.
         var pos = Microphone.GetPosition(deviceName); // samples captured (count)
+        // A non-looping capture that ran its full length has stopped on its own and reports 0.
+        if (pos <= 0 && recordedClip && !Microphone.IsRecording(deviceName)) { pos = recordedClip.samples; }
         Microphone.End(deviceName);
         isRecording = false;
         ReleaseAudio();
