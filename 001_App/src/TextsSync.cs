@@ -14,7 +14,7 @@ using LangManager = ExternalTools.LangManager;
 /// <para>
 /// Flux : <see cref="ApplyCachedBundle"/> recharge le dernier bundle mis en cache
 /// (⇒ offline). <see cref="SyncEnum"/> interroge l'API avec la date de dernière mise à jour,
-/// et si de nouveaux textes existent, remplace le cache disque et recharge LangManager.
+/// et si de nouveaux textes existent, les fusionne dans le cache disque et recharge LangManager.
 /// </para>
 /// </summary>
 public static class TextsSync
@@ -102,7 +102,10 @@ public static class TextsSync
             yield break;
         }
 
-        var bundleJson = JSON.Serialize(textsObject, false);
+        // The response only holds changed texts: they are merged into the cached bundle.
+        var merged = LoadCachedTexts();
+        MergeTexts(merged, textsObject);
+        var bundleJson = JSON.Serialize(merged, false);
         // Not applied in memory when the disk write fails, so memory and cache stay consistent.
         if (!SaveBundleToDisk(bundleJson))
         {
@@ -173,6 +176,40 @@ public static class TextsSync
         PlayerPrefs.Save();
 
         Debug.Log("[TextsSync] Cached bundle belongs to another build — dropped.");
+    }
+
+    static Dictionary<string, object> LoadCachedTexts()
+    {
+        try
+        {
+            if (File.Exists(CachePath) && !IsCacheFromAnotherBuild()
+                && JSON.Deserialize(File.ReadAllText(CachePath)) is Dictionary<string, object> cached)
+            {
+                return cached;
+            }
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogWarning("[TextsSync] LoadCachedTexts failed: " + e.Message);
+        }
+        return new Dictionary<string, object>();
+    }
+
+    static void MergeTexts(Dictionary<string, object> target, Dictionary<string, object> changes)
+    {
+        foreach (var pair in changes)
+        {
+            if (pair.Value is Dictionary<string, object> sub
+                && target.TryGetValue(pair.Key, out var existing)
+                && existing is Dictionary<string, object> existingSub)
+            {
+                MergeTexts(existingSub, sub);
+            }
+            else
+            {
+                target[pair.Key] = pair.Value;
+            }
+        }
     }
 
     static bool SaveBundleToDisk(string json)
