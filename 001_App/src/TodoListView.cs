@@ -80,6 +80,13 @@ public class TodoListView : MonoBehaviour
         _itemFilter = itemFilter;
         UpdateTodoList(todoList);
 
+        if (_views != null)
+        {
+            foreach (TodoItemView oldView in _views)
+                Destroy(oldView.gameObject);
+            _views.Clear();
+        }
+
         if (_reorderList != null)
         {
             // Init may run again on the same view, so registered rows are cleared before new ones
