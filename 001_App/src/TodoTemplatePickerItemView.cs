@@ -67,8 +67,13 @@ public class TodoTemplatePickerItemView : MonoBehaviour
                 _descLabel.text = desc;
         }
 
-        // Rows created by an earlier SetContent are not destroyed here; they stay under
-        // _itemsParent.
+        // Rows created by an earlier SetContent are destroyed before new rows are built.
+        if (_itemRows != null)
+        {
+            foreach (var oldRow in _itemRows)
+                if (oldRow != null)
+                    Destroy(oldRow);
+        }
         _itemRows = new List<GameObject>();
         if (_itemsParent != null && _itemRowPrefab != null && items != null)
         {
