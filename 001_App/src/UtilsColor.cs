@@ -195,7 +195,7 @@ public static class UtilsColor
    {
       return new HSLColor(
          hsv.h,
-         hsv.s * hsv.v / ((hsv.h = (2f - hsv.s) * hsv.v) < 1f ? hsv.h : 2f - hsv.h),
+         SafeDivide(hsv.s * hsv.v, (hsv.h = (2f - hsv.s) * hsv.v) < 1f ? hsv.h : 2f - hsv.h),
          hsv.h / 2f);
    }
 
@@ -203,8 +203,13 @@ public static class UtilsColor
    {
       // This scales saturation by the smaller distance from lightness to 0 or 1.
       hsl.s *= hsl.l < 0.5 ? hsl.l : 1f - hsl.l;
-      // Black (l=0, s=0) divides zero by zero, so the saturation becomes NaN.
-      return new HSVColor(hsl.h, 2f * hsl.s / (hsl.l + hsl.s), hsl.l + hsl.s);
+      // Black (l=0, s=0) would divide zero by zero, so the saturation is 0 there.
+      return new HSVColor(hsl.h, SafeDivide(2f * hsl.s, hsl.l + hsl.s), hsl.l + hsl.s);
+   }
+
+   private static float SafeDivide(float numerator, float denominator)
+   {
+      return denominator == 0f ? 0f : numerator / denominator;
    }
 
    #endregion
