@@ -365,6 +365,12 @@ public class VoiceCatalog
 
                 string json = req.downloadHandler.text;
 
+                if (JsonUtility.FromJson<Manifest>(json) == null)
+                {
+                    Debug.LogWarning("[VoiceCatalog] Remote manifest could not be parsed.");
+                    return null;
+                }
+
                 // Cache for future offline runs.
                 try
                 {
