@@ -18,6 +18,7 @@ public class WaveformRenderer : MonoBehaviour
     Texture2D _tex;
     float[] _samples;
     Color[] _clearRow;
+    Coroutine _build;
 
     void Start() => waveformImage.enabled = false;
 
@@ -48,7 +49,9 @@ public class WaveformRenderer : MonoBehaviour
     // build (or rebuild) the waveform once, e.g. on clip load
     public void BuildWaveform()
     {
-        StartCoroutine(BuildWaveformEnum());
+        if (_build != null)
+            StopCoroutine(_build);
+        _build = StartCoroutine(BuildWaveformEnum());
     }
 
     public System.Collections.IEnumerator BuildWaveformEnum()
