@@ -112,13 +112,11 @@ public static class ColorExtensions {
 	}
 	public static float RelativeLuminance(this Color c)
 	{
-		// Lineal if in Linear color space.
-		bool isLinear = QualitySettings.activeColorSpace == ColorSpace.Linear;
-		// In Linear colour space channels are used as they are; otherwise they are decoded from
+		// Color channels hold sRGB-encoded values in either colour space, so they are decoded from
 		// sRGB first.
-		float r = ToLinear(c.r, isLinear);
-		float g = ToLinear(c.g, isLinear);
-		float b = ToLinear(c.b, isLinear);
+		float r = ToLinear(c.r, false);
+		float g = ToLinear(c.g, false);
+		float b = ToLinear(c.b, false);
 		// The weights sum to 1, so white gives 1 and black 0.
 		return 0.2126f * r + 0.7152f * g + 0.0722f * b;
 	}

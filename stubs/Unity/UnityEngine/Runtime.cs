@@ -1,6 +1,6 @@
 // Stand-in for the UnityEngine runtime services (Unity engine): Application, Screen, Time (real clock), Debug (console),
 // PlayerPrefs (a file under persistentDataPath), Input (the console's keys, no mouse or touch), Resources (files under a Resources folder),
-// QualitySettings, TouchScreenKeyboard and the related enums.
+// TouchScreenKeyboard and the related enums.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -284,11 +284,6 @@ namespace UnityEngine
 	{
 		public static bool visible => false;
 		public static Rect area => new Rect(0, 0, 0, 0);
-	}
-
-	public sealed class QualitySettings : Object
-	{
-		public static ColorSpace activeColorSpace => ColorSpace.Linear;
 	}
 
 	/// Loads assets shipped as files under Application.dataPath/Resources (path without extension, as in Unity):
