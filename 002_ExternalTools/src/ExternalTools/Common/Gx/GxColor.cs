@@ -154,9 +154,9 @@ namespace ExternalTools.Common.Gx {
 		/// Convert to RGB555
 		/// </summary>
 		public uint ToRGB555() {
-			// Channels are added without shifting down to 5 bits, so any value above 31 spills
-			// into the next field.
-			return (uint)(m_nR + (m_nG << 5) + (m_nB << 10));
+			// Channels are shifted down to 5 bits before packing, so each stays in its own
+			// field.
+			return (uint)((m_nR >> 3) + ((m_nG >> 3) << 5) + ((m_nB >> 3) << 10));
 		}
 
 		/// <summary>
