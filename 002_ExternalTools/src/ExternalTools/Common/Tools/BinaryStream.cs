@@ -111,9 +111,8 @@ namespace ExternalTools.Common.Tools
 		/// Is Eof ?
 		/// </summary>
 		public bool IsEof() {
-			// End of file is judged against the allocated length, not the written size, so reads
-			// past the written data return stale or zero bytes.
-			return m_nOffset >= m_pBuffer.Length;
+			// End of file is judged against the written size, not the allocated length.
+			return m_nOffset >= m_nSize;
 		}
 
 		// Read things
@@ -367,9 +366,9 @@ namespace ExternalTools.Common.Tools
 		/// Write byte
 		/// </summary>
 		private void WriteByte(byte nByte) {
-			if (IsEof()) {
+			if (m_nOffset >= m_pBuffer.Length) {
 				// Realloc
-				UInt32 nNewSize = (UInt32)(m_pBuffer.Length << 1);
+				UInt32 nNewSize = Math.Max((UInt32)(m_pBuffer.Length << 1), m_nOffset + 1);
 
 				Debug.Log("[BinaryStream] Realloc from " + m_pBuffer.Length + " to " + nNewSize);
 				Realloc(nNewSize);
