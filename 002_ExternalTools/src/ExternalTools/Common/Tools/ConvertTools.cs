@@ -110,7 +110,15 @@ namespace ExternalTools.Common.Tools
 			try {
 				return Convert.ToBoolean(oValue);
 			} catch (FormatException) {
-				return Convert.ToBoolean(oValue, CultureInfo.InvariantCulture);
+				try {
+					return Convert.ToBoolean(oValue, CultureInfo.InvariantCulture);
+				} catch {
+					try {
+						return ToInt32(oValue, 0) != 0;
+					} catch {
+						// Do nothing
+					}
+				}
 			} catch {
 				try {
 					// A value that won't convert to bool is tried as an integer, where non-zero
