@@ -74,7 +74,8 @@ namespace ExternalTools.Common.Tools
 
         public static void Log(string log, string key, UnityEngine.Object context = null)
         {
-            DebugKeys.ShowDebugLog(key);
+            if (DebugKeys.ShowDebugLog(key))
+                Log(log, context);
         }
 
         public static void LogWarning<T>(string log, T enumKey, UnityEngine.Object context = null) where T : System.Enum
@@ -84,7 +85,8 @@ namespace ExternalTools.Common.Tools
 
         public static void LogWarning(string log, string key, UnityEngine.Object context = null)
         {
-            DebugKeys.ShowDebugLog(key);
+            if (DebugKeys.ShowDebugLog(key))
+                LogWarning(log, context);
         }
 
         public static void LogError<T>(string log, T enumKey, UnityEngine.Object context = null) where T : System.Enum
@@ -94,7 +96,8 @@ namespace ExternalTools.Common.Tools
 
         public static void LogError(string log, string key, UnityEngine.Object context = null)
         {
-            DebugKeys.ShowDebugLog(key);
+            if (DebugKeys.ShowDebugLog(key))
+                LogError(log, context);
         }
 
         public static void LogWebservice<T>(string log, T enumKey, UnityEngine.Object context = null) where T : System.Enum
@@ -104,7 +107,8 @@ namespace ExternalTools.Common.Tools
 
         public static void LogWebservice(string log, string key, UnityEngine.Object context = null)
         {
-            DebugKeys.ShowDebugLog(key);
+            if (DebugKeys.ShowDebugLog(key))
+                LogWebservice(log, context);
         }
 
         public static void LogWarningWebservice<T>(string log, T enumKey, UnityEngine.Object context = null) where T : System.Enum
@@ -114,7 +118,8 @@ namespace ExternalTools.Common.Tools
 
         public static void LogWarningWebservice(string log, string key, UnityEngine.Object context = null)
         {
-            DebugKeys.ShowDebugLog(key);
+            if (DebugKeys.ShowDebugLog(key))
+                LogWarningWebservice(log, context);
         }
     }
 }
