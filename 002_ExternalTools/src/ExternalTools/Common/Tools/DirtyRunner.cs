@@ -91,9 +91,9 @@ namespace ExternalTools.Common.Tools
 
         public void CheckAllDirtyRunners()
         {
-            // A runner callback that registers or unregisters during this loop changes the list
-            // while it is being walked.
-            foreach (var runner in _runners)
+            // A runner callback that registers or unregisters during this loop changes the list;
+            // the loop walks a copy taken before it starts.
+            foreach (var runner in _runners.ToArray())
             {
                 runner.CheckDirty();
             }
