@@ -201,10 +201,10 @@ namespace ExternalTools.Common.Tools {
             // A null mat stops the whole walk, children included.
             if (mat != null) {
                 Renderer rd = tr.GetComponent<Renderer>();
-                if (rd != null && rd.material != null) {
+                if (rd != null && rd.sharedMaterial != null) {
                     // An empty nameMat replaces the first material on every renderer in the
                     // hierarchy.
-                    if (string.IsNullOrEmpty(nameMat) || rd.material.name == nameMat) {
+                    if (string.IsNullOrEmpty(nameMat) || rd.sharedMaterial.name == nameMat) {
                         rd.material = mat;
                     }
                 }
