@@ -62,6 +62,9 @@ namespace ExternalTools.Common.Tools {
                 // it.
                 if (this != _instance) {
                     Destroy(gameObject);
+                } else {
+                    DontDestroyOnLoad(transform.gameObject);
+                    _enabled = true;
                 }
             }
         }
