@@ -10,13 +10,13 @@ namespace ExternalTools.Common.Tools
 	public struct PlanVector3
 	{
 		public static readonly PlanVector3 zero = new PlanVector3(0, 0, 0);
-		public static readonly PlanVector3 one = new PlanVector3(1, 1, 1);
-		public static readonly PlanVector3 up = new PlanVector3(0, 1, 0);
-		public static readonly PlanVector3 down = new PlanVector3(0, -1, 0);
-		public static readonly PlanVector3 left = new PlanVector3(-1, 0, 0);
-		public static readonly PlanVector3 right = new PlanVector3(1, 0, 0);
-		public static readonly PlanVector3 forward = new PlanVector3(0, 0, 1);
-		public static readonly PlanVector3 back = new PlanVector3(0, 0, -1);
+		public static readonly PlanVector3 one = new PlanVector3(1f, 1f, 1f);
+		public static readonly PlanVector3 up = new PlanVector3(0f, 1f, 0f);
+		public static readonly PlanVector3 down = new PlanVector3(0f, -1f, 0f);
+		public static readonly PlanVector3 left = new PlanVector3(-1f, 0f, 0f);
+		public static readonly PlanVector3 right = new PlanVector3(1f, 0f, 0f);
+		public static readonly PlanVector3 forward = new PlanVector3(0f, 0f, 1f);
+		public static readonly PlanVector3 back = new PlanVector3(0f, 0f, -1f);
 
 		#region PlanNormalize
 
