@@ -346,6 +346,7 @@ namespace ExternalTools.Common.Tools
         private Vector2? _lastRightMouseDownPosition = null;
 
         private List<ClickData> _bufferedClick = new List<ClickData>();
+        private ClickData _lastLeftClick = null;
 
         public interface IBeginRaycastListener
         {
@@ -516,7 +517,15 @@ namespace ExternalTools.Common.Tools
                         {
                             // Left clicks are queued and handed out one per frame. This way, two
                             // releases in one frame are not lost.
-                            _bufferedClick.Add(new ClickData(false, _lastMouseDownPosition.Value, _lastMouseDownTime));
+                            ClickData click = new ClickData(false, _lastMouseDownPosition.Value, _lastMouseDownTime);
+                            if (_lastLeftClick != null && !_lastLeftClick.isDoubleClick
+                                && click.clickTime <= _lastLeftClick.clickTime + doubleClickMaxDelay
+                                && MouseInRange(click.position, _lastLeftClick.position, ScreenDistanceType.doubleClickDistance))
+                            {
+                                click = new ClickData(_lastLeftClick, click);
+                            }
+                            _lastLeftClick = click;
+                            _bufferedClick.Add(click);
                         }
                         // The press is consumed whether or not it became a click, so a later
                         // release cannot pair with it.
