@@ -49,7 +49,8 @@ namespace ExternalTools.Common.Tools {
                 List<object> childrenListRaw = DicTools.GetValue(dic, "children") as List<object>;
 
                 if(childrenListRaw != null) {
-                    foreach(GameObject child in childrenListRaw) {
+                    foreach(object childRaw in childrenListRaw) {
+                        GameObject child = CreateGameObject(childRaw as Dictionary<string, object>, null, jsonVersion);
                         child.transform.SetParent(go.transform, false);
                         child.SetActive(true);
                     }
@@ -179,7 +180,10 @@ namespace ExternalTools.Common.Tools {
 
 
 
-        public SerializableGameObject() { }
+        public SerializableGameObject() {
+            childrens = new SerializableGameObject[0];
+            serializedComponents = new SerializableComponent[0];
+        }
         public SerializableGameObject(GameObject go) {
             name = go.name;
             childrens = new SerializableGameObject[go.transform.childCount];
