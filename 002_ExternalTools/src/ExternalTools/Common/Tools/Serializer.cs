@@ -263,7 +263,7 @@ namespace ExternalTools.Common.Tools
 
                         System.Object jsonObject = null;
                         int jsonVersion = GetJSONVersion(json);
-                        Func<System.Object, System.Object> stepTransform = (obj) => { return stepResult(obj, jsonVersion); }; // capture the jsonVersion
+                        Func<System.Object, System.Object> stepTransform = (obj) => { return stepResult != null ? stepResult(obj, jsonVersion) : obj; }; // capture the jsonVersion
                         yield return JSON.DeserializeASync(json, (JSON.AsyncMethod)asyncMethod, asyncParam, (result) => { jsonObject = result; }, stepTransform, completion);
                         SerializerVersionTools.ClearVersionToolsInstances();
 
