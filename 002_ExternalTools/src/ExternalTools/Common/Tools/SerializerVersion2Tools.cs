@@ -216,6 +216,7 @@ namespace ExternalTools.Common.Tools
 						{
 							dataSanitizationErrors.Add(new Error("Invalid Flag Position (Count)", flag, DataError.AStarFlagPosition));
 							flagsList.RemoveAt(i); i--;
+							ids.Remove(id);
 							changed = true;
 							continue;
 						}
@@ -225,10 +226,13 @@ namespace ExternalTools.Common.Tools
 							if (float.IsInfinity(value) || float.IsNaN(value))
 							{
 								dataSanitizationErrors.Add(new Error("Invalid Flag Position (Infinity/NaN)", flag, DataError.AStarFlagPosition));
-								// Removal can happen once per bad component here, and this check
-								// has no continue; later steps then still read the captured flag.
+								// Removal happens once for the flag, and the cleared flag makes the
+								// later steps skip it.
 								flagsList.RemoveAt(i); i--;
+								ids.Remove(id);
 								changed = true;
+								flag = null;
+								break;
 							}
 						}
 					}
@@ -237,9 +241,12 @@ namespace ExternalTools.Common.Tools
 						Debug.LogException(e);
 						dataSanitizationErrors.Add(new Error("Invalid Flag Position (crash)", flag, DataError.CorruptedAStarFlag));
 						flagsList.RemoveAt(i); i--;
+						ids.Remove(id);
 						changed = true;
 						continue;
 					}
+					if (flag == null)
+						continue;
 
 					try
 					{
@@ -248,6 +255,7 @@ namespace ExternalTools.Common.Tools
 						{
 							dataSanitizationErrors.Add(new Error("Invalid Flag Floor", flag, DataError.AStarFlagPosition));
 							flagsList.RemoveAt(i); i--;
+							ids.Remove(id);
 							changed = true;
 						}
 					}
@@ -256,6 +264,7 @@ namespace ExternalTools.Common.Tools
 						Debug.LogException(e);
 						dataSanitizationErrors.Add(new Error("Invalid Flag Floor (crash)", flag, DataError.CorruptedAStarFlag));
 						flagsList.RemoveAt(i); i--;
+						ids.Remove(id);
 						changed = true;
 					}
 				}
@@ -369,12 +378,12 @@ namespace ExternalTools.Common.Tools
 					if (i > 0)
 					{
 						// A NaN or infinite value takes the preceding value, already repaired if
-						// needed; index 0 takes the last element instead.
+						// needed; index 0 takes the last element instead, or 0 if that is also invalid.
 						vertices[i] = vertices[i - 1];
 					}
 					else
 					{
-						vertices[i] = vertices[vertices.Length - 1];
+						vertices[i] = float.IsNaN(vertices[vertices.Length - 1]) || float.IsInfinity(vertices[vertices.Length - 1]) ? 0 : vertices[vertices.Length - 1];
 					}
 				}
 			}
@@ -595,8 +604,8 @@ namespace ExternalTools.Common.Tools
 					}
 					else
 					{
-						// At index 0 the last key is used, which may itself still be unchecked.
-						keys[i] = keys[keys.Length - 1];
+						// At index 0 the last key is used, or 0 when that key is also out of range.
+						keys[i] = keys[keys.Length - 1] < valuesCount ? keys[keys.Length - 1] : 0;
 					}
 				}
 			}
