@@ -99,7 +99,7 @@ namespace ExternalTools.Common.Tools
 
         /// <summary>
         /// One cached instance per version. Error lists on a cached instance are never cleared
-        /// here, so they accumulate across calls until ClearVersionToolsInstances runs.
+        /// here; SanitizedUpgradeToCurrentVersion clears them before each use.
         /// </summary>
         static Dictionary<int, SerializerVersionTools> s_VersionToolInstances = new Dictionary<int, SerializerVersionTools>();
 
@@ -119,9 +119,9 @@ namespace ExternalTools.Common.Tools
                 s_VersionToolInstances.Add(version, newInstance);
             }
 
-            // Reuses the cached instance with the new data. The ignoreChildren argument takes
-            // effect only when the instance is first created.
+            // Reuses the cached instance with the new data and the new ignoreChildren setting.
             s_VersionToolInstances[version].SetData(ref data);
+            s_VersionToolInstances[version]._ignoreChildren = ignoreChildren;
 
             return s_VersionToolInstances[version];
         }
@@ -157,6 +157,8 @@ namespace ExternalTools.Common.Tools
                 for (int v = (int)version; v < CURRENT_JSON_VERSION; ++v)
                 {
                     var vTools = GetVersionToolsInstance((int)(v + 1), ref sData, ignoreChildren);
+                    vTools.versionUpdateErrors.Clear();
+                    vTools.dataSanitizationErrors.Clear();
                     // Exceptions thrown while upgrading are not caught here, unlike exceptions
                     // thrown during sanitization.
                     vTools.UpdateFromPreviousVersion();
@@ -180,6 +182,7 @@ namespace ExternalTools.Common.Tools
                 if (version == CURRENT_JSON_VERSION)
                 {
                     var vTools = GetCurrentVersionTools(ref sData, ignoreChildren);
+                    vTools.dataSanitizationErrors.Clear();
                     try
                     {
                         vTools.SanitizeData();
