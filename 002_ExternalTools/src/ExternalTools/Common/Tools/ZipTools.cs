@@ -46,6 +46,8 @@ namespace ExternalTools.Common.Tools {
                         // same name in different folders therefore make Add throw
                         // ArgumentException.
                         var key = entry.Name;
+                        if (string.IsNullOrEmpty(key))
+                            continue;
                         using (var stream = entry.Open())
                         using (var reader = new BinaryReader(stream)) {
                             var byteArray = reader.ReadBytes((int)entry.Length);
