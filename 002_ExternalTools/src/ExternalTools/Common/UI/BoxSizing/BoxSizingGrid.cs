@@ -128,7 +128,7 @@ namespace ExternalTools.Common.UI.BoxSizing
             // BoxSizingTransform found on each object.
             foreach (var bt in GetComponentsInChildren<BoxSizingTransform>(false))
             {
-                if (!gos.Contains(bt.gameObject))
+                if (bt.transform != transform && bt.transform.parent.GetComponentInParent<BoxSizingGrid>() == this && !gos.Contains(bt.gameObject))
                 {
                     gos.Add(bt.gameObject);
                     boxSizingTransforms.Add(bt);
@@ -337,7 +337,8 @@ namespace ExternalTools.Common.UI.BoxSizing
                 {
                     bool isSecondLineUsed = IsSecondLineUsed();
                     int heightMultiplier = isSecondLineUsed ? 2 : 1;
-                    layoutElement.preferredHeight = y + (fixedHeight + LineSpacing) * heightMultiplier;
+                    float lastLineHeight = (ElementHeightMode == BoxSizingGridMode.FirstElementInRowHeight && lineHeight >= 0) ? lineHeight : fixedHeight;
+                    layoutElement.preferredHeight = y + (lastLineHeight + LineSpacing) * heightMultiplier;
                 }
             }
 
@@ -392,8 +393,7 @@ namespace ExternalTools.Common.UI.BoxSizing
             return false;
         }
         /// <summary>
-        /// Cells past column 11 fail. Rows are not bounds-checked, so startY + h must stay within
-        /// 3.
+        /// Cells past column 11 fail. Cells past row 2 fail too.
         /// </summary>
         private bool IsMultiLinesFreeAtPlaceForBox(int startX, int startY, int w, int h)
         {
@@ -407,7 +407,7 @@ namespace ExternalTools.Common.UI.BoxSizing
                         return false;
                     }
                     int y2 = startY + y;
-                    if (GetMultiLinesValueAt(x2, y2))
+                    if (y2 >= 3 || GetMultiLinesValueAt(x2, y2))
                     {
                         return false;
                     }
@@ -417,7 +417,7 @@ namespace ExternalTools.Common.UI.BoxSizing
         }
         private void FillMultiLinesAtPlaceForBox(int startX, int startY, int w, int h)
         {
-            for (int y = 0; y < h; ++y)
+            for (int y = 0; y < h && startY + y < 3; ++y)
             {
                 for (int x = 0; x < w; ++x)
                 {
