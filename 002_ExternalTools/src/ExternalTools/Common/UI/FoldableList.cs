@@ -74,6 +74,7 @@ namespace ExternalTools.Common.UI
         public float foldArrowClosedRotation = 90;
 
         private Coroutine _foldingCoroutine;
+        private List<ComplexLayout> _disabledLayouts;
         /// <summary>
         /// Is the list open ?
         /// </summary>
@@ -96,7 +97,7 @@ namespace ExternalTools.Common.UI
         /// <param name="animated">should it animates or should it snap</param>
         public void SetOpen(bool open, bool animated)
         {
-            if (_foldingCoroutine != null)
+            if (_foldingCoroutine != null && open == _folded)
                 StopCoroutine(_foldingCoroutine);
 
             // A coroutine starts only when the state actually changes and the object is active;
@@ -165,7 +166,7 @@ namespace ExternalTools.Common.UI
             
             // ComplexLayout components above and below are turned off during the animation and
             // restored at the end.
-            List<ComplexLayout> disabledLayouts = new List<ComplexLayout>();
+            List<ComplexLayout> disabledLayouts = _disabledLayouts = new List<ComplexLayout>();
             var myComplexLayout = gameObject.GetComponentInParent<ComplexLayout>();
             if (myComplexLayout)
             {
@@ -262,6 +263,7 @@ namespace ExternalTools.Common.UI
 
             foreach (var l in disabledLayouts)
                 l.enabled = true;
+            _disabledLayouts = null;
         }
 
         /// <summary>
@@ -271,6 +273,12 @@ namespace ExternalTools.Common.UI
         {
             if (_foldingCoroutine != null)
                 StopCoroutine(_foldingCoroutine);
+            if (_disabledLayouts != null)
+            {
+                foreach (var l in _disabledLayouts)
+                    l.enabled = true;
+                _disabledLayouts = null;
+            }
 
             _folded = !open;
             _fullyOpen = open;
