@@ -39,7 +39,7 @@ namespace ExternalTools.Common.Utils
                 {
                     // In loose mode every space-separated word must be found as a substring of
                     // some tag in the category.
-                    searchs = categorySearchs[i].search.Split(s_separator);
+                    searchs = (categorySearchs[i].search ?? string.Empty).Split(s_separator);
                 }
                 else
                 {
