@@ -4,13 +4,15 @@ namespace ExternalTools.Common.Version {
 	/* Standard version display */
 	public sealed class ShowVersion : MonoBehaviour {
 		public GUISkin m_skin;
-		public Rect m_rectGui = new Rect(Screen.width-150, 5, 150, 20);
+		public Rect m_rectGui;
 		// Buffers
 		private string m_versionLabel;
 		// Init
 		private void Start() {
 			// Read once; a version written later shows only on a new instance.
 			m_versionLabel = Version.GetVersion();
+			// Default placement uses the screen size, which is only readable at runtime.
+			if(m_rectGui == default(Rect)) m_rectGui = new Rect(Screen.width-150, 5, 150, 20);
 		}
 		// GUI render
 		private void OnGUI() {
