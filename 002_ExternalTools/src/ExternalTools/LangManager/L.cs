@@ -123,11 +123,13 @@ namespace ExternalTools.LangManager
         }
 
         /// <summary>
-        /// Stores the index unchecked, so -1 from a failed lookup is kept and later lookups throw;
+        /// Ignores an index outside AvailableLanguages, so the current language is kept;
         /// listeners are notified even when the index is unchanged.
         /// </summary>
         public static void SetLanguage(int nLanguageIdx)
         {
+            if (nLanguageIdx < 0 || nLanguageIdx >= AvailableLanguages.Count)
+                return;
             CurrentLanguageIdx = nLanguageIdx;
             for (int i = 0; i < OnLanguageChanged.Count; ++i)
             {
