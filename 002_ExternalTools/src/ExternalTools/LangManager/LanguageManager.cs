@@ -185,15 +185,15 @@ namespace ExternalTools.LangManager
         public void SetLanguage(string sLanguageCode)
         {
             int nLanguageIndex = System.Array.FindIndex(m_availableLanguages, (item) => item.m_sLanguageCulture == sLanguageCode);
-            // A code not found gives -1, which goes straight to SetAndLoadLanguage without the
-            // default-language fallback that SetLanguage(int) applies.
-            SetAndLoadLanguage(nLanguageIndex);
+            // A code not found gives -1, which SetLanguage(int) turns into the
+            // default-language fallback.
+            SetLanguage(nLanguageIndex);
         }
 
         public void SetLanguage(SystemLanguage systemLanguage)
         {
             int nLanguageIndex = System.Array.FindIndex(m_availableLanguages, (item) => item.m_eLang == systemLanguage);
-            SetAndLoadLanguage(nLanguageIndex);
+            SetLanguage(nLanguageIndex);
         }
 
         public void SetLanguage(int nLanguageIndex)
