@@ -18,7 +18,7 @@ namespace TMPro
         private string clickParameter;
         private TextMeshProUGUIBackgroundStyle parentTMProBackgroundStyle = null;
         /// <summary>
-        /// Never assigned after this point, so SetPosition sets the width to -1.
+        /// Set by SetPosition from the span between the corners; -1 until then.
         /// </summary>
         private float totalWidth = -1;
         private string initialTag;
@@ -152,6 +152,7 @@ namespace TMPro
         {
             RT.SetParent(parentRT);
             RT.SetHeight(topRight.y - bottomLeft.y);
+            totalWidth = topRight.x - bottomLeft.x;
             RT.SetWidth(totalWidth);
 
             // Z is flattened before the anchored position is set, so the tag sits in the parent's
