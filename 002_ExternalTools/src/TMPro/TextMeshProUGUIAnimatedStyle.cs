@@ -95,6 +95,7 @@ public class TextMeshProUGUIAnimatedStyle : UnityEngine.EventSystems.UIBehaviour
         if ( string.IsNullOrEmpty( text ) )
         {
             TextToInput = " ";
+            textMeshPro.text = TextToInput;
             textMeshPro.textInfo.ClearAllMeshInfo();
             return;
         }
@@ -116,8 +117,8 @@ public class TextMeshProUGUIAnimatedStyle : UnityEngine.EventSystems.UIBehaviour
 
         Regex regex = new Regex( ANIM_REGEX );
         TextToInput = regex.Replace( TextToInput, "" );
-        // Only the lower-case closing tag is removed here, while the scan below accepts any case.
-        TextToInput = TextToInput.Replace( "</anim>", "" );
+        // The closing tag is removed in any case, matching the scan below.
+        TextToInput = Regex.Replace( TextToInput, "</anim>", "", RegexOptions.IgnoreCase );
 
 		dicAnimatedChars.Clear();
 
