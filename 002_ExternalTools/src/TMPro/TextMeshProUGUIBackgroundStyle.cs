@@ -121,6 +121,8 @@ public class TextMeshProUGUIBackgroundStyle : UIBehaviour
 		if ( string.IsNullOrEmpty( text ) )
 		{
 			TextToInput = " ";
+			ClearDictionary();
+			textMeshPro.text = TextToInput;
 			textMeshPro.textInfo.ClearAllMeshInfo();
 			return;
 		}
