@@ -136,9 +136,8 @@ public class WeightedLayout : UIBehaviour, ILayoutGroup
 				fAvailableWidth -= nPx;
             }
 
-			// Spacing is counted for every child, including ignored and inactive ones, so hidden
-			// children still take up a gap's worth of space.
-			fAvailableWidth -= (nWeights.Length - 1) * m_fSpacing;
+			// Spacing is counted only between children taking part in the layout.
+			fAvailableWidth -= (CountParticipating(bIgnore) - 1) * m_fSpacing;
 
 			float fPosX = 0;
 			for (int i = 0; i < rtChildren.Length; i++)
@@ -187,7 +186,7 @@ public class WeightedLayout : UIBehaviour, ILayoutGroup
 				fAvailableHeight -= nPx;
 			}
 
-			fAvailableHeight -= (nWeights.Length - 1) * m_fSpacing;
+			fAvailableHeight -= (CountParticipating(bIgnore) - 1) * m_fSpacing;
 
 			float fPosY = 0;
 
@@ -252,12 +251,12 @@ public class WeightedLayout : UIBehaviour, ILayoutGroup
 
 				if (ignorer != null)
 				{
-					bIgnore[index] = ignorer.ignoreLayout;
+					bIgnore[index] = ignorer.ignoreLayout || !rtChildren[index].gameObject.activeInHierarchy;
 				}
 				else
 				{
-					// Without an ILayoutIgnorer, inactive children are ignored. With one, its
-					// ignoreLayout decides, even when the child is inactive.
+					// Inactive children are always ignored. With an ILayoutIgnorer, its
+					// ignoreLayout can also exclude an active child.
 					bIgnore[index] = !rtChildren[index].gameObject.activeInHierarchy;
 				}
 
@@ -334,16 +333,26 @@ public class WeightedLayout : UIBehaviour, ILayoutGroup
 	}
 
 	/// <summary>
-	/// After the tracker is cleared, these calls position the children once more without driving
-	/// them.
+	/// These calls position the children once more, then the tracker is cleared so they are no
+	/// longer driven.
 	/// </summary>
 	protected override void OnDestroy()
 	{
-		m_drtt.Clear();
-		base.OnDestroy();
         SetLayoutHorizontal();
         SetLayoutVertical();
+		m_drtt.Clear();
+		base.OnDestroy();
     }
+
+	private static int CountParticipating(bool[] bIgnore)
+	{
+		int nCount = 0;
+		foreach (bool b in bIgnore)
+		{
+			if (!b) nCount++;
+		}
+		return nCount;
+	}
 
 	private DrivenRectTransformTracker m_drtt;
 
