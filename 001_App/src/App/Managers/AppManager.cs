@@ -10,6 +10,7 @@ using ExternalTools.Common.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -536,7 +537,7 @@ namespace App.Managers
         /// For example 5 March 2024 14:07:09 gives "2024-03-05T14:07:09Z"; the time is formatted as
         /// given and is not converted to UTC.
         /// </summary>
-        public static string ConvertDateToString(DateTime date) => date.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        public static string ConvertDateToString(DateTime date) => date.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
         public static string ConvertDateToString(int day, int month, int year)
         {

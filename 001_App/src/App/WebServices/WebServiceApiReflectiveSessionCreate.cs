@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using ExternalTools.Common.Tools;
 
 namespace App.WebServices
@@ -24,7 +25,7 @@ namespace App.WebServices
             URL += "/sessions";
             var payload = new Dictionary<string, object> { { KEY_PERIOD, period } };
             if (anchor.HasValue)
-                payload[KEY_ANCHOR] = anchor.Value.ToString("yyyy-MM-dd");
+                payload[KEY_ANCHOR] = anchor.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             _requestPostData = JSON.Serialize(payload);
         }
 
@@ -38,8 +39,8 @@ namespace App.WebServices
             URL += "/sessions";
             _requestPostData = JSON.Serialize(new Dictionary<string, object>
             {
-                { KEY_PERIOD_START, periodStart.ToString("yyyy-MM-dd") },
-                { KEY_PERIOD_END, periodEnd.ToString("yyyy-MM-dd") }
+                { KEY_PERIOD_START, periodStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
+                { KEY_PERIOD_END, periodEnd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }
             });
         }
     }

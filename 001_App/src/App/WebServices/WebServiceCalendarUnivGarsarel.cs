@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ExternalTools.Common.Tools;
 using ExternalTools.Common.UI;
 using ExternalTools.LangManager;
@@ -19,8 +20,8 @@ namespace App.WebServices
         public WebServiceCalendarUnivGarsarel(string userId, DateTime firstDate, DateTime lastDate, int projectId = 0)
         {
             _requestType        = RequestType.GET;
-            var first           = firstDate.ToString("yyyy-MM-dd");
-            var last            = lastDate.ToString("yyyy-MM-dd");
+            var first           = firstDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var last            = lastDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             URL                 = string.Format("https://adelb.univ-garsarel.fr/jsp/custom/modules/plannings/anonymous_cal.jsp?resources={0}&projectId={1}&calType=ical&firstDate={2}&lastDate={3}",
                                                 userId, projectId, first, last);
         }
