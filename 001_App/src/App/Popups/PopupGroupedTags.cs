@@ -46,11 +46,11 @@ namespace App.Popups
                     {
                         TagViewTogglePartial tagView = Instantiate(_tagViewPrefab, _tagsRoot);
 
-                        // A tag in the incoming map starts partial. The bool passed as selected is
-                        // the map's value, which is true for partial.
-                        bool partial = tagIdListMix != null && tagIdListMix.ContainsKey(tag.id);
-                        bool selected = partial && tagIdListMix[tag.id];
-                        tagView.Init(tag, category, partial, selected);
+                        // A tag in the incoming map starts selected, and partial when the map's
+                        // value is true.
+                        bool selected = tagIdListMix != null && tagIdListMix.ContainsKey(tag.id);
+                        bool partial = selected && tagIdListMix[tag.id];
+                        tagView.Init(tag, category, selected, partial);
                         tagView.onTagSelectionChanged.AddListener(OnTagSelectionChanged);
 
                         _views.Add(tagView);
