@@ -36,6 +36,31 @@ namespace ExternalTools.Common.Tools
         }
 
         /// <summary>
+        /// Lets binary content name only the types a saved game object holds: this toolkit's own
+        /// classes, primitives, strings, arrays and generic collections of them. Any other type
+        /// stops the read.
+        /// </summary>
+        class SerializableGameObjectBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsAllowed(type))
+                    throw new SerializationException("Type not allowed in a serialized game object: " + typeName);
+                return type;
+            }
+
+            static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return IsAllowed(type.GetElementType());
+                if (type.Assembly == typeof(SerializableGameObject).Assembly || type.IsPrimitive || type == typeof(string) || type == typeof(object))
+                    return true;
+                return type.Namespace == "System.Collections.Generic" && Array.TrueForAll(type.GetGenericArguments(), IsAllowed);
+            }
+        }
+
+        /// <summary>
         /// Writes the byte array to the specified file.
         /// </summary>
         /// <param name="fileName">The file path.</param>
@@ -256,6 +281,7 @@ namespace ExternalTools.Common.Tools
                     case Format.Binary:
                         BinaryFormatter bf = new BinaryFormatter();
                         bf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+                        bf.Binder = new SerializableGameObjectBinder();
                         smi = (SerializableGameObject)bf.Deserialize(ms);
                         break;
                     case Format.Json:
@@ -319,6 +345,7 @@ namespace ExternalTools.Common.Tools
                         case Format.Binary:
                             BinaryFormatter bf = new BinaryFormatter();
                             bf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+                            bf.Binder = new SerializableGameObjectBinder();
                             smi = (SerializableGameObject)bf.Deserialize(ms);
                             break;
                         case Format.Json:
@@ -353,6 +380,7 @@ namespace ExternalTools.Common.Tools
                 {
                     case Format.Binary:
                         BinaryFormatter binaryFormatter = new BinaryFormatter();
+                        binaryFormatter.Binder = new SerializableGameObjectBinder();
                         smi = (SerializableGameObject)binaryFormatter.Deserialize(fs);
                         break;
                     case Format.Json:
