@@ -133,8 +133,8 @@ public class VoiceDownloader
             doneSize += Math.Max(0, f.size);
         }
 
-        // Archive file (espeak-ng-data.zip) — extract to {voiceId}.espeak-ng-data/
-        // and remove the zip so the catalog probe sees a directory.
+        // Archive file (espeak-ng-data.zip or .tar) — extract to {voiceId}.espeak-ng-data/
+        // and remove the archive so the catalog probe sees a directory.
         try
         {
             ExtractEspeakIfNeeded(voice.id);
@@ -170,11 +170,14 @@ public class VoiceDownloader
         return full.StartsWith(baseDir, StringComparison.Ordinal);
     }
 
-    /// <summary>If the voice has an espeak-ng-data.zip, extract it to a sibling
-    /// directory (replacing any existing one) and delete the zip.</summary>
+    /// <summary>If the voice has an espeak-ng-data.zip (or .tar), extract it to a sibling
+    /// directory (replacing any existing one) and delete the archive.</summary>
     private static void ExtractEspeakIfNeeded(string voiceId)
     {
         string zipPath = Path.Combine(VoicesDir, voiceId + ".espeak-ng-data.zip");
+        string tarPath = Path.Combine(VoicesDir, voiceId + ".espeak-ng-data.tar");
+        bool isTar = File.Exists(tarPath);
+        if (isTar) zipPath = tarPath;
         if (!File.Exists(zipPath)) return; // not the multi-mode voice
 
         string extractedDir = Path.Combine(VoicesDir, voiceId + ".espeak-ng-data");
@@ -184,9 +187,55 @@ public class VoiceDownloader
             catch (Exception e) { Debug.LogWarning($"[VoiceDownloader] wipe stale espeak dir: {e.Message}"); }
         }
 
-        System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, extractedDir);
+        if (isTar) ExtractTar(zipPath, extractedDir);
+        else System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, extractedDir);
 
         try { File.Delete(zipPath); } catch { /* non-fatal: catalog ignores it */ }
+    }
+
+    /// <summary>Extracts a tar archive: 512-byte headers, each followed by its data padded
+    /// to 512 bytes. Folders and plain files are written, other entries skipped.</summary>
+    private static void ExtractTar(string tarPath, string destDir)
+    {
+        byte[] header = new byte[512], buffer = new byte[81920];
+        using (FileStream tar = File.OpenRead(tarPath))
+        {
+            // An all-zero header ends the archive.
+            while (tar.Read(header, 0, 512) == 512 && header[0] != 0)
+            {
+                string prefix = TarField(header, 345, 155);
+                string name = (prefix.Length > 0 ? prefix + "/" : "") + TarField(header, 0, 100);
+                long size = Convert.ToInt64(TarField(header, 124, 12), 8);
+                string path = Path.GetFullPath(Path.Combine(destDir, name));
+                if (!IsInsideVoicesDir(path))
+                    throw new IOException("tar entry outside the voices folder: " + name);
+                char type = (char)header[156];
+                if (type == '5') Directory.CreateDirectory(path);
+                else if (type == '0' || type == '\0')
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    using (FileStream file = File.Create(path))
+                    {
+                        for (long left = size; left > 0; )
+                        {
+                            int read = tar.Read(buffer, 0, (int)Math.Min(buffer.Length, left));
+                            if (read <= 0) throw new EndOfStreamException("tar entry cut short: " + name);
+                            file.Write(buffer, 0, read);
+                            left -= read;
+                        }
+                    }
+                }
+                else tar.Seek(size, SeekOrigin.Current);
+                tar.Seek((512 - size % 512) % 512, SeekOrigin.Current);
+            }
+        }
+    }
+
+    /// <summary>A tar header text field: up to its first NUL, spaces trimmed.</summary>
+    private static string TarField(byte[] header, int offset, int length)
+    {
+        int end = Array.IndexOf(header, (byte)0, offset, length);
+        return System.Text.Encoding.UTF8.GetString(header, offset, (end < 0 ? offset + length : end) - offset).Trim();
     }
 
     /// <summary>Maps a manifest file.name to the local file name we save. Manifest may
@@ -201,8 +250,8 @@ public class VoiceDownloader
         if (lower.EndsWith("model.onnx"))      return voiceId + ".model.onnx";
         if (lower.EndsWith("voices.bin"))      return voiceId + ".voices.bin";
         if (lower.EndsWith("tokens.txt"))      return voiceId + ".tokens.txt";
-        if (lower.EndsWith("espeak-ng-data.zip") || lower.EndsWith("espeak-ng-data.tar"))
-                                                return voiceId + ".espeak-ng-data.zip";
+        if (lower.EndsWith("espeak-ng-data.zip")) return voiceId + ".espeak-ng-data.zip";
+        if (lower.EndsWith("espeak-ng-data.tar")) return voiceId + ".espeak-ng-data.tar";
         if (lower.EndsWith(".onnx.json") || lower.EndsWith(".json"))
                                                 return voiceId + ".onnx.json";
         if (lower.EndsWith(".onnx"))            return voiceId + ".onnx";

@@ -298,6 +298,15 @@ namespace App.Tests
 		public void Voices_ALocalVoiceIsCancelledDownloadedUpdatedAndChosen_AnEdgeVoiceComesBack_AndADeletedChoiceIsNotKept()
 		{
 			MenuWidgetPreRecordedMessages menu = Messages();
+			var tar = new MemoryStream(); // the espeak data may come as a tar
+			using (var writer = new System.Formats.Tar.TarWriter(tar, System.Formats.Tar.TarEntryFormat.Ustar, true))
+				writer.WriteEntry(new System.Formats.Tar.UstarTarEntry(System.Formats.Tar.TarEntryType.RegularFile, "voices/fr") { DataStream = new MemoryStream(new byte[] { 0x66, 0x72 }) });
+			lock (Db.Lock)
+			{
+				Db.Seed.Obj("voice_files")["espeak-ng-data.tar"] = System.Text.Encoding.ASCII.GetString(tar.ToArray());
+				Db.Seed.Obj("voice_manifest").Arr("voices").OfType<System.Text.Json.Nodes.JsonObject>().Single(v => v.Str("id") == Local).Arr("files")
+					.Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "espeak-ng-data.tar", ["url"] = "https://api.voices.example/api/public/tts/voices/files/espeak-ng-data.tar" });
+			}
 			PopupVoices popup = OpenVoices(menu);
 			VoiceRowView local = Row(popup, Local);
 			Click(local, "_downloadButton");
@@ -310,6 +319,7 @@ namespace App.Tests
 			Await(local, VoiceRowView.RowState.Downloaded);
 			Assert.True(Registered(Local));
 			Assert.Equal("placeholder model, version 1", File.ReadAllText(Path.Combine(Voices, Local + ".onnx")));
+			Assert.Equal("fr", File.ReadAllText(Path.Combine(Voices, Local + ".espeak-ng-data", "voices", "fr")));
 			popup.ClosePopup();
 			lock (Db.Lock) Db.Seed.Obj("voice_files")[Local + ".onnx"] = "placeholder model, version 2";
 			popup = OpenVoices(menu);
