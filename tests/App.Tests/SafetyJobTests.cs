@@ -111,6 +111,11 @@ namespace App.Tests
 			Assert.StartsWith(L.Get(AlertTypes.LocKey("crisis")) + " · ", Text(rows[0], "_nameLabel"));
 			Assert.Equal(string.Format(L.Get("MenuAlertHistory_RowSummary"), 2, 2), Text(rows[0], "_roleLabel"));
 			Assert.Equal(string.Format(L.Get("MenuAlertHistory_RowSummary"), 1, 1), Text(rows[1], "_roleLabel"));
+
+			Back(history); // a failed request is told as an error, not as an empty history
+			System.Environment.SetEnvironmentVariable("BACKEND_URL", "http://localhost:9");
+			Click(Shown<MenuSocialSettings>(history), "_alertHistoryButton");
+			Assert.Equal(L.Get("Social_Error_Generic"), Answer(Shown<MenuAlertHistory>(), "_emptyLabel"));
 		}
 
 		[Fact]

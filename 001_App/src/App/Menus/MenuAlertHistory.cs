@@ -67,12 +67,13 @@ namespace App.Menus
                 Dictionary<string, object> dic = null;
                 try { dic = ws.GetResultAsDic(); }
                 catch { dic = null; }
-                // A failed request and an unreadable payload both pass null, which BuildRows shows
-                // as the empty state.
                 alerts = dic != null ? new AlertListResponse(dic).Items : null;
             }
 
             BuildRows(alerts);
+            // A failed request and an unreadable payload both pass null: the empty label then
+            // tells of the error, not of an empty history.
+            if (alerts == null && _emptyLabel != null) { _emptyLabel.text = LangManager.L.Get("Social_Error_Generic"); }
         }
 
         // ================================================================================
