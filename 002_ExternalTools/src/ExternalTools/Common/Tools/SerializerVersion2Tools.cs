@@ -281,6 +281,11 @@ namespace ExternalTools.Common.Tools
 				// Space flag references are checked against the IDs collected above, including the
 				// reassigned ones, so flag checking must run first.
 				List<object> aStarSpace = GetValueList(obj, "aStarSpace");
+				if (aStarSpace == null)
+				{
+					dataSanitizationErrors.Add(new Error("No AStar space data", obj, DataError.NoAStar));
+					return;
+				}
 				for (int i = 0; i < aStarSpace.Count; i++)
 				{
 					Dictionary<string, object> space = null;
