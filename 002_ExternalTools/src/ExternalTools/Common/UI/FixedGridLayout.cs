@@ -200,15 +200,16 @@ namespace ExternalTools.Common.UI
                     // one line before SetLayoutVertical sets them to the top.
                     children[i].anchorMax = new Vector2((n1 + 1) * onePercent, children[i].anchorMin.y);
 
-                    children[i].offsetMin = new Vector2(m_itemSpacing * .5f, 0);
-                    children[i].offsetMax = new Vector2(-m_itemSpacing * .5f, 0);
+                    children[i].offsetMin = new Vector2(m_itemSpacing, 0);
+                    children[i].offsetMax = new Vector2(-m_itemSpacing, 0);
 
-                    // Inner edges replace the half gap with the full itemSpacing; only the first
-                    // and last cells in a row keep half a gap on their outer side.
+                    // Inner edges replace the full gap with half the itemSpacing, so two
+                    // neighbours are itemSpacing apart; the first and last cells in a row keep
+                    // the full gap on their outer side, as SetLayoutVertical sets them.
                     if (n1 != 0)
-                        children[i].offsetMin = new Vector2(m_itemSpacing, 0);
+                        children[i].offsetMin = new Vector2(m_itemSpacing * .5f, 0);
                     if (n1 != nCount - 1)
-                        children[i].offsetMax = new Vector2(-m_itemSpacing, 0);
+                        children[i].offsetMax = new Vector2(-m_itemSpacing * .5f, 0);
 
                     // Runs after the offsets are set, so it shrinks the width they produced by
                     // offset and fixes the row height to size.
@@ -272,7 +273,7 @@ namespace ExternalTools.Common.UI
                     children[i].anchorMax = new Vector2(children[i].anchorMax.x, 1f);
 
                     // This pass uses the full gap on the outer edges and half on the inner ones,
-                    // the reverse of SetLayoutHorizontal.
+                    // the same as SetLayoutHorizontal.
                     children[i].offsetMin = new Vector2(m_itemSpacing, 0);
                     children[i].offsetMax = new Vector2(-m_itemSpacing, 0);
 
