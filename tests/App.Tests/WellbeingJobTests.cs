@@ -60,10 +60,16 @@ namespace App.Tests
 			Click(Field<FieldLabeledTime>(timer, "_timeInput"), "_openButton");
 			var wheels = Popup<PopupRollingTimer>();
 			EngineHost.RunFrames(2);
-			Field<ScrollRect>(wheels, "_hourScroll").verticalNormalizedPosition = 1;
-			Field<ScrollRect>(wheels, "_minuteScroll").verticalNormalizedPosition = 1 - minutes / 59f;
-			Field<ScrollRect>(wheels, "_secondScroll").verticalNormalizedPosition = 1 - seconds / 59f;
-			EngineHost.RunFrames(3);
+			// Until a wheel's own scroll event, it still eases toward its opening value by a share that
+			// grows with the frame time, as under a finger's first drag frame: the turn is held a frame.
+			for (int frame = 0; frame < 2; frame++)
+			{
+				Field<ScrollRect>(wheels, "_hourScroll").verticalNormalizedPosition = 1;
+				Field<ScrollRect>(wheels, "_minuteScroll").verticalNormalizedPosition = 1 - minutes / 59f;
+				Field<ScrollRect>(wheels, "_secondScroll").verticalNormalizedPosition = 1 - seconds / 59f;
+				EngineHost.RunFrames(1);
+			}
+			EngineHost.RunFrames(2);
 			Click(wheels, "_validButton");
 			Assert.True(EngineHost.RunUntil(() => App.popupManager.topPopup == null, 5));
 		}
